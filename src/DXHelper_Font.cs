@@ -1,0 +1,43 @@
+using System;
+using System.Drawing;
+using System.Drawing.Text;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace CyvaNex
+{
+    public static class DXHelper_Font
+    {
+        /// <summary>
+        /// Create a new font based on the values of the original font, but with a scale factor.
+        /// </summary>
+        public static Font ScaleFont(Font font, float scale)
+        {
+            float stFontSize = font.Size * scale;
+            // Rounds up to the next whole size. For example, 10 × 1.25 = 12.5 becomes 13, while
+            // exact whole numbers stay as they are.
+            if (stFontSize > (int)stFontSize) { stFontSize = (int)stFontSize + 1; }
+
+            return new Font(font.FontFamily, stFontSize, font.Style, font.Unit, font.GdiCharSet, font.GdiVerticalFont);
+        }
+
+        public static void LoadFontFromMemory(PrivateFontCollection fontCollection, Byte[] bytes)
+        {
+            MemoryStream oStream = new MemoryStream(bytes);
+
+            // allocate the pointer
+            IntPtr _NumberFont = Marshal.AllocCoTaskMem((int)oStream.Length);
+            byte[] fontData = new Byte[oStream.Length];
+
+            oStream.Read(fontData, 0, (int)oStream.Length);
+            Marshal.Copy(fontData, 0, _NumberFont, (int)oStream.Length);
+
+            fontCollection.AddMemoryFont(_NumberFont, (int)oStream.Length);
+            oStream.Close();
+
+            // Freed right after AddMemoryFont, so the collection must not depend on this buffer
+            // afterwards.
+            Marshal.FreeCoTaskMem(_NumberFont);
+        }
+    }
+}
