@@ -1,4 +1,3 @@
-using DXType;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -291,7 +290,7 @@ namespace CyvaNex
         /// </summary>
         public static DXNode<TData> operator &(DXNode<TData> x, DXNode<TData> y)
         {
-            if (x.Name == "MemSequence")
+            if (x.Name?.StartsWith("MemSequence") == true)
             {
                 List<DXNode<TData>> lst = new List<DXNode<TData>>();
                 lst.AddRange(x._Children);
@@ -308,7 +307,7 @@ namespace CyvaNex
         {
             // Like &, but the right operand is added as is, so it gets reparented to the new
             // selector rather than copied.
-            if (x.Name == "MemSelector")
+            if (x.Name?.StartsWith("MemSelector") == true)
             {
                 List<DXNode<TData>> lst = new List<DXNode<TData>>();
                 lst.AddRange(x._Children);

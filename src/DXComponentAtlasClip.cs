@@ -174,7 +174,7 @@ namespace CyvaNex
                 _OriginalHeight = _CurrentFrame.OriginalRatioY * _OriginalWidth;
             }
             //
-            if (Entity.Template.PerspectiveType == DXEntityTemplate.TPerspectiveType.Ground2D)
+            if (Entity.Template.PerspectiveType == DXEntityTemplate.TypeOfPerspective.Isometric)
             {
                 //
                 if (DXGame.IsInDesigner)
@@ -187,7 +187,7 @@ namespace CyvaNex
                     _OriginalWidth = Entity.Width * 1.4142135F * _TemplateConfiguration.SceneScalingFactor;
                 }
                 //
-                if (Entity.Template.DrawingLayer != DXEntityTemplate.TDrawingLayer.Sprite)
+                if (Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     o.Area = Entity.Area;
                     // Non-sprite layers are shifted up and left by the height H.

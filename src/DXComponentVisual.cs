@@ -105,9 +105,9 @@ namespace CyvaNex
 
             if (aspectRatio.HasValue) { aspectRatioF = aspectRatio.Value; }
 
-            if (template.PerspectiveType == DXEntityTemplate.TypeOfPerspective.Angle90Degrees)
+            if (template.PerspectiveType == DXEntityTemplate.TypeOfPerspective.Isometric)
             {
-                if (template.DrawingLayer == DXEntityTemplate.TypeOfDrawingLayer.Layer3Cells90Degrees)
+                if (template.DrawingLayer == DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     if (tc.SceneArrange == TypeOfCellArrange.BottomCenterToCellCorner)
                     {                        

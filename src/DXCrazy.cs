@@ -221,7 +221,7 @@ namespace CyvaNex
                 MultiplyAppend(rotation);
             }else
             {
-                MultiplyAppend(this);
+                rotation.MultiplyAppend(this);
                 this = rotation;
             }
         }

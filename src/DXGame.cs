@@ -145,7 +145,7 @@ namespace CyvaNex
             platform.GameWindow = this;
 
             if (screenParametes == null)
-                screenParametes = platform.GetCurrentScreenParameters();
+                screenParametes = platform.GetCurrentScreenParameters(0);
 
             UpdateOldScreenParameters(screenParametes);
 
@@ -213,7 +213,7 @@ namespace CyvaNex
             platform.GameWindow = this;
 
             if (screenParametes == null)
-                screenParametes = platform.GetCurrentScreenParameters();
+                screenParametes = platform.GetCurrentScreenParameters(0);
 
             UpdateOldScreenParameters(screenParametes);
 
@@ -1302,15 +1302,15 @@ namespace CyvaNex
             {
                 _AllowUpdateEntityList = false;
 
-                _Entities.Clear();
-                _EntitiesByID.Clear();
-                _EntitiesPerType.Clear();
-                _ComponentsPerType.Clear();
-
                 for (int n = _Entities.Count - 1; n >= 0; n--)
                 {
                     this._Entities[n].Dispose();
                 }
+
+                _Entities.Clear();
+                _EntitiesByID.Clear();
+                _EntitiesPerType.Clear();
+                _ComponentsPerType.Clear();
                 _AllowUpdateEntityList = true;
             }
         }
@@ -1795,7 +1795,7 @@ namespace CyvaNex
             }
             if (DXHelper_Keyboard.IsKeyPressed(DXKeys.Menu, false) && key == DXKeys.F3)
             {
-                Scene.DefaultImageFilter = DXObject.TImageFilter.Linear;
+                Scene.DefaultImageFilter = DXObject.TImageFilter.Anisotropic;
                 InputState.Reset();
                 return true;
             }
@@ -1805,7 +1805,7 @@ namespace CyvaNex
                 InputState.Reset();
                 return true;
             }
-            if (DXHelper_Keyboard.IsKeyPressed(DXKeys.Pause, false))
+            if (key == DXKeys.Pause)
             {
                 Scene.Paused = !Scene.Paused;
                 InputState.Reset();
@@ -2472,7 +2472,7 @@ namespace CyvaNex
                 MouseDragEnabled = true;
                 PixelVisibilityMode = TPixelVisibilityMode.PixelImage;
                 Image = DXImage.FromColor(Color.Transparent);
-                ShaderEffect = new DXShaderEffect_Border(Color.Black, 2, DXShaderEffect_Border.TBorderUnit.Object, DXShaderEffect_Border.TBorderType.Internal);
+                ShaderEffect = new DXShaderEffect_Border(Color.Black, 2, DXShaderEffect_Border.TBorderUnit.InObjectPercentaje, DXShaderEffect_Border.TBorderType.Inside);
                 InheritImageAttributes = false;
                 Z = int.MaxValue;
 
@@ -2621,7 +2621,7 @@ namespace CyvaNex
 
                 if (IsIsometricEntity)
                 {
-                    if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                    if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                     {
                         PointF p1S;
                         PointF p2S;
@@ -2660,7 +2660,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2712,7 +2712,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2769,7 +2769,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2826,7 +2826,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2878,7 +2878,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2929,7 +2929,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -2985,7 +2985,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);
@@ -3040,7 +3040,7 @@ namespace CyvaNex
             {
                 var p1S = OTarget.PixelPointToObjectPoint(p1, false);
                 var p2S = OTarget.PixelPointToObjectPoint(p2, false);
-                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Floor)
+                if (IsIsometricEntity && OTarget.Entity.Template.DrawingLayer != DXEntityTemplate.TypeOfDrawingLayer.Object)
                 {
                     p1S = OTarget.Parent.Parent.PixelPointToObjectPoint(p1, false);
                     p2S = OTarget.Parent.Parent.PixelPointToObjectPoint(p2, false);

@@ -200,7 +200,7 @@ namespace CyvaNex {
         public void UpdateScreenParameters(DXScreenParameters screenParameters) {
             Monitor = screenParameters.NScreen;
             if (screenParameters is DXScreenParameters_FullScreen) {
-                _Frequency = DXScreenParameters_FullScreen.Current.RefreshRate;
+                _Frequency = (float)DXScreenParameters_FullScreen.Current.RefreshRate;
                 _Resolution = DXScreenParameters_FullScreen.Current.Size;
                 _WindowMode = false;
             } else {

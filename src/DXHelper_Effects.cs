@@ -24,7 +24,7 @@ namespace CyvaNex
                     o.Image = oOriginal.Image;
                     o.Area = new RectangleF(x, y, sizeEach,sizeEach);
                     // Maps each piece's area from InnerArea space into image pixel space.
-                    o.ImageArea = DXHelper_Rectangle.ChangeCoordinates(oOriginal.InnerArea, o.Area, rimg);
+                    o.ImageArea = DXHelper_Rectangle.ChangeCoordinates(o.Area, oOriginal.InnerArea, rimg);
                     oOriginal.AddObject(o);
                 }
         }

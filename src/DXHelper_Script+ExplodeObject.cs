@@ -42,7 +42,7 @@ public static partial class DXHelper_Script
         // Clamped again so the piece never samples outside the source image area.
         rInt = o.ImageArea.Value; rInt.Intersect(rImgSize); o.ImageArea = rInt;
         o.InheritImageAttributes = false;
-        script.AddObjectRemovable(o, objectToExplode);
+        script.AddObjectRemovable(o, objectToExplode, false);
 
         DXAnimation animation = new DXAnimation();
 

@@ -108,7 +108,7 @@ namespace CyvaNex
             ID = "GRID";
 
             _OCameraArea = new DXObject("CAMERA_AREA", DXImage.FromColor(Color.Transparent));
-            _OCameraArea.Border = new DXShaderEffect_Border(Color.Red, 2, DXShaderEffect_Border.TBorderUnit.Absolute, DXShaderEffect_Border.TBorderType.InBorder);
+            _OCameraArea.Border = new DXShaderEffect_Border(Color.Red, 2, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Inside);
             _OCameraArea.PixelVisibilityMode = TPixelVisibilityMode.Invisible;
 
             ImageStyle = DXObjectState.TImageStyle.TileXY;
@@ -123,9 +123,9 @@ namespace CyvaNex
             _OBaseBottom.TileSize = TileSize;
             _OBaseBottom.Size = Size;
 
-            // Z bands: bottom ZMinus200, middle ZMinus100, above Z100, top Z200. This fixes the
+            // Z bands: bottom Bottom_Grid, middle Middle_Grid, above Above_Grid, top Top_Grid. This fixes the
             // stacking order of the four layers.
-            _OBaseBottom.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.ZMinus200, new PointF(0f, 0f));
+            _OBaseBottom.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Bottom_Grid, new PointF(0f, 0f));
             _OBaseBottom.Center = InnerCenter;
 
             // A square of side s rotated 45° spans s√2 both ways. Dividing Y by √2 leaves it s√2
@@ -141,19 +141,19 @@ namespace CyvaNex
             _OBaseMiddle = (DXObject)_OBaseBottom.Clone();
             _OBaseMiddle.Image = null;
             _OBaseMiddle.ID = "BASE_Middle";
-            _OBaseMiddle.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.ZMinus100, new PointF(0f, 0f));
+            _OBaseMiddle.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Middle_Grid, new PointF(0f, 0f));
             AddObject(_OBaseMiddle);
 
             _OBaseAbove = (DXObject)_OBaseBottom.Clone();
             _OBaseAbove.Image = null;
             _OBaseAbove.ID = "BASE_ABOVE";
-            _OBaseAbove.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Z100, new PointF(0f, 0f));
+            _OBaseAbove.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Above_Grid, new PointF(0f, 0f));
             AddObject(_OBaseAbove);
 
             _OBaseTop = (DXObject)_OBaseBottom.Clone();
             _OBaseTop.Image = null;
             _OBaseTop.ID = "BASE_TOP";
-            _OBaseTop.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Z200, new PointF(0f, 0f));
+            _OBaseTop.Z = DXWorldGrid.GetZ(DXTypeOfLevelZ.Top_Grid, new PointF(0f, 0f));
             AddObject(_OBaseTop);
 
             _OGridBottom = new DXObject("GRID_BOTTOM");

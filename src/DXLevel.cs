@@ -595,7 +595,7 @@ namespace CyvaNex
         {
             var template = ins.Template;
             ins.CreateSceneObject();
-            if (template.DrawingLayer == DXEntityTemplate.TypeOfDrawingLayer.IsometricCentered)
+            if (template.DrawingLayer == DXEntityTemplate.TypeOfDrawingLayer.Object)
             {
                 ins.AddToScene(_CurrentSceneObject);
             }

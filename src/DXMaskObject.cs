@@ -168,10 +168,10 @@ namespace CyvaNex
 			// first in Children order. Returns null when nothing qualifies.
 			get
 			{
-				if (Children.Count() == 0) return null; // No children objects
-				if (Children.Where(o => o.Y >= MaskLocation.Y).Count() == 0) return null;
-				var minD = Children.Where(o => o.Y >= MaskLocation.Y).Min(o => o.Y - MaskLocation.Y);
-				return Children.FirstOrDefault(o => (o.Y - MaskLocation.Y) == minD);
+				if (_OContent.Children.Count() == 0) return null; // No children objects
+				if (_OContent.Children.Where(o => o.Y >= MaskLocation.Y).Count() == 0) return null;
+				var minD = _OContent.Children.Where(o => o.Y >= MaskLocation.Y).Min(o => o.Y - MaskLocation.Y);
+				return _OContent.Children.FirstOrDefault(o => (o.Y - MaskLocation.Y) == minD);
 			}
 			set
 			{
@@ -190,10 +190,10 @@ namespace CyvaNex
 			// MaskLocation.Y + Height.
 			get
 			{
-				if (Children.Count() == 0) return null; // No children objects
-				if (Children.Where(o => o.Area.Bottom >= (MaskLocation.Y + Height)).Count() == 0) return null;
-				var minD = Children.Where(o => o.Area.Bottom >= (MaskLocation.Y + Height)).Min(o => o.Area.Bottom - (MaskLocation.Y + Height));
-				return Children.FirstOrDefault(o => o.Area.Bottom - (MaskLocation.Y + Height) == minD);
+				if (_OContent.Children.Count() == 0) return null; // No children objects
+				if (_OContent.Children.Where(o => o.Area.Bottom >= (MaskLocation.Y + Height)).Count() == 0) return null;
+				var minD = _OContent.Children.Where(o => o.Area.Bottom >= (MaskLocation.Y + Height)).Min(o => o.Area.Bottom - (MaskLocation.Y + Height));
+				return _OContent.Children.FirstOrDefault(o => o.Area.Bottom - (MaskLocation.Y + Height) == minD);
 			}
 			set
 			{

@@ -363,7 +363,7 @@ namespace CyvaNex
         {
             for (int x = 0; x < NCells; x++)
                 for (int y = 0; y < NCells; y++)
-                    this[x, y] = 1/this[x, y];
+                    this[x, y] = 1 - this[x, y];
         }
 
         public void Limit(double minValue = 0, double maxValue = 1)

@@ -10,20 +10,6 @@ using CyvaNex.Serialization;
 
 namespace CyvaNex
 {
-    public enum TEffect
-    {
-        Effect_Border = 1,
-        Effect_ColorKey = 2,
-        Effect_Water = 4,
-        Effect_ReplaceColor = 8,
-        Effect_Bloom = 16,
-        Effect_MotionBlurr = 32,
-        Effect_GaussianBlurr = 64,
-        Effect_Vanish = 128,
-        Effect_BlurOnePass = 256,
-        Effect_BloomFullScreen = 512
-    }
-
     /// <summary>
     /// Basic unit to create CyvaNex applications.
     /// Each object belongs to a scene or to another object (the parent).

@@ -541,7 +541,7 @@ namespace CyvaNex
             DXObject firstFullImg = DescendantsZAscending.FirstOrDefault(o => o.ID.ToUpper().Contains("IMAGE"));
             if (firstFullImg == null)
             {
-                firstFullImg = DescendantsZAscending.Where(o => o.BlendMode == TypeOfBlendMode.Normal && o.Visible && o.Image != null).OrderByDescending(o => o.Width * o.Height).FirstOrDefault();
+                firstFullImg = DescendantsZAscending.Where(o => o.BlendMode == TBlendMode.Normal && o.Visible && o.Image != null).OrderByDescending(o => o.Width * o.Height).FirstOrDefault();
                 if (firstFullImg == null)
                 {
                     firstFullImg = DescendantsZAscending.Where(o => o.Visible && o.Image != null).OrderByDescending(o => o.Width * o.Height).FirstOrDefault();

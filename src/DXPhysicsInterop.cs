@@ -207,6 +207,7 @@ namespace CyvaNex
     {
         None,
         Circle,
-        Rectangle
+        Rectangle,
+        Automatic
     }
 }

@@ -414,7 +414,8 @@ namespace CyvaNex
         public enum TTypeOfClip
         {
             Animation,
-            Interface
+            Interface,
+            Scene
         }
     }
 }

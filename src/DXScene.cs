@@ -583,7 +583,7 @@ namespace CyvaNex
 		/// <summary>
 		/// Returns the currect scene frame rounded.
 		/// </summary>
-		public uint VirtualCurrentFrame { get { return (uint)(1000 * (VirtualTime / 60)); } }
+		public uint VirtualCurrentFrame { get { return (uint)(60 * (VirtualTime / 1000)); } }
 
 		public static double MinFrameTime { get { return _MinFrameDuration; } set { _MinFrameDuration = value; } }
 		public static double MaxFrameTime { get { return _MaxFrameDuration; } set { _MaxFrameDuration = value; } }
@@ -594,7 +594,7 @@ namespace CyvaNex
 			{
 				float MonitorRate = 60;
 				if (DXScreenParameters.Current is DXScreenParameters_FullScreen)
-					MonitorRate = (DXScreenParameters.Current as DXScreenParameters_FullScreen).RefreshRate;
+					MonitorRate = (float)(DXScreenParameters.Current as DXScreenParameters_FullScreen).RefreshRate;
 				if (_FrameRateLabelValue >= MonitorRate) return 1.0f;
 				return (_FrameRateLabelValue / MonitorRate) * 1.0f;
 			}
@@ -691,7 +691,7 @@ namespace CyvaNex
 			// Before Init, only a cleared frame is presented.
 			if (!_Initialized)
 			{
-				_Renderer.StartScene(this, BackgroundColor);
+				_Renderer.StartScene(this, BackgroundColor, null);
 				_Renderer.FinishScene();
 				return;
 			}		
@@ -1405,7 +1405,7 @@ namespace CyvaNex
 					child.SkipRenderingInNextFrame = child.DefaultValueForSkipRenderingInNextFrame;
 
 					var state = child._State;
-					if (child._Optimization != DXObject.TOptimization.Normal && state._AreaStyle == DXObjectState.TAreaStyle.AreaInPixels)
+					if (child._Optimization != DXObject.TOptimization.None && state._AreaStyle == DXObjectState.TAreaStyle.AreaInPixels)
 					{
 						var o = child;
 						if (state._Angle == 0)
@@ -1432,7 +1432,7 @@ namespace CyvaNex
                     RenderObject(child);
 					if (child.PreComputedVisible)
 					{
-						if (child._Optimization == DXObject.TOptimization.Normal || child.IsPixelAreaVisible)
+						if (child._Optimization == DXObject.TOptimization.None || child.IsPixelAreaVisible)
 							toAdd.Add(child);
 					}
 				}
@@ -1453,7 +1453,7 @@ namespace CyvaNex
 			
 			if (o._Parent is DXObject_ProjectClip) (o._Parent as DXObject_ProjectClip).ChangeCoordinates(o);
 
-			if (o.IsPixelAreaVisible || o._Optimization == DXObject.TOptimization.Normal)
+			if (o.IsPixelAreaVisible || o._Optimization == DXObject.TOptimization.None)
 			{
 				DXAnimation anim = o._Animation;
 				if (anim != null)
@@ -1515,7 +1515,7 @@ namespace CyvaNex
 			o.PreComputeMatrixes();
 			// For off-screen optimized objects, children are not walked and the visible list is
 			// emptied, but the anchor baseline is still updated.
-			if (!o.IsPixelAreaVisible && o._Optimization != DXObject.TOptimization.Normal)
+			if (!o.IsPixelAreaVisible && o._Optimization != DXObject.TOptimization.None)
 			{
 				if (o._VisibleChildren != null) o._VisibleChildren.Clear();
 				state._PreviousAnchorArea = state._Area;
@@ -1584,7 +1584,7 @@ namespace CyvaNex
 						    RenderObject(child);
 						    if (child.PreComputedVisible)
 						    {
-							    if (child._Optimization == DXObject.TOptimization.Normal || child.IsPixelAreaVisible)
+							    if (child._Optimization == DXObject.TOptimization.None || child.IsPixelAreaVisible)
 								    toAdd.Add(child);
 						    }
 					    }

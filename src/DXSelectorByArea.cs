@@ -24,7 +24,7 @@ namespace CyvaNex
             Size = size;
             State.AreaStyle = DXObjectState.TAreaStyle.AreaInPixels;
 
-            ShaderEffect = new DXShaderEffect_Border(borderColor, 1, DXShaderEffect_Border.TBorderUnit.Pixels, DXShaderEffect_Border.TBorderType.BorderOutside);
+            ShaderEffect = new DXShaderEffect_Border(borderColor, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 
         }
 

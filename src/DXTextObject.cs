@@ -406,7 +406,7 @@ namespace CyvaNex
             }
 
 
-            long t0 = DXHelper_Environment.Ticks;
+            double t0 = DXHelper_Environment.Ticks;
             if(DXDebugOptions.DrawText)
             {
                 DXHelper_Environment.BeginTickCounting();

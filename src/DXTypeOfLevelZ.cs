@@ -17,7 +17,7 @@ namespace CyvaNex
         Bottom_50 = -150,
         Bottom_40 = -140,
         Bottom_30 = -130,
-        Bottom_20 = -1210,
+        Bottom_20 = -120,
         Bottom_10 = -110,
 
         Middle_Grid = -100,

@@ -857,7 +857,7 @@ namespace CyvaNex
             if (!ExistCell(cell))
                 return null;
 
-            return GetObjectsAt(cell).Where(o => o != differentThanThis).FirstOrDefault();
+            return EntitiesAtCell(cell).Where(o => o != differentThanThis).FirstOrDefault();
         }
         #endregion
         #region GenericPathFinder process orders (with protection to be concurrent).
@@ -1313,7 +1313,7 @@ namespace CyvaNex
         {
             // The thread-0 finder is used here, so calling this from outside the workers while
             // thread 0 is searching shares its state.
-            return FindPath(cellSize, PathFinders[cellSize][0], p1, p2, mask, nearPath, null, true);
+            return FindPath(cellSize, PathFinders[cellSize][0], p1, p2, mask, nearPath, maxNodes, true);
         }
 
         public static List<Point> FindPath(int cellSize, PathFinderFast pf, Point p1, Point p2, uint mask, bool nearPath = false, int? maxNodes = null, bool useCache = true)

@@ -1,5 +1,6 @@
 using CyvaNex;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace CyvaNex
@@ -20,6 +21,13 @@ namespace CyvaNex
             {
                 return false;
             }
+        }
+        public static List<T> GetFlagsActivated<T>(this T value) where T : System.Enum
+        {
+            // The declared non-zero members whose bits are all set in value: Effect_Border |
+            // Effect_Water gives both, None gives none.
+            long v = Convert.ToInt64(value);
+            return Enum.GetValues(typeof(T)).Cast<T>().Where(f => { long b = Convert.ToInt64(f); return b != 0 && (v & b) == b; }).ToList();
         }
         public static Boolean Is<T>(this System.Enum type, T value)
         {

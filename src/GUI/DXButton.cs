@@ -10,7 +10,7 @@ namespace CyvaNex.GUI
 	public class DXButton : DXGUIObjectInteractive
 	{
 		public static DXImage DefaultBackgroundImage = DXImage.FromColor(Color.DarkBlue);
-		public static DXShaderEffect_Border DefaultBorder = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.OutsideRectangular);
+		public static DXShaderEffect_Border DefaultBorder = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 
 		public bool ForceIluminated { get; set; }
 		public bool Iluminated { get; set; }

@@ -12,7 +12,7 @@ namespace CyvaNex.GUI
     public class DXGridLayout : DXGUIObject
     {
         public static DXImage DefaultBackgroundImage = DXImage.FromColor(System.Drawing.Color.Transparent);
-        public static DXShaderEffect_Border DefaultBorder = new DXShaderEffect_Border(System.Drawing.Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.Full);
+        public static DXShaderEffect_Border DefaultBorder = new DXShaderEffect_Border(System.Drawing.Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Frame);
 
         /// <summary>
         /// Values are single bits, but OnRender compares with equality, so combining flags matches

@@ -88,7 +88,7 @@ namespace CyvaNex.GUI
 		public DXListView()
 		{
 			Image = DXImage.FromColor(Color.Transparent);
-			Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.OutsideRectangular);
+			Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 
 			ColumnsRowHeight = 30.0f;
 			ColumnsRowVisible = true;

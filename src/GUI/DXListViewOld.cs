@@ -125,7 +125,7 @@ namespace CyvaNex.GUI
         public DXScrollablePanel()
         {
             Image = DXImage.FromColor(Color.Transparent);
-            Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.Inner);
+            Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Inside);
             _MaskObject = new DXMaskPanel();
             AddObject(_MaskObject);
             _Scrollbar = new DXVerticalScrollbar();
@@ -339,7 +339,7 @@ namespace CyvaNex.GUI
             ActivationMode = ActivationModeType.ActivateOnDoubleClick;
 
             _RowsPanel.Image = DXImage.FromColor(Color.Transparent);
-            _RowsPanel.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.Inner);
+            _RowsPanel.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Inside);
             _RowsPanel.MouseClickInteractionEnabled = true;
             _RowsPanel.MouseMove += _RowsPanel_MouseMove;
             _RowsPanel.MouseLeave += _RowsPanel_MouseLeave;
@@ -347,7 +347,7 @@ namespace CyvaNex.GUI
             _RowsPanel.MouseLeftDown += _RowsPanel_MouseLeftDown;
             _RowsPanel.MouseDoubleClick += _RowsPanel_MouseDoubleClick;
 
-            _ColumnsPanel.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.Inner);
+            _ColumnsPanel.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Inside);
             _ColumnsPanel.Image = DXImage.FromColor(Color.Transparent);
 
 

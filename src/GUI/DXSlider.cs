@@ -82,13 +82,13 @@ namespace CyvaNex.GUI
 
 			_OBar = new DXGUIObject();
 			_OBar.Image = DXImage.FromColor(Color.DarkBlue);
-			_OBar.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.OutsideRectangular);
+			_OBar.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 			_OBar.PixelAligned = true;
 			AddObject(_OBar);
 
 			_OSlider = new DXGUIObject();
 			_OSlider.Image = DXImage.FromColor(Color.RoyalBlue);
-			_OSlider.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.OutsideRectangular);
+			_OSlider.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 			_OSlider.Z = 10;
 			_OSlider.MouseClickInteractionEnabled = true;
 			_OSlider.MouseDragEnabled = true;

@@ -48,7 +48,7 @@ namespace CyvaNex.GUI
 		public DXTabControl()
 		{
 			Image = DXImage.FromColor(System.Drawing.Color.Transparent);
-			Border = new DXShaderEffect_Border(System.Drawing.Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel, DXShaderEffect_Border.TBorderType.OutsideRectangular);
+			Border = new DXShaderEffect_Border(System.Drawing.Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels, DXShaderEffect_Border.TBorderType.Outside);
 		}
 
 		/// <summary>

@@ -119,22 +119,22 @@ namespace CyvaNex.GUI
        
 
             this.Image = DXImage.FromColor(Color.Black);
-            this.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel);
+            this.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels);
 
             this.OArrowUp = new DXObject("OArrowUp", DXImage.FromColor(Color.Gray));
-            this.OArrowUp.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel);
+            this.OArrowUp.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels);
             this.OArrowUp.MouseClickInteractionEnabled = true;
             this.OArrowUp.MouseLeftDown += OArrowUp_MouseLeftDown;
             this.AddObject(this.OArrowUp);
 
             this.OArrowDown = new DXObject("OArrowDown", DXImage.FromColor(Color.Gray));
-            this.OArrowDown.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel);
+            this.OArrowDown.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels);
             this.OArrowDown.MouseClickInteractionEnabled = true;
             this.OArrowDown.MouseLeftDown += OArrowDown_MouseLeftDown;
             this.AddObject(this.OArrowDown);
 
             this.OSlider = new DXObject("OSlider", DXImage.FromColor(Color.LightGray));
-            this.OSlider.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.Pixel);
+            this.OSlider.Border = new DXShaderEffect_Border(Color.White, 1, DXShaderEffect_Border.TBorderUnit.InPixels);
             this.AddObject(this.OSlider);
 
             this.OSlider.MouseDragEnabled = true;
