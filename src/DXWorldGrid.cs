@@ -857,7 +857,7 @@ namespace CyvaNex
             if (!ExistCell(cell))
                 return null;
 
-            return GetObjectsAt(cell).Where(o => o != differentThanThis).FirstOrDefault();
+            return EntitiesAtCell(cell).Where(o => o != differentThanThis).FirstOrDefault();
         }
         #endregion
         #region GenericPathFinder process orders (with protection to be concurrent).
