@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Xml.Serialization;
 using System.Drawing;
-using Ionic.Zip;
 using CyvaNex.Serialization;
 
 namespace CyvaNex

@@ -3,7 +3,6 @@ namespace CyvaNex
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Drawing.Drawing2D;
-    using Ionic.Zip;
 
     public class DXAtlasImageInfo
     {

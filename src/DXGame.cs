@@ -1,5 +1,4 @@
 using CyvaNex.Serialization;
-using Ionic.Zip;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using CyvaNex.Serialization;
-using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

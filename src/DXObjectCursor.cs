@@ -12,8 +12,6 @@ using System.Timers;
 using System.Windows.Forms.Design;
 
 
-using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Core;
 
 namespace CyvaNex
 {

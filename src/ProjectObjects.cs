@@ -1,5 +1,3 @@
-using ICSharpCode.SharpZipLib.GZip;
-using Ionic.Zip;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
