@@ -56,7 +56,7 @@ namespace CyvaNex
         {
             PointF[] Trajectory = new PointF[nPoints];
             PointF tmpPoint = new Point();
-            SizeF Inclination = DXHelper_Point.Inclination(origin, destiny);
+            SizeF Inclination = new SizeF(destiny.X - origin.X, destiny.Y - origin.Y);
             for (int i = 0; i < nPoints; i++)
             {
                 // K runs from 1/nPoints to 1, so the first point is already one step past origin

@@ -58,6 +58,10 @@ namespace CyvaNex {
 			_Last = last;
 		}
 		/// <summary>
+		/// A bare value converts to a single-value range
+		/// </summary>
+		public static implicit operator DXRange<T>(T last) => new DXRange<T>(last);
+		/// <summary>
 		/// Sets the single value
 		/// </summary>
 		public void Set(T last) {

@@ -1820,7 +1820,7 @@ namespace CyvaNex
         {
             get
             {
-                return DXExtensions_Rectangle.GetRight(CameraArea);
+                return CameraArea.Right;
             }
             set
             {
@@ -1833,7 +1833,7 @@ namespace CyvaNex
 		{
 			get
             {
-                return DXExtensions_Rectangle.GetLeft(CameraArea);
+                return CameraArea.Left;
             }
             set
             {
@@ -1846,7 +1846,7 @@ namespace CyvaNex
         {
             get
             {
-                return DXExtensions_Rectangle.GetBottom(CameraArea);
+                return CameraArea.Bottom;
             }
             set
             {
@@ -1859,7 +1859,7 @@ namespace CyvaNex
 		{
             get
             {
-                return DXExtensions_Rectangle.GetTop(CameraArea);
+                return CameraArea.Top;
             }
             set
             {
@@ -1887,8 +1887,8 @@ namespace CyvaNex
 			if (_AutoCameraMode == TAutoCameraMode.Zoom)
 			{
 				// Zoom
-				var r1 = _RootObject.InnerArea.FitWithoutDeformation(ScreenArea);
-				this.CameraArea = r1.ChangeCoordinates(ScreenArea, _RootObject.InnerArea).Round();
+				var r1 = DXHelper_Rectangle.FitWithoutDeformation(_RootObject.InnerArea, ScreenArea);
+				this.CameraArea = DXHelper_Rectangle.ChangeCoordinates(ScreenArea, r1, _RootObject.InnerArea).Round();
 			}
 			if (_AutoCameraMode == TAutoCameraMode.Center)
 			{

@@ -31,7 +31,7 @@ namespace CyvaNex {
                 // Column names are matched ignoring case; an unknown column yields index 0, so the
                 // first column is counted.
                 var nCol = Cols.FirstOrDefault(c => c.Key.ToUpper() == col.ToUpper()).Value;
-                nRet += Rows.SumFast(r => r.Value[nCol].GetWordsCount());
+                nRet += Rows.SumFast(r => DXHelper_Text.GetWordsCount(r.Value[nCol]));
             }
 
             return nRet;

@@ -140,17 +140,17 @@ namespace CyvaNex
         /// </summary>
         void RoundPixelArea()
         {
-            _InternalPointsObjectAreaToPixelArea4[0] = _InternalPointsObjectAreaToPixelArea4[0].Round();
-            _InternalPointsObjectAreaToPixelArea4[1] = _InternalPointsObjectAreaToPixelArea4[1].Round();
-            _InternalPointsObjectAreaToPixelArea4[2] = _InternalPointsObjectAreaToPixelArea4[2].Round();
-            _InternalPointsObjectAreaToPixelArea4[3] = _InternalPointsObjectAreaToPixelArea4[3].Round();
+            _InternalPointsObjectAreaToPixelArea4[0] = Point.Round(_InternalPointsObjectAreaToPixelArea4[0]);
+            _InternalPointsObjectAreaToPixelArea4[1] = Point.Round(_InternalPointsObjectAreaToPixelArea4[1]);
+            _InternalPointsObjectAreaToPixelArea4[2] = Point.Round(_InternalPointsObjectAreaToPixelArea4[2]);
+            _InternalPointsObjectAreaToPixelArea4[3] = Point.Round(_InternalPointsObjectAreaToPixelArea4[3]);
         }
         void CeilingPixelArea()
         {
-            _InternalPointsObjectAreaToPixelArea4[0] = _InternalPointsObjectAreaToPixelArea4[0].Ceiling();
-            _InternalPointsObjectAreaToPixelArea4[1] = _InternalPointsObjectAreaToPixelArea4[1].Ceiling();
-            _InternalPointsObjectAreaToPixelArea4[2] = _InternalPointsObjectAreaToPixelArea4[2].Ceiling();
-            _InternalPointsObjectAreaToPixelArea4[3] = _InternalPointsObjectAreaToPixelArea4[3].Ceiling();
+            _InternalPointsObjectAreaToPixelArea4[0] = Point.Ceiling(_InternalPointsObjectAreaToPixelArea4[0]);
+            _InternalPointsObjectAreaToPixelArea4[1] = Point.Ceiling(_InternalPointsObjectAreaToPixelArea4[1]);
+            _InternalPointsObjectAreaToPixelArea4[2] = Point.Ceiling(_InternalPointsObjectAreaToPixelArea4[2]);
+            _InternalPointsObjectAreaToPixelArea4[3] = Point.Ceiling(_InternalPointsObjectAreaToPixelArea4[3]);
         }
         /// <summary>
         /// Runs before each draw while the object is in a scene and decides whether the text image
@@ -207,7 +207,7 @@ namespace CyvaNex
                 }
                 // Dynamic mode uses the object size itself, not the screen size, so any size
                 // change at all forces a rebuild.
-                _SizeOfDrawingImage = Size.Round();
+                _SizeOfDrawingImage = System.Drawing.Size.Round(Size);
                 if(Image == null || _ModifiedText || _TextRenderer.Modified || _SizeImageCreated != _SizeOfDrawingImage)
                 {
                     Create(_SizeOfDrawingImage);
@@ -536,12 +536,12 @@ namespace CyvaNex
             else if(AdjustMode == DXTextAdjustMode.Image)
             {
                 PreComputeGeometryMatrixes();
-                Create(Size.Round());
+                Create(System.Drawing.Size.Round(Size));
             }
             else if(AdjustMode == DXTextAdjustMode.Dynamic)
             {
                 PreComputeGeometryMatrixes();
-                Create(Size.Ceiling());
+                Create(System.Drawing.Size.Ceiling(Size));
             }
         }
 

@@ -165,7 +165,7 @@ namespace CyvaNex
             // Any previous handle is released first so one object never holds two open videos.
             Close();
 
-            _Handle = _VideoInterface.Open(fileName, Size.Round(), OnFrame, this._Format);
+            _Handle = _VideoInterface.Open(fileName, System.Drawing.Size.Round(Size), OnFrame, this._Format);
             _NFrames = _VideoInterface.GetFramesCount(_Handle);
             // The player's frame size replaces the requested one once the file is open.
             _FrameSize = _VideoInterface.GetFrameSize(_Handle);
