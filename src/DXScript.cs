@@ -709,9 +709,8 @@ namespace CyvaNex
                     //Assign the object to the animation.
                     DXAnimation prevAnimation = pair.Key.Animation;
 
-                    // The object's current animation is read before the reassignment. On the frame
-                    // it is changed, the previous animation is advanced below, not the script's
-                    // one.
+                    // The script's animation replaces the object's current one, so it is the one
+                    // advanced or configured below from the first frame on.
                     if (prevAnimation != pair.Value)
                         pair.Key.Animation = pair.Value;
 
@@ -722,16 +721,16 @@ namespace CyvaNex
                         //mechanism in DXObject, won't take care of advancing the object.
                         //Besides the object can't have own FollowGameSpeed value from here on and the 
                         //FollowGameSpeed must be considered to follow the game speed of our script.
-                        prevAnimation.FollowGameSpeed = false;
+                        pair.Value.FollowGameSpeed = false;
                         // FollowGameSpeed is turned off because the script has already scaled the
                         // advance. Leaving it on would apply the game speed twice.
-                        prevAnimation.Advance(pair.Key, pair.Key.State, advance);
+                        pair.Value.Advance(pair.Key, pair.Key.State, advance);
                     }
                     else //The object is advanced automatically so the animation configured must follow the same rules.
                     {
                         // The object advances on its own, so its animation takes the script's
                         // game-speed setting instead.
-                        prevAnimation.FollowGameSpeed = this.FollowGameSpeed;
+                        pair.Value.FollowGameSpeed = this.FollowGameSpeed;
                     }
 
                 }

@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using CyvaNex;
+using CyvaNex.Serialization;
+using Xunit;
+
+namespace CyvaNex.Tests
+{
+    /// <summary>
+    /// First tests of the engine's core jobs (numbers from jobs.md), run through the engine's own
+    /// classes without a platform, window or renderer.
+    /// </summary>
+    public class CoreJobTests : IDisposable
+    {
+        readonly string _Dir = Path.Combine(Path.GetTempPath(), "CoreJobTests" + Guid.NewGuid().ToString("N"));
+
+        public CoreJobTests() { Directory.CreateDirectory(_Dir); }
+
+        public void Dispose() { Directory.Delete(_Dir, true); }
+
+        /// <summary>
+        /// A game constructed but never run: its settings file goes to the test folder.
+        /// </summary>
+        class SettingsGame : DXGame
+        {
+            readonly string _Folder;
+            public SettingsGame(string folder) { _Folder = folder; }
+            public override string ConfigurationFolder => _Folder;
+            protected override void OnStartFrame() { }
+            protected override void OnFinishFrame() { }
+            protected override void OnLoad() { }
+        }
+
+        static int Count(Bitmap b, Func<Color, bool> match)
+        {
+            int n = 0;
+            for (int x = 0; x < b.Width; x++)
+                for (int y = 0; y < b.Height; y++)
+                    if (match(b.GetPixel(x, y)))
+                        n++;
+            return n;
+        }
+
+        // Job 2
+        [Fact]
+        public void ObjectTree_MapsChildPointsThroughParentGeometry_KeepsZOrder_AndClonesWithNewIDs()
+        {
+            var parent = new DXObject("parent") { Area = new RectangleF(100, 100, 200, 100) };
+            var child = new DXObject("child") { Area = new RectangleF(10, 10, 20, 20) };
+            parent.AddObject(child);
+            Assert.Equal(new PointF(110, 110), child.ObjectPointToPixelPoint(PointF.Empty));
+
+            // Scaling and rotation act around the parent's centre (200,150); screen Y points down.
+            parent.Scaling = new SizeF(2, 2);
+            Assert.Equal(new RectangleF(20, 70, 40, 40), child.PixelArea);
+            parent.Scaling = new SizeF(1, 1);
+            parent.Angle = 90;
+            var p = child.ObjectPointToPixelPoint(PointF.Empty);
+            Assert.Equal(240, p.X, 3);
+            Assert.Equal(60, p.Y, 3);
+
+            foreach (var z in new[] { 5, 1, 3 })
+                parent.AddObject(new DXObject("z" + z) { Z = z });
+            Assert.Equal(new[] { "child", "z1", "z3", "z5" }, parent.ChildrenOrderedZAscending.Select(o => o.ID));
+            parent.Children.First(o => o.ID == "z1").Z = 10;
+            Assert.Equal(new[] { "child", "z3", "z5", "z1" }, parent.ChildrenOrderedZAscending.Select(o => o.ID));
+
+            var clone = (DXObject)parent.Clone();
+            Assert.Equal(parent.ChildrenOrderedZAscending.Select(o => o.ID), clone.ChildrenOrderedZAscending.Select(o => o.ID));
+            Assert.All(clone.Children, o => Assert.Same(clone, o.Parent));
+            var ids = parent.Children.Concat(new[] { parent }).Select(o => o.GUID).ToList();
+            Assert.Empty(clone.Children.Concat(new[] { clone }).Select(o => o.GUID).Intersect(ids));
+            Assert.Equal(4, parent.Children.Count());
+            Assert.Same(parent, child.Parent);
+        }
+
+        // Job 6
+        [Fact]
+        public void Settings_AreWrittenToGameCfg_AndReadBackByTheNextGame()
+        {
+            var previous = DXGame.Current;
+            try
+            {
+                // A broken file gives default settings.
+                var file = Path.Combine(_Dir, "SettingsGame.cfg");
+                File.WriteAllText(file, "not a settings file");
+                var game = new SettingsGame(_Dir);
+                var cfg = game.Configuration;
+                Assert.Equal(file, game.ConfigurationFileName);
+                Assert.Equal(15, cfg.MaxTextures);
+                Assert.False(cfg.NeedReboot);
+
+                cfg.MaxTextures = 20;
+                Assert.Equal(15, cfg.MaxTextures);
+                Assert.True(cfg.NeedReboot);
+                cfg.MaxTextures = 4;
+                cfg.Resolution = new Size(1024, 768);
+                cfg.VSync = false;
+                cfg.TextureQuality = DXAtlasQualityType.MQ;
+                game.SaveConfiguration();
+                Assert.DoesNotContain("NeedReboot", File.ReadAllText(file));
+
+                var read = new SettingsGame(_Dir).Configuration;
+                Assert.NotSame(cfg, read);
+                Assert.Equal(4, read.MaxTextures);
+                Assert.Equal(new Size(1024, 768), read.Resolution);
+                Assert.False(read.VSync);
+                Assert.Equal(DXAtlasQualityType.MQ, read.TextureQuality);
+            }
+            finally
+            {
+                DXGame.Current = previous;
+            }
+        }
+
+        // Job 7
+        [Fact]
+        public void Log_StartsEmpty_AppendsTimedLines_AndAnObjectSerialized()
+        {
+            var file = Path.Combine(_Dir, "game.log");
+            File.WriteAllText(file, "old run");
+            DXLog.Start(file);
+            DXLog.Write("hi");
+            DXLog.Write("  ");
+            DXLog.WriteObjectSerialized("range", new DXRange<float?>(1f, 2f));
+
+            var text = File.ReadAllText(file);
+            Assert.DoesNotContain("old run", text);
+            var entries = Regex.Matches(text, "\r\n[^\r\n]+? - ").Count;
+            Assert.Equal(4, entries);
+            Assert.Contains(" - hi\r\n", text);
+            Assert.Matches(" - range:\r\n[^\r\n]+ - <Complex", text);
+            Assert.Contains("name=\"Last\" value=\"2\"", text);
+        }
+
+        // Job 8
+        [Fact]
+        public void Images_LoadWithTheirSize_AnswerIsOpaquePerPixel_AndHalveIntoMipmaps()
+        {
+            var bmp = new Bitmap(8, 4);
+            bmp.SetPixel(0, 0, Color.Red);
+            bmp.SetPixel(1, 0, Color.FromArgb(0, 255, 0, 0));
+            bmp.SetPixel(2, 0, Color.White);
+            var file = Path.Combine(_Dir, "img" + Guid.NewGuid().ToString("N") + ".png");
+            bmp.Save(file);
+
+            var image = DXImage.FromFile(file);
+            Assert.Equal(new Size(8, 4), image.Size);
+            Assert.True(image.IsOpaque(0, 0));
+            Assert.False(image.IsOpaque(1, 0));
+            Assert.False(image.IsOpaque(8, 0));
+
+            // Masks (8-bit alpha) are hit by their colour, not by their alpha.
+            DXImage mask = (Bitmap)bmp.Clone();
+            mask.GPUOptimization = DXGPUOptimizationType.To8BitsAlpha;
+            Assert.False(mask.IsOpaque(0, 0));
+            Assert.True(mask.IsOpaque(2, 0));
+
+            var cache = Path.Combine(DXImage.MipMapsFolder, image.UniqueName);
+            try
+            {
+                // The second call reads the cached chain.
+                for (int n = 0; n < 2; n++)
+                    Assert.Equal(new[] { new Size(8, 4), new Size(4, 2), new Size(2, 1), new Size(1, 1) }, image.GetMipmaps().Select(b => b.Size));
+            }
+            finally
+            {
+                File.Delete(cache);
+            }
+
+            var color = DXImage.FromColor(Color.Blue);
+            Assert.Equal(new Size(1, 1), color.Size);
+            Assert.Equal(Color.Blue.ToArgb(), color.GetBitmap().GetPixel(0, 0).ToArgb());
+        }
+
+        [Fact]
+        public void ImageFile_ScaledWithGameQuality_HalvesAtMediumQuality()
+        {
+            var previous = DXAtlas.Quality;
+            var file = Path.Combine(_Dir, "big.png");
+            new Bitmap(200, 100).Save(file);
+            try
+            {
+                DXAtlas.Quality = DXAtlasQualityType.MQ;
+                Assert.Equal(new Size(100, 50), new DXImageFile(file) { ScaleWithGameQuality = true }.Size);
+                Assert.Equal(new Size(200, 100), new DXImageFile(file).Size);
+            }
+            finally
+            {
+                DXAtlas.Quality = previous;
+            }
+        }
+
+        // Job 10
+        [Fact]
+        public void TextObject_DrawsItsTextWithColourBorderShadowAndAlignment()
+        {
+            var renderer = new DXTextRenderer
+            {
+                ColorText = Color.Red,
+                BorderWidth = 4,
+                ColorBorder = Color.Blue,
+                ColorBottomShadow = Color.Lime,
+                SizeBottomShadow = new SizeF(4, 4),
+                TextAlign = ContentAlignment.MiddleRight
+            };
+            var text = new DXTextObject { Text = "Hello", TextRenderer = renderer, Width = 200, Height = 60 };
+            text.Create(new Size(200, 60));
+
+            var bmp = text.Image.GetBitmap();
+            Assert.Equal(new Size(200, 60), bmp.Size);
+            Assert.True(Count(bmp, c => c.R > 200 && c.G < 60 && c.B < 60) > 20);
+            Assert.True(Count(bmp, c => c.B > 200 && c.R < 60 && c.G < 60) > 20);
+            Assert.True(Count(bmp, c => c.G > 200 && c.R < 60 && c.B < 60) > 5);
+            // Right alignment leaves the left half empty.
+            for (int x = 0; x < 100; x++)
+                for (int y = 0; y < 60; y++)
+                    Assert.Equal(0, bmp.GetPixel(x, y).A);
+
+            // A narrow width wraps the words into more lines.
+            text.Text = "Hello world again";
+            Assert.True(text.ComputeHeight(40) > text.ComputeHeight(1000));
+        }
+
+        // Job 11
+        [Fact]
+        public void Transition_MovesObjectStateWithEasing_AndCarriesTimeIntoTheNext()
+        {
+            var o = new DXObject { Area = new RectangleF(0, 0, 10, 10) };
+            var clip = o.Animation.NewClip();
+            clip.NewTransition(1000, 2).RangeOpacity = new DXRange<float?>(0f, 1f);
+            clip.NewTransition(100).RangeCenter = new PointF(55, 5);
+            int finished = 0;
+            o.Animation.OnFinished += a => finished++;
+
+            o.Animation.Advance(o, o.State, 500);
+            Assert.Equal(0.125f, o.Opacity, 4);
+            o.Animation.Advance(o, o.State, 550);
+            Assert.Equal(1f, o.Opacity);
+            Assert.Equal(new PointF(30, 5), o.Center);
+            o.Animation.Advance(o, o.State, 100);
+            Assert.Equal(new PointF(55, 5), o.Center);
+            Assert.True(o.Animation.Finished);
+            o.Animation.Advance(o, o.State, 100);
+            Assert.Equal(1, finished);
+        }
+
+        [Fact]
+        public void Script_AdvancesItsObjectFromTheFirstFrame_ThenRunsTheNextScript()
+        {
+            var o = new DXObject { Area = new RectangleF(0, 0, 10, 10) };
+            var fade = new DXAnimation();
+            fade.NewClip().NewTransition(100).RangeOpacity = new DXRange<float?>(0f, 1f);
+            var move = new DXAnimation();
+            move.NewClip().NewTransition(100).RangeCenter = new PointF(105, 5);
+            var first = new DXScript("a", 0, o, fade);
+            var next = new DXScript("b", 0, o, move);
+            first.NextScript = next;
+            var log = new List<string>();
+            foreach (var s in new[] { first, next })
+            {
+                s.OnScriptStarted += x => log.Add(x.ID + " started");
+                s.OnOwnAnimationFinished += x => log.Add(x.ID + " animated");
+                s.OnScriptFinished += x => log.Add(x.ID + " finished");
+            }
+
+            first.Start();
+            first.Advance(50, true);
+            Assert.Equal(0.5f, o.Opacity, 4);
+            // The frame that ends the first script's animation starts the next one with the same advance.
+            first.Advance(50, true);
+            Assert.Equal(1f, o.Opacity);
+            Assert.Equal(new PointF(55, 5), o.Center);
+            Assert.False(first.Finished);
+            first.Advance(50, true);
+            Assert.Equal(new PointF(105, 5), o.Center);
+            Assert.True(first.Finished);
+            Assert.Equal(new[] { "a started", "a animated", "b started", "b animated", "b finished" }, log);
+        }
+
+        // Job 19
+        [Fact]
+        public void Clip_ClonesDeeply_SkipsExcludedProperties_AndRoundTripsThroughZipAndXml()
+        {
+            var clip = new DXProjectClip { Name = "walk", Sound = "step.wav", MaxDuration = 900 };
+            var hero = new DXProjectObject_Image { Name = "hero", IDImage = 5, HasBorder = true, TypeOfShaderEffect = DXTypeOfShaderEffect.Bloom };
+            clip.Objects.Add(hero.ID, hero);
+            var state = new DXObjectState { Area = new RectangleF(1, 2, 30, 40), Opacity = 0.5f, ColorHue = Color.Red, Image = DXImage.FromColor(Color.Green) };
+            var frame = new DXProjectFrame { Aceleration = 2 };
+            frame.ObjectInstances.Add(hero.ID, new DXProjectObjectInstance { State = state, Visible = false });
+            clip.Frames.Add(500, frame);
+
+            var copy = (DXProjectClip)SharpSerializer.Clone(clip);
+            Assert.NotSame(frame, copy.Frames[500]);
+            var copyState = copy.Frames[500].ObjectInstances[hero.ID].State;
+            Assert.NotSame(state, copyState);
+            Assert.Equal(state.Area, copyState.Area);
+            Assert.Equal(Color.Red.ToArgb(), copyState.ColorHue.ToArgb());
+            Assert.Null(copyState.Image);
+            var copyHero = Assert.IsType<DXProjectObject_Image>(copy.Objects[hero.ID]);
+            Assert.NotSame(hero.Border, copyHero.Border);
+            Assert.Equal(DXTypeOfShaderEffect.Bloom, copyHero.ShaderEffect.TypeOfShaderEffect);
+
+            var zip = Path.Combine(_Dir, "sub", "walk.clip");
+            ZipSerializer.Write(zip, clip);
+            var xml = Path.Combine(_Dir, "walk.xml");
+            SharpSerializer.SerializeToFileXML(clip, xml);
+            var expected = SharpSerializer.SerializeToString(clip);
+            Assert.Equal(expected, SharpSerializer.SerializeToString(copy));
+            Assert.Equal(expected, SharpSerializer.SerializeToString(ZipSerializer.Read(zip)));
+            Assert.Equal(expected, SharpSerializer.SerializeToString(SharpSerializer.DeserializeFromFileXML(xml)));
+        }
+    }
+}
