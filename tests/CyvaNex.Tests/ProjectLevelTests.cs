@@ -1,0 +1,251 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using CyvaNex;
+using CyvaNex.Serialization;
+using Xunit;
+
+namespace CyvaNex.Tests
+{
+	/// <summary>
+	/// Jobs 17 (levels) and 18 (project files), run in a temp folder made the current directory,
+	/// where the engine keeps its data folders. A game is constructed, never run.
+	/// </summary>
+	public class ProjectLevelTests : IDisposable
+	{
+		public class TestGame : DXGame
+		{
+			protected override void OnStartFrame() { }
+			protected override void OnFinishFrame() { }
+			protected override void OnLoad() { }
+		}
+
+		public class Tree : DXEntity
+		{
+			public class Config : DXEntityConfiguration { public int Apples { get; set; } }
+		}
+
+		readonly string _OldDir = Directory.GetCurrentDirectory();
+		readonly string _Dir = Path.Combine(Path.GetTempPath(), "cyvanex-" + Guid.NewGuid().ToString("N"));
+
+		public ProjectLevelTests()
+		{
+			Directory.CreateDirectory(_Dir);
+			Directory.SetCurrentDirectory(_Dir);
+			new TestGame();
+		}
+
+		public void Dispose()
+		{
+			DXGame.IsInDesigner = false;
+			DXProject.LoadedProjects.Clear();
+			DXProject.Current = null;
+			DXLevel.Current = null;
+			DXGame.Current = null;
+			Directory.SetCurrentDirectory(_OldDir);
+			Directory.Delete(_Dir, true);
+		}
+
+		/// <summary>
+		/// A registered project with the folders SaveToFile lists (Sprites, and %windir%\Fonts, which is "\Fonts" on Linux).
+		/// </summary>
+		static DXProject NewProject(string name)
+		{
+			var p = new DXProject { Name = name };
+			DXProject.LoadedProjects.Add(p.ID, p);
+			Directory.CreateDirectory(Path.Combine(name + "_Data", "Sprites"));
+			Directory.CreateDirectory(@"\Fonts");
+			return p;
+		}
+
+		static DXProjectImage AddImage(DXProject p, string name, Color color, DXProjectCategory category = null)
+		{
+			var img = new DXProjectImage { Project = p, Name = name, Category = category };
+			Directory.CreateDirectory(Path.GetDirectoryName(img.GeneratedFileName));
+			using (var bitmap = new Bitmap(8, 8))
+			{
+				using (var g = Graphics.FromImage(bitmap))
+					g.Clear(color);
+				img.Bitmap = bitmap;
+			}
+			p.ImageGallery.Add(img.ID, img);
+			return img;
+		}
+
+		static DXProjectObject_Image AddImageObject(DXProjectClip clip, DXProjectImage img, params float[] xAtEachSecond)
+		{
+			var po = new DXProjectObject_Image { Project = clip.Project, IDImage = img.ID, Name = "Pic" };
+			clip.Objects.Add(po.ID, po);
+			for (int i = 0; i < xAtEachSecond.Length; i++)
+			{
+				if (!clip.Frames.ContainsKey(i * 1000))
+					clip.Frames.Add(i * 1000, new DXProjectFrame());
+				clip.Frames[i * 1000].ObjectInstances.Add(po.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(xAtEachSecond[i], 0, 100, 100) } });
+			}
+			return po;
+		}
+
+		static DXProject Reload(DXProject p, string file)
+		{
+			DXProject.LoadedProjects.Remove(p.ID);
+			return DXProject.LoadFromFile(Path.GetFullPath(file), typeof(TestGame).Assembly.Location);
+		}
+
+		#region Job 17: levels
+
+		[Fact]
+		public void Level_SavedAndLoadedBack_KeepsItsEntities()
+		{
+			var project = new DXProject { Name = "Game" };
+			var template = new DXEntityTemplate("Rock");
+			project.EntityTemplates.Add(template.ID, template);
+			var level = new DXProjectLevel { NCells = 16 };
+			project.Levels.Add(level.ID, level);
+			var rock = level.CreateEntity(template, new Point(3, 4));
+
+			level.SaveData();
+			level.UnLoadData();
+
+			Assert.True(File.Exists(Path.Combine("Game_Data", "Levels", level.FileName + ".dxlevel")));
+			var loaded = Assert.Single(level.Entities);
+			Assert.Equal(rock.ID, loaded.ID);
+			Assert.Equal(new Point(3, 4), loaded.Cell);
+			Assert.Same(template, loaded.Template);
+		}
+
+		[Theory, InlineData(true), InlineData(false)]
+		public void Level_EntityConfigurationIsSavedOnlyInTheDesigner_AndTheEntityClassComesBack(bool inDesigner)
+		{
+			new DXProject();
+			var level = new DXProjectLevel { NCells = 16 };
+			var tree = new Tree();
+			((Tree.Config)tree.EntityConfiguration).Apples = 3;
+			level.AddEntity(tree);
+
+			DXGame.IsInDesigner = inDesigner;
+			level.SaveData();
+			DXGame.IsInDesigner = false;
+			level.UnLoadData();
+
+			var loaded = Assert.IsType<Tree>(Assert.Single(level.Entities));
+			Assert.Equal(inDesigner ? 3 : 0, ((Tree.Config)loaded.EntityConfiguration).Apples);
+		}
+
+		[Fact]
+		public void Level_ResizeKeepsEntitiesCentred_AndThePlayableAreaFollowsItsFactor()
+		{
+			new DXProject();
+			var level = new DXProjectLevel { NCells = 64, FactorPlayableArea = 0.5f };
+			var entity = new DXEntity { Cell = new Point(10, 20) };
+			level.AddEntity(entity);
+			Assert.True(level.IsCellInPlayableArea(32, 32));
+			Assert.False(level.IsCellInPlayableArea(0, 0));
+			Assert.False(level.IsCellInPlayableArea(64, 64));
+
+			level.NCells = 128;
+
+			Assert.Equal(new Point(42, 52), entity.Cell);
+			Assert.True(level.IsCellInPlayableArea(64, 64));
+			Assert.False(level.IsCellInPlayableArea(32, 32));
+		}
+
+		#endregion
+
+		#region Job 18: project files
+
+		[Fact]
+		public void Project_SavedAndLoadedBack_HasTheSameClipsImagesKeyframesAndLevels_AndAClipPlaysAsAnObject()
+		{
+			var p = NewProject("Tiny");
+			var fruit = new DXProjectCategory("Fruit");
+			p.Categories.Add(fruit);
+			var img = AddImage(p, "Red", Color.Red, fruit);
+			var clip = new DXProjectClip { Project = p, Name = "Intro" };
+			p.Clips.Add(clip.ID, clip);
+			AddImageObject(clip, img, 0, 200);
+			var template = DXEntityTemplate.CreateFromProjectElement(img);
+			p.EntityTemplates.Add(template.ID, template);
+			var level = new DXProjectLevel { NCells = 32, Name = "One" };
+			p.Levels.Add(level.ID, level);
+			level.CreateEntity(template, new Point(5, 6));
+
+			p.SaveToFile("Tiny.dxprj");
+			var q = Reload(p, "Tiny.dxprj");
+
+			Assert.NotSame(p, q);
+			Assert.Same(q, DXProject.FromID(p.ID));
+			var clip2 = q.ClipFromName("Intro");
+			Assert.Equal(new[] { 0, 1000 }, clip2.Frames.Keys);
+			Assert.Equal(100f, clip2.GetObjectInstance(clip2.ObjectByName("Pic"), 500).State.X);
+			var img2 = q.ImageGallery[img.ID];
+			Assert.Equal("Fruit", img2.Category.Name);
+			Assert.Equal(Path.Combine("Tiny_Data", "Images", "Fruit", "Red.png"), img2.FileName);
+			Assert.Equal(Color.Red.ToArgb(), img2.Bitmap.GetPixel(4, 4).ToArgb());
+			Assert.Equal(new[] { img.ID.ToString() }, new ZipResourceManager("Tiny.dxgal").AllImageKeys);
+			var level2 = q.LevelFromID(level.ID);
+			Assert.Equal(32, level2.NCells);
+			Assert.Equal(new Point(5, 6), Assert.Single(level2.Entities).Cell);
+			Assert.Same(q.EntityTemplates[template.ID], level2.Entities[0].Template);
+			Assert.Equal(img.ID, level2.Entities[0].GetComponent<DXComponentImage>().TemplateConfiguration.IDImage);
+			level2.CreateSceneObject();
+			Assert.Same(img2.Image, level2.Entities[0].SceneObject.Image);
+
+			var o = q.GetDXObjectFromClip(clip2);
+			var child = Assert.Single(o.Children);
+			Assert.Same(img2.Image, child.Image);
+			var script = o.GetScript();
+			script.Start();
+			script.Advance(0, true); // the first advance binds the script's animation to the object
+			script.Advance(500, true);
+			Assert.Equal(100f, child.X);
+		}
+
+		[Fact]
+		public void Project_SavedAgain_DropsThePreviewsOfRemovedImagesFromTheGallery()
+		{
+			var p = NewProject("Tiny");
+			var red = AddImage(p, "Red", Color.Red);
+			var blue = AddImage(p, "Blue", Color.Blue);
+			p.SaveToFile("Tiny.dxprj");
+
+			p.ImageGallery.Remove(red.ID);
+			p.SaveToFile("Tiny.dxprj");
+
+			Assert.Equal(new[] { blue.ID.ToString() }, new ZipResourceManager("Tiny.dxgal").AllImageKeys);
+			Assert.Equal(new[] { blue.ID }, Reload(p, "Tiny.dxprj").ImageGallery.Keys);
+		}
+
+		[Fact]
+		public void DuplicateClip_KeepsObjectTypesEffectsAndColours_AndATextObjectWithoutText()
+		{
+			var p = NewProject("Tiny");
+			var clip = new DXProjectClip { Project = p, Name = "Menu", BackgroundColor = Color.FromArgb(128, 1, 2, 3) };
+			p.Clips.Add(clip.ID, clip);
+			var pic = new DXProjectObject_Image { HasBorder = true };
+			pic.Border.Color = Color.Gold;
+			var label = new DXProjectObject_Text { IDParent = pic.ID };
+			clip.Objects.Add(pic.ID, pic);
+			clip.Objects.Add(label.ID, label);
+
+			var copy = p.DuplicateClip(clip);
+
+			Assert.Equal("Menu1", copy.Name);
+			Assert.NotEqual(clip.ID, copy.ID);
+			Assert.Equal(clip.BackgroundColor, copy.BackgroundColor);
+			var pic2 = Assert.IsType<DXProjectObject_Image>(copy.Objects[pic.ID]);
+			Assert.Equal(Color.Gold, pic2.Border.Color);
+			var label2 = Assert.IsType<DXProjectObject_Text>(copy.Objects[label.ID]);
+			Assert.Null(label2.Text);
+			Assert.Equal(pic.ID, label2.IDParent);
+		}
+
+		[Fact]
+		public void LoadFromFile_WithoutAGameClassInTheAssembly_Throws()
+		{
+			Assert.Throws<InvalidOperationException>(() => DXProject.LoadFromFile("None.dxprj", typeof(DXProject).Assembly.Location));
+		}
+
+		#endregion
+	}
+}
