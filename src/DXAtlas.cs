@@ -319,7 +319,7 @@ namespace CyvaNex
 				factor = factor - ((int)factor);
 			}
 
-			return frames[(int)(frames.Count * factor)];
+			return frames[(int)(frames.Count * factor) % frames.Count];
 		}
 
 		public DXAtlasImageInfo GetFrameLooped(List<DXAtlasImageInfo> frames, float factor)
@@ -335,7 +335,7 @@ namespace CyvaNex
 				factor = factor - ((int)factor);
 			}
 
-			return frames[(int)(frames.Count * factor)];
+			return frames[(int)(frames.Count * factor) % frames.Count];
 		}
 
 		public void SetObjectImageKeepingCenter(DXObject o, System.Drawing.PointF center, DXAtlasImageInfo info)
