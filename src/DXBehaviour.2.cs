@@ -80,7 +80,7 @@ namespace CyvaNex
                     result = node.Evaluate(data);
                     if (result != IARes.Fail)
                     {
-                        (data.CurrentFixedNode as DXNode<TData>).Close(data);
+                        currentFixedNode.Close(data);
                         return result;
                     }
                 }
@@ -872,7 +872,7 @@ namespace CyvaNex
             };
             node.OnClose = data =>
             {
-                data.CurrentFixedNode = null;
+                if (data.CurrentFixedNode == data.CurrentNode) data.CurrentFixedNode = null;
             };
             node.AddChild(f);
             return node;

@@ -1154,9 +1154,7 @@ namespace CyvaNex
                 {
                     var cy = y + r;
 
-                    // Rows with cy below (size-1)/2 are skipped, while for columns only cx < 0 is
-                    // skipped.
-                    if (cy < (size - 1) >> 1 || cy >= NCells)
+                    if (cy < 0 || cy >= NCells)
                         continue;
 
                     for (var c = minC; c < maxC; c++)
