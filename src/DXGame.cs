@@ -228,6 +228,7 @@ namespace CyvaNex
 
             RenderAsControl = true;
             Init(platform, new DXScreenParameters_Window(new Rectangle(0, 0, 100, 100), (float?)null));
+            CreateFrameRateLabelObject();
             this.Load();
             return platform.RunAsControl();
         }

@@ -664,7 +664,7 @@ namespace CyvaNex
                 var bitmap = GetBitmap();
                 if (bitmap == null)
                     return DXHelper_Image.TransparencyData.Empty;
-                return DXHelper_Image.TransparencyData.From(bitmap, GPUOptimization == DXGPUOptimizationType.To8BitsAlpha ? DXRGBChannel.Alpha : DXRGBChannel.Blue);
+                return DXHelper_Image.TransparencyData.From(bitmap, GPUOptimization == DXGPUOptimizationType.To8BitsAlpha ? DXRGBChannel.Blue : DXRGBChannel.Alpha);
             }
             else
             {

@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+
+namespace CyvaNex
+{
+	/// <summary>
+	/// A plain stand-in for the platform's DirectX renderer, which we don't have: GDI+ draws each
+	/// object's image into a frame bitmap with its world matrix, image area, flips, opacity (its
+	/// own times its ancestors') and the scissor rectangle, then shows the frame on the control.
+	/// Render targets get a Bitmap as NativeData. No shaders, blend modes, masks or tiling.
+	/// </summary>
+	public class DXRenderer_GDI : IDXRenderer
+	{
+		/// <summary>Control the screen frames are shown on (set by InitRenderer).</summary>
+		public Control Control { get; private set; }
+
+		/// <summary>The last frame rendered to the screen.</summary>
+		public Bitmap LastFrame { get; private set; }
+
+		Bitmap _Frame;
+		Graphics _Graphics;
+		Point _ScissorOffset;
+
+		public Size MaxTextureSize => new Size(16384, 16384);
+
+		/// <summary>Not known: the textures are bitmaps in the process memory.</summary>
+		public long AvailableTextureMemory => 0;
+
+		public bool Enabled { get; private set; }
+
+		public void InitRenderer(object control)
+		{
+			if (control is Control c)
+				Control = c;
+			Enabled = true;
+		}
+
+		public void FinishRenderer()
+		{
+			Enabled = false;
+		}
+
+		/// <summary>
+		/// The scene is drawn in render-area pixels: on the screen they start at the render area's
+		/// offset; a target texture gets the render area scaled to its size.
+		/// </summary>
+		public void StartScene(DXScene scene, Color backColor, DXImageNativeTexture target)
+		{
+			var renderArea = DXScreenParameters.Current.RenderArea;
+			var size = target == null ? DXScreenParameters.Current.Bounds.Size : target.Size;
+			_Frame = target == null ? LastFrame : target.NativeData as Bitmap;
+			if (_Frame == null || _Frame.Size != size)
+				_Frame = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height), PixelFormat.Format32bppPArgb);
+			if (target == null)
+				LastFrame = _Frame;
+			else
+				target.NativeData = _Frame;
+
+			_Graphics = Graphics.FromImage(_Frame);
+			_Graphics.PixelOffsetMode = PixelOffsetMode.Half;
+			_Graphics.Clear(backColor);
+			if (target == null)
+				_Graphics.TranslateTransform(renderArea.X, renderArea.Y);
+			else if (!renderArea.IsEmpty)
+				_Graphics.ScaleTransform(size.Width / (float)renderArea.Width, size.Height / (float)renderArea.Height);
+			_ScissorOffset = renderArea.Location;
+		}
+
+		public void FinishScene()
+		{
+			_Graphics.Dispose();
+			_Graphics = null;
+			if (_Frame == LastFrame && Control != null && Control.IsHandleCreated)
+			{
+				using (var g = Control.CreateGraphics())
+					g.DrawImage(LastFrame, 0, 0, LastFrame.Width, LastFrame.Height);
+			}
+		}
+
+		public void ScreenParametersChanged()
+		{
+		}
+
+		public void DrawObject(DXObject o)
+		{
+			var bitmap = o.Image?.GPUTexture as Bitmap;
+			if (bitmap == null || _Graphics == null)
+				return;
+
+			// Part of the object the image covers, in object units, then mapped to pixels.
+			var part = new RectangleF(0, 0, o.Width, o.Height);
+			if (o.ImageAreaFactor.HasValue)
+			{
+				var f = o.ImageAreaFactor.Value;
+				part = new RectangleF(f.X * o.Width, f.Y * o.Height, f.Width * o.Width, f.Height * o.Height);
+			}
+			float left = o.FlipX ? part.Right : part.Left, right = o.FlipX ? part.Left : part.Right;
+			float top = o.FlipY ? part.Bottom : part.Top, bottom = o.FlipY ? part.Top : part.Bottom;
+			var points = new[] { new PointF(left, top), new PointF(right, top), new PointF(left, bottom) };
+			DXMatrix3.M3_TransformPoints(o.WorldMatrix, points);
+			// libgdiplus aborts the process on a flat or non-finite parallelogram, which shows nothing anyway.
+			var cross = (points[1].X - points[0].X) * (points[2].Y - points[0].Y) - (points[1].Y - points[0].Y) * (points[2].X - points[0].X);
+			if (!(Math.Abs(cross) >= 0.01f) || float.IsInfinity(cross))
+				return;
+
+			// ImageArea is in the image's pixels; the texture may have been shrunk to fit.
+			var source = new RectangleF(0, 0, bitmap.Width, bitmap.Height);
+			if (o.ImageArea.HasValue && o.Image.Width > 0 && o.Image.Height > 0)
+			{
+				var a = o.ImageArea.Value;
+				float sx = bitmap.Width / (float)o.Image.Width, sy = bitmap.Height / (float)o.Image.Height;
+				source = new RectangleF(a.X * sx, a.Y * sy, a.Width * sx, a.Height * sy);
+			}
+
+			float opacity = o.Opacity;
+			for (var p = o; p.InheritImageAttributes && p.Parent != null; p = p.Parent)
+				opacity *= p.Parent.Opacity;
+
+			// A one-pixel image is a colour: filled, since libgdiplus fades a stretched bitmap's edges.
+			if (bitmap.Width == 1 && bitmap.Height == 1)
+			{
+				var c = bitmap.GetPixel(0, 0);
+				var corner = new PointF(points[1].X + points[2].X - points[0].X, points[1].Y + points[2].Y - points[0].Y);
+				using (var brush = new SolidBrush(Color.FromArgb((int)(c.A * Math.Max(0, Math.Min(1, opacity))), c)))
+					_Graphics.FillPolygon(brush, new[] { points[0], points[1], corner, points[2] });
+				return;
+			}
+
+			using (var attributes = new ImageAttributes())
+			{
+				attributes.SetWrapMode(WrapMode.TileFlipXY);
+				if (opacity < 1)
+					attributes.SetColorMatrix(new ColorMatrix { Matrix33 = Math.Max(0, opacity) });
+				_Graphics.InterpolationMode = o.ImageFilter == DXObject.TImageFilter.Point ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear;
+				_Graphics.DrawImage(bitmap, points, source, GraphicsUnit.Pixel, attributes);
+			}
+		}
+
+		/// <summary>The scissor rectangle arrives in window pixels (render area offset added).</summary>
+		public void SetScissorRect(Rectangle? rect)
+		{
+			if (_Graphics == null)
+				return;
+			if (rect == null)
+				_Graphics.ResetClip();
+			else
+				_Graphics.SetClip(new Rectangle(rect.Value.X - _ScissorOffset.X, rect.Value.Y - _ScissorOffset.Y, rect.Value.Width, rect.Value.Height));
+		}
+
+		/// <summary>The returned texture is a copy: the image may drop its bitmap after upload.</summary>
+		public object LoadImage(DXImage image)
+		{
+			var bitmap = image.GetBitmap();
+			if (bitmap == null)
+				return null;
+			return new Bitmap(bitmap) { Tag = this };
+		}
+
+		/// <summary>Only textures made by LoadImage are disposed; render targets stay with their image.</summary>
+		public void UnloadImage(object texture)
+		{
+			if (texture is Bitmap b && b.Tag == this)
+				b.Dispose();
+		}
+
+		public Bitmap CaptureScreen(Size? size = null)
+		{
+			return new Bitmap(LastFrame, size ?? LastFrame.Size);
+		}
+
+		public Bitmap BitmapFromTexture(DXImage image)
+		{
+			var bitmap = (image as DXImageNativeTexture)?.NativeData as Bitmap ?? image.GPUTexture as Bitmap ?? image.GetBitmap();
+			return new Bitmap(bitmap);
+		}
+
+		public List<DXDisplayMode> GetDisplayModes(int nMonitor)
+		{
+			return new List<DXDisplayMode> { GetScreenDisplayMode(nMonitor) };
+		}
+
+		public DXDisplayMode GetScreenDisplayMode(int nMonitor)
+		{
+			return DXDisplayMode.DesktopDisplayMode;
+		}
+
+		public string GetGPUsInfo()
+		{
+			return "GDI+ stand-in renderer";
+		}
+
+		public Size SelectResolution(Size size)
+		{
+			return size;
+		}
+	}
+}

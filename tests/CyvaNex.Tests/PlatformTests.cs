@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using CyvaNex;
+using Xunit;
+
+namespace CyvaNex.Tests
+{
+    /// <summary>Games run through the real loop of the desktop platform stand-in (stubs/DXPlatform_Desktop).</summary>
+    public class PlatformTests
+    {
+        class TestGame : DXGame
+        {
+            public readonly List<string> Log = new List<string>();
+            public Action<TestGame> Loaded;
+            public DXObject Red, Blue;
+
+            protected override void OnLoad()
+            {
+                Log.Add("load");
+                Scene.AddObject(new DXObject("ROOT", DXImage.FromColor(Color.Black)) { Area = new RectangleF(0, 0, 320, 240) });
+                Scene.AddObject(Blue = new DXObject("BLUE", DXImage.FromColor(Color.Blue)) { Area = new RectangleF(60, 20, 100, 50), Z = 1 });
+                Scene.AddObject(Red = new DXObject("RED", DXImage.FromColor(Color.Red)) { Area = new RectangleF(10, 10, 100, 50), Z = 5, MouseClickInteractionEnabled = true });
+                Red.MouseLeftDown += o => Log.Add("down " + o.ID);
+                Red.MouseLeftUp += o => Log.Add("up " + o.ID);
+                Loaded?.Invoke(this);
+            }
+
+            protected override void OnShow() => Log.Add("show");
+            protected override bool OnKeyDown(DXKeys key) { Log.Add("key " + key); return true; }
+            protected override bool OnInputChar(char c) { Log.Add("char " + c); return true; }
+            protected override void OnStartFrame() { }
+            protected override void OnFinishFrame() { }
+        }
+
+        static readonly string TempDir = Path.Combine(Path.GetTempPath(), "cyvanex-platform-tests");
+
+        /// <summary>Runs a game for some frames in a temp folder (Show writes its .cfg there) and stops its threads.</summary>
+        static TestGame Run(int frames, Action<TestGame> load = null, Action<DXPlatform_Desktop, TestGame, int> beforeFrame = null, DXScreenParameters sp = null)
+        {
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(TempDir).FullName;
+            var platform = new DXPlatform_Desktop { StopAfterFrames = frames };
+            var game = new TestGame { Loaded = load };
+            platform.BeforeFrame = n => beforeFrame?.Invoke(platform, game, n);
+            try
+            {
+                game.Run(platform, sp ?? new DXScreenParameters_Window(new Rectangle(0, 0, 320, 240)));
+            }
+            finally
+            {
+                game.UnloadPhysics();
+                DXSoundSystem.Dispose();
+                Environment.CurrentDirectory = cwd;
+            }
+            return game;
+        }
+
+        static Color Pixel(Bitmap b, int x, int y) => Color.FromArgb(b.GetPixel(x, y).ToArgb());
+
+        [Fact]
+        public void Run_ShowsOnceThenRendersEachFrameInTheWindow()
+        {
+            var sizes = new List<Size>();
+            var game = Run(5, beforeFrame: (p, g, n) => sizes.Add(p.GetWindowClientArea().Size));
+
+            Assert.Equal(new[] { "load", "show" }, game.Log);
+            Assert.Equal(5, game.Scene.Render_Iteration);
+            Assert.All(sizes, s => Assert.Equal(new Size(320, 240), s));
+        }
+
+        [Fact]
+        public void Scene_DrawsObjectsInZOrderAtTheirAreas_ClippedChildCutAtItsParent()
+        {
+            var game = Run(3, g =>
+            {
+                var parent = new DXObject("GREEN", DXImage.FromColor(Color.Lime)) { Area = new RectangleF(200, 100, 50, 50), Clip = true };
+                g.Scene.AddObject(parent);
+                parent.AddObject(new DXObject("YELLOW", DXImage.FromColor(Color.Yellow)) { Area = new RectangleF(30, 30, 60, 60) });
+            });
+
+            var frame = game.CaptureScreen();
+            Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 80, 40).ToArgb());     // RED (Z 5) over BLUE (Z 1)
+            Assert.Equal(Color.Blue.ToArgb(), Pixel(frame, 150, 60).ToArgb());
+            Assert.Equal(Color.Lime.ToArgb(), Pixel(frame, 210, 110).ToArgb());
+            Assert.Equal(Color.Yellow.ToArgb(), Pixel(frame, 240, 140).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), Pixel(frame, 270, 140).ToArgb()); // the child past its parent's edge
+            Assert.Equal(Color.Black.ToArgb(), Pixel(frame, 5, 5).ToArgb());
+        }
+
+        [Fact]
+        public void Input_ScriptedClickKeyAndCharReachTheObjectAndTheGame()
+        {
+            var game = Run(6, beforeFrame: (p, g, n) =>
+            {
+                if (n == 0) p.MousePosition = new Point(50, 30);
+                if (n == 1) p.Buttons.Add(DXMouseState.TButton.Left);
+                if (n == 2) p.Buttons.Clear();
+                if (n == 3) { p.Keys.Add(DXKeys.A); p.Chars.Enqueue('a'); }
+                if (n == 4) p.Keys.Clear();
+            });
+
+            Assert.Equal(new[] { "load", "show", "down RED", "up RED", "key A", "char a" }, game.Log);
+        }
+
+        [Fact]
+        public void Cursors_NativeCursorOfTheObjectUnderTheMouse_ObjectCursorFollowsTheMouseMinusItsHotSpot()
+        {
+            Cursor native = null;
+            Run(3, g => g.Red.Cursor = DXDefaultCursors.Hand, (p, g, n) =>
+            {
+                p.MousePosition = new Point(50, 30);
+                native = p.View.Cursor;
+            });
+            Assert.Equal(Cursors.Hand, native);
+
+            var cursor = new DXObjectCursor("ARROW", new Bitmap(8, 8), new Size(8, 8), new Point(4, 2));
+            try
+            {
+                Run(3, g => { g.UseObjectCursors = true; g.DefaultSceneCursor = cursor; }, (p, g, n) => p.MousePosition = new Point(100, 50));
+                Assert.Equal(new PointF(96, 48), cursor.Location);
+            }
+            finally
+            {
+                DXObjectCursor.CurrentCursor = null;
+            }
+        }
+
+        [Fact]
+        public void ScreenParameters_RenderAreaFitsTheAspectRatio_AndAChangeResizesTheWindow()
+        {
+            Rectangle renderArea = Rectangle.Empty;
+            Point offset = Point.Empty, mouse = Point.Empty;
+            Bitmap frame = null;
+            var game = Run(6, g => g.Red.Area = new RectangleF(0, 0, 10, 10), (p, g, n) =>
+            {
+                p.MousePosition = new Point(100, 100);
+                if (n != 2) return;
+                renderArea = g.ScreenParameters.RenderArea;
+                offset = g.ScreenParameters.RenderOffset;
+                mouse = g.InputState.Mouse.Position;
+                frame = g.CaptureScreen();
+                g.SetScreenParameters(new DXScreenParameters_Window(new Rectangle(0, 0, 300, 300), 1f));
+            }, new DXScreenParameters_Window(new Rectangle(0, 0, 400, 200), 4 / 3f));
+
+            Assert.Equal(new Size(267, 200), renderArea.Size);
+            Assert.Equal(new Point(66, 0), offset);
+            Assert.Equal(new Point(34, 100), mouse);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 70, 5).ToArgb());
+            Assert.Equal(new Size(300, 300), game.Platform.GetWindowClientArea().Size);
+            Assert.Equal(new Size(300, 300), game.CaptureScreen().Size);
+        }
+
+        [Fact]
+        public void Editor_DraggingTheBottomRightHandleResizes_UndoRestores()
+        {
+            SizeF resized = SizeF.Empty;
+            var game = Run(9, g => { g.Editable = true; g.Blue.Editable = true; }, (p, g, n) =>
+            {
+                if (n == 0) g.EditObject = g.Blue;
+                if (n == 1) p.MousePosition = new Point(160, 70);
+                if (n == 2) p.Buttons.Add(DXMouseState.TButton.Left);
+                if (n == 3) p.MousePosition = new Point(165, 75);
+                if (n == 4) p.MousePosition = new Point(170, 80);
+                if (n == 5) p.Buttons.Clear();
+                if (n == 7) { resized = g.Blue.Size; g.UndoChanges(); }
+            });
+
+            Assert.Equal(new SizeF(110, 60), resized);
+            Assert.Equal(new SizeF(100, 50), game.Blue.Size);
+        }
+
+        [Fact]
+        public void RunAsControl_RendersIntoTheHostedControl()
+        {
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(TempDir).FullName;
+            var platform = new DXPlatform_Desktop { StopAfterFrames = 5 };
+            var game = new TestGame();
+            try
+            {
+                var control = Control.FromHandle(game.RunAsControl(platform));
+                using (var host = new Form { ClientSize = new Size(200, 100) })
+                {
+                    control.Dock = DockStyle.Fill;
+                    host.Controls.Add(control);
+                    host.Show();
+                    for (var end = DateTime.Now.AddSeconds(10); platform.FrameCount < 5 && DateTime.Now < end; Thread.Sleep(1))
+                        Application.DoEvents();
+
+                    Assert.Equal(5, platform.FrameCount);
+                    var frame = game.CaptureScreen();
+                    Assert.Equal(new Size(200, 100), frame.Size);
+                    Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 50, 30).ToArgb());
+                }
+            }
+            finally
+            {
+                game.UnloadPhysics();
+                DXSoundSystem.Dispose();
+                platform.Dispose();
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
+        public void RenderObjectToBitmap_AndCaptureScreen_GiveThePixels()
+        {
+            Bitmap rendered = null;
+            var game = Run(2, beforeFrame: (p, g, n) =>
+            {
+                if (n != 1) return;
+                var o = new DXObject("O", DXImage.FromColor(Color.Red)) { Area = new RectangleF(0, 0, 200, 100) };
+                o.AddObject(new DXObject("RIGHT", DXImage.FromColor(Color.Blue)) { Area = new RectangleF(100, 0, 100, 100) });
+                rendered = DXScene.RenderObjectToBitmap(o, 256);
+            });
+
+            Assert.Equal(new Size(256, 128), rendered.Size);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(rendered, 60, 64).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), Pixel(rendered, 200, 64).ToArgb());
+            var half = game.CaptureScreen(new Size(160, 120));
+            Assert.Equal(new Size(160, 120), half.Size);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(half, 20, 10).ToArgb());
+        }
+    }
+}
