@@ -54,6 +54,7 @@ namespace CyvaNex.Tests
             {
                 game.UnloadPhysics();
                 DXSoundSystem.Dispose();
+                DXImage.ClearGPU(); // unload while this game's platform is current, before a finalizer would
                 Environment.CurrentDirectory = cwd;
             }
             return game;
@@ -201,6 +202,7 @@ namespace CyvaNex.Tests
             {
                 game.UnloadPhysics();
                 DXSoundSystem.Dispose();
+                DXImage.ClearGPU(); // unload while this game's platform is current, before a finalizer would
                 platform.Dispose();
                 Environment.CurrentDirectory = cwd;
             }
