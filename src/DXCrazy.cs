@@ -733,6 +733,7 @@ namespace CyvaNex
                     if (this[x, y].Equals(value) && !sbs.Any(sb => sb.Contains(x, y)))
                     {
                         listCells.Clear();
+                        listCells.Add(new Point(x, y));
                         IncludeAllNeighbourgs(value, new Point(x, y), listCells);
                         var sb = new DXSubRegion(DXHelper_Rectangle.RectContaining(listCells.ToArray()));
                         foreach (var cell in listCells)

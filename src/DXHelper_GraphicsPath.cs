@@ -103,10 +103,10 @@ namespace CyvaNex
 
 
                 // Busca puntos blancos a su alrededor, que no sean por el que ha llegado al actual.
-                foreach (DXHelper_Pixelator.Pixelator.Direction dirPosible in DXHelper_Pixelator.Pixelator.Directions)
+                foreach (DXHelper_Pixelator.Pixelator.Direction dirPosible in DXHelper_Pixelator.Pixelator.TurnsFrom(dirPrev))
 				{
-					// The order of Directions decides which border is followed when more than one
-					// neighbour qualifies.
+					// Turning right first keeps to one pixel's outline where two touch at a corner, so
+					// every border edge has one successor and the walk gets back to its start.
 					if (dirPosible == dirPrevIni) continue;
 					// The walk follows only steps that IsBorder accepts; if no direction
 					// qualifies, the exception below ends the trace.

@@ -45,7 +45,7 @@ namespace CyvaNex
 		public static int RoundToMultipleOf(int n, int module)
 		{
 			// For negative n the remainder is negative, so values always move toward zero. For
-			// example RoundToMultipleOf(7,5) gives 10 and RoundToMultipleOf(-7,5) gives -5.
+			// example RoundToMultipleOf(8,5) gives 10 and RoundToMultipleOf(-8,5) gives -5.
 			if (n % module >= (module / 2.0f))
 				return (n / module + 1) * module;
 			else
@@ -202,12 +202,12 @@ namespace CyvaNex
 
 		public static float ParseFloat(string value)
 		{
-			// Digits after the separator become the fraction, so "3,25" gives 3 + 25/100 = 3.25.
-			// With a negative whole part the fraction is added rather than subtracted.
+			// Digits after the separator become the fraction, so "3,25" gives 3 + 25/100 = 3.25;
+			// a minus sign applies to the fraction too.
 			string [] split = DXEXtensions_String.Split(value, true, new char[] { ',', '.' });
 			if (split.Length == 1)
 				return int.Parse(split[0]);
-			return int.Parse(split[0]) + (int.Parse(split[1]) / DXMath.Pow(10,split[1].Length));
+			return int.Parse(split[0]) + (split[0].StartsWith("-") ? -1 : 1) * (int.Parse(split[1]) / DXMath.Pow(10,split[1].Length));
 		}
 
 		public static float ParseSpanishFloat(string value)

@@ -19,11 +19,10 @@ namespace CyvaNex
 			public enum Direction { Up, Right, Down, Left }
 
 			/// <summary>
-			/// Order in which a walk tries the directions. It matters only where two pixels touch at a
-			/// corner: Up before Down and Left before Right keep to the upper pixel's outline, the side
-			/// of the topmost pixel where the walk starts, which lets jagged outlines close.
+			/// Steps a walk may take after moving in direction d, in the order tried: right turn, straight
+			/// on, left turn (never back).
 			/// </summary>
-			public static Direction[] Directions = { Direction.Up, Direction.Left, Direction.Down, Direction.Right };
+			public static Direction[] TurnsFrom(Direction d) => new[] { (Direction)(((int)d + 1) % 4), d, (Direction)(((int)d + 3) % 4) };
 
 			private readonly Size _Size;
 			private readonly IntPtr _Scan0;

@@ -12,8 +12,8 @@ namespace CyvaNex
     public static class DXHelper_TaskReuse
     {
         /// <summary>
-        /// Per-thread array; each overload fills it differently, so mixing overloads on one thread
-        /// shares this array.
+        /// Per-thread array shared by the overloads; the two-argument one refills it with its reusable
+        /// tasks when another overload has used it.
         /// </summary>
         [ThreadStatic]
         static Task[] _TaskList = null;
@@ -143,7 +143,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int, int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null)
+            if (_TaskList == null || !(_TaskList[0]?.AsyncState is TaskStateTwo))
             {
                 _TaskList = new Task[NCores];
                 for (int i = 0; i < NCores; i++)
@@ -184,7 +184,7 @@ namespace CyvaNex
                     
                     // A Task can normally start only once; this resets its internal state by
                     // reflection so the same object can be started again.
-                    while (Task.Status != TaskStatus.Created || Field_m_action.GetValue(Task) != null || Field_m_taskScheduler.GetValue(Task) != null)
+                    while (Task.Status != TaskStatus.Created || Field_m_action.GetValue(Task) == null || Field_m_taskScheduler.GetValue(Task) != null)
                     {
                         Field_m_stateFlags.SetValue(Task, 0);
                         Field_m_taskScheduler.SetValue(Task, null);

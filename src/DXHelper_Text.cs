@@ -351,21 +351,18 @@ namespace CyvaNex
 		#region Functions Parse
 
 		/// <summary>
-		/// When parsing fails, TryParse overwrites defValue with 0, so the default is never what
-		/// gets returned.
+		/// A text that does not parse gives defValue.
 		/// </summary>
 		public static float ParseFloat(string text, float defValue = 0.0f)
 		{
 			string number = GetNormalizedStringFromNumber(text);
-			System.Single.TryParse(number, out defValue);
-			return defValue;
+			return System.Single.TryParse(number, out float value) ? value : defValue;
 		}
 
 		public static double ParsDouble(string text, double defValue = 0.0)
 		{
 			string number = GetNormalizedStringFromNumber(text);
-			System.Double.TryParse(number, out defValue);
-			return defValue;
+			return System.Double.TryParse(number, out double value) ? value : defValue;
 		}
 
 		/// <summary>
@@ -377,15 +374,13 @@ namespace CyvaNex
 		public static double ParseDouble(string text, double defValue = 0.0)
 		{
 			string number = GetNormalizedStringFromNumber(text);
-			System.Double.TryParse(number, out defValue);
-			return defValue;
+			return System.Double.TryParse(number, out double value) ? value : defValue;
 		}
 
 		public static int ParseInt(string text, int defValue = 0)
 		{
 			string number = GetNormalizedStringFromNumber(text);
-			System.Int32.TryParse(number, out defValue);
-			return defValue;
+			return System.Int32.TryParse(number, out int value) ? value : defValue;
 		}
 
 		public static string Replace(string text, IDictionary<string, string> matchs)

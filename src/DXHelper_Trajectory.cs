@@ -102,8 +102,7 @@ namespace CyvaNex
             {
                 float K = ((float)(i + 1) / (float)(nPoints));
                 
-                // Screen coordinates: Up reduces Y. Left and Right below add and subtract distance
-                // on X as written.
+                // Screen coordinates: Up reduces Y and Left reduces X.
                 if (type == LinealTrajectory.Lineal_Up)
                 {
                     tmpPoint.X = origin.X;
@@ -118,13 +117,13 @@ namespace CyvaNex
                 
                 if (type == LinealTrajectory.Lineal_Left)
                 {
-                    tmpPoint.X = origin.X + K * distance;
+                    tmpPoint.X = origin.X - K * distance;
                     tmpPoint.Y = origin.Y;
                 }
 
                 if (type == LinealTrajectory.Lineal_Right)
                 {
-                    tmpPoint.X = origin.X - K * distance ;
+                    tmpPoint.X = origin.X + K * distance ;
                     tmpPoint.Y = origin.Y;
                 }
                 Trajectory[i] = tmpPoint;

@@ -63,8 +63,8 @@ namespace CyvaNex {
         }
 
         /// <summary>
-        /// Example: 90061 gives "1d1h 1m 1s". The tests use &gt; not &gt;=, so exactly 3600 prints
-        /// as "60m" and exactly 60 as "60s".
+        /// Example: 90061 gives "1d 1h 1m 1s", which FromTimeSpanInSeconds reads back. The tests
+        /// use &gt; not &gt;=, so exactly 3600 prints as "60m" and exactly 60 as "60s".
         /// </summary>
         public static string SecondsToStringTimeSpan(int nSeconds) {
 
@@ -76,7 +76,7 @@ namespace CyvaNex {
             }
 
             if (nSeconds > 3600) {
-                ret.Append($"{nSeconds / (3600)}h");
+                ret.Append($" {nSeconds / (3600)}h");
                 nSeconds -= 3600 * (nSeconds / 3600);
             }
 

@@ -107,8 +107,8 @@ namespace CyvaNex {
                 return null;
 
             // Case-sensitive letter test anywhere in the value: "Si", "Yes", "True" are true, and
-            // true letters win, so "FALSE" (contains 'S') is true.
-            if (value.Contains('S') || value.Contains('Y') || value.Contains('T'))
+            // false letters win, so "FALSE" (it contains 'S' too) is false.
+            if ((value.Contains('S') || value.Contains('Y') || value.Contains('T')) && !value.Contains('N') && !value.Contains('F'))
                 return true;
 
             if (value.Contains('N') || value.Contains('F'))
@@ -248,7 +248,7 @@ namespace CyvaNex {
             if (string.IsNullOrWhiteSpace(value))
                 return defValue;
 
-            if (value.Contains('S') || value.Contains('Y') || value.Contains('T'))
+            if ((value.Contains('S') || value.Contains('Y') || value.Contains('T')) && !value.Contains('N') && !value.Contains('F'))
                 return true;
 
             if (value.Contains('N') || value.Contains('F'))
