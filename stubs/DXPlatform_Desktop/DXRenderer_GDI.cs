@@ -132,7 +132,8 @@ namespace CyvaNex
 
 			using (var attributes = new ImageAttributes())
 			{
-				attributes.SetWrapMode(WrapMode.TileFlipXY);
+				// Not for a part of the image: libgdiplus then tiles it far past the destination.
+				attributes.SetWrapMode(o.ImageArea.HasValue ? WrapMode.Clamp : WrapMode.TileFlipXY);
 				if (opacity < 1)
 					attributes.SetColorMatrix(new ColorMatrix { Matrix33 = Math.Max(0, opacity) });
 				_Graphics.InterpolationMode = o.ImageFilter == DXObject.TImageFilter.Point ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear;

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using CyvaNex;
 using Xunit;
 
@@ -60,12 +59,14 @@ namespace CyvaNex.Tests
         string InDir(string name) => Path.Combine(_Dir, name);
 
         /// <summary>
-        /// What DXAtlas.GetAtlas does with a .dxatlas before it uploads the sheet: its private loader.
-        /// GetAtlas itself then calls FullImage.LoadInGPU, which needs DXScene.Current and a renderer.
+        /// DXAtlas.GetAtlas as a game calls it, in a game running on the desktop stand-in: it uploads
+        /// the sheet, which needs DXScene.Current and a renderer.
         /// </summary>
         static DXAtlas Load(string dxatlas)
         {
-            return (DXAtlas)typeof(DXAtlas).GetMethod("LoadFromTexturePackerFileXml", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dxatlas });
+            DXAtlas atlas = null;
+            GuiJobTests.Run(g => atlas = DXAtlas.GetAtlas(dxatlas), GuiJobTests.Wait);
+            return atlas;
         }
 
         // Job 9
