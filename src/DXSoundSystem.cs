@@ -127,6 +127,9 @@ namespace CyvaNex
         #region Finish
         public static void Dispose()
         {
+            // The loop is stopped before taking _Sync: its Update takes _Sync as well.
+            _FinishSoundSystem = true;
+            _TaskSoundSystem?.Join();
             lock (_Sync)
             {
                 // The flag is set before Join so the loop can leave its while condition.
@@ -1101,7 +1104,7 @@ namespace CyvaNex
                         }
                     }
 
-                    var now = (int)DXHelper_Environment.Ticks;
+                    var now = DXScene.Current.VirtualTimeInt;
 
                     foreach (var soundDatePlay in _SoundsDatePlay)
                     {

@@ -225,6 +225,7 @@ namespace CyvaNex
             {
                 return;
             }
+            _VideoInterface.Stop(_Handle);
             _IsPlaying = false;
             _IsPaused = false;
             _CurrentTimePlaying = 0;

@@ -26,6 +26,7 @@ namespace CyvaNex
 		bool _Loop;
 		int _IDSound;
 		string _SoundName;
+		DXImage _FirstImage; // held: a DXImage that is collected disposes its bitmap
 
 		public event Action<DXObject> OnFinishPlaying;
 
@@ -61,8 +62,8 @@ namespace CyvaNex
 			// Only frame 0 is loaded up front. The task's cleanup starts at index 1 and its loader
 			// skips index 0.
 			_Frames[0] = _ZipVideo.GetFrame(0);
-			Image = FirstFrame;
-			Image.GPULife = DXImage.TGPULife.DiscardWhenNotUsed;
+			Image = _FirstImage = FirstFrame;
+			Image.GPULife = DXImage.TGPULife.OnlyDiscardIfNeeded;
 			Size = FirstFrame.Size;
 
 			//Playing
@@ -101,7 +102,7 @@ namespace CyvaNex
 				}
 				if (_NewVideoState == TVideoState.Stopped && _VideoState != TVideoState.Stopped)//stop
 				{
-					Image = FirstFrame;
+					Image = _FirstImage;
 					_CurrentFrame = 0;						
 
 					// Wait for the task to dispose its frames before dropping it, so the next Play
@@ -121,7 +122,7 @@ namespace CyvaNex
 
 				if (_NewVideoState == TVideoState.Playing && _VideoState == TVideoState.Paused)// continue
 				{
-					_Time = Scene.VirtualTime;
+					_Time = Scene.VirtualTime - _CurrentFrame * _FrameTime;
 					if (_SoundName != null)
 						DXSoundSystem.ContinueSound(_IDSound);
 				}
@@ -138,7 +139,7 @@ namespace CyvaNex
 
 			if (_VideoState == TVideoState.Stopped)
 			{
-				Image = FirstFrame;
+				Image = _FirstImage;
 				return;
 			}
 
@@ -150,7 +151,7 @@ namespace CyvaNex
 			{
 				int indexFrame = (frame + _FrameCount) % _FrameCount;				
 				if (_Frames[indexFrame] != null)
-					new DXImageBitmap(_Frames[indexFrame]).LoadBitmap(false);
+					DXImageBitmap.From(_Frames[indexFrame]).LoadBitmap(false);
 				return;
 			}
 
@@ -209,7 +210,7 @@ namespace CyvaNex
 			}
 			// Keeps the previous frame, the current one and up to NFramesAhead after it (wrapping
 			// when looping). The bitmap currently shown is never dropped.
-			for (int i = 0; i < _FrameCount; i++)
+			for (int i = 1; i < _FrameCount; i++)
 			{
 				if (i != current && _Frames[i] != null && i != current - 1)
 				{

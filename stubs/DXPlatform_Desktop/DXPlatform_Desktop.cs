@@ -13,7 +13,7 @@ namespace CyvaNex
 	/// A plain stand-in for the desktop platform layer, which we don't have: a WinForms window (or a
 	/// child control) shows the frames of a GDI+ renderer stand-in (DXRenderer_GDI); mouse and
 	/// keyboard events are kept as held state for ReadInputState; cursors, clipboard and message
-	/// boxes go through WinForms; sound is a silent stand-in (DXSoundPlayer_Silent); no video.
+	/// boxes go through WinForms; sound is a silent stand-in (DXSoundPlayer_Silent); video a zip-of-frames one (DXVideo_ZipFrames).
 	/// One monitor, the primary screen. Tests set StopAfterFrames and the held input (BeforeFrame)
 	/// and Run returns without disposing the game.
 	/// </summary>
@@ -24,6 +24,7 @@ namespace CyvaNex
 		public Form Form { get; private set; }
 		public readonly DXRenderer_GDI Renderer = new DXRenderer_GDI();
 		public readonly DXSoundPlayer_Silent SoundPlayer = new DXSoundPlayer_Silent();
+		public readonly DXVideo_ZipFrames Video = new DXVideo_ZipFrames();
 		readonly CursorManager _Cursors;
 		readonly ClipboardManager _Clipboard = new ClipboardManager();
 
@@ -216,7 +217,7 @@ namespace CyvaNex
 
 		public override IDXNativeCursorManager GetCursorManager() => _Cursors;
 
-		public override IDXVideo GetVideoInterface() => null;
+		public override IDXVideo GetVideoInterface() => Video;
 
 		public override int GetNMonitorsAvailable() => 1;
 
