@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows.Forms;
 
 namespace CyvaNex
@@ -11,7 +14,8 @@ namespace CyvaNex
 	/// A plain stand-in for the platform's DirectX renderer, which we don't have: GDI+ draws each
 	/// object's image into a frame bitmap with its world matrix, image area, flips, opacity (its
 	/// own times its ancestors') and the scissor rectangle, then shows the frame on the control.
-	/// Render targets get a Bitmap as NativeData. No shaders, blend modes, masks or tiling.
+	/// Render targets get a Bitmap as NativeData; compressed textures are decoded from their DDS file.
+	/// No shaders, blend modes, masks or tiling.
 	/// </summary>
 	public class DXRenderer_GDI : IDXRenderer
 	{
@@ -155,10 +159,65 @@ namespace CyvaNex
 		/// <summary>The returned texture is a copy: the image may drop its bitmap after upload.</summary>
 		public object LoadImage(DXImage image)
 		{
+			if (image is DXCompressedTexture compressed)
+				return ReadDDS(compressed.FileName);
 			var bitmap = image.GetBitmap();
 			if (bitmap == null)
 				return null;
 			return new Bitmap(bitmap) { Tag = this };
+		}
+
+		/// <summary>A DDS file of DXT1, DXT3 or DXT5 blocks (as DXHelper_Image.CompressTexture writes) as a 32bpp ARGB bitmap.</summary>
+		Bitmap ReadDDS(string fileName)
+		{
+			var dat = File.ReadAllBytes(fileName);
+			int h = BitConverter.ToInt32(dat, 12), w = BitConverter.ToInt32(dat, 16), bw = (w + 3) / 4;
+			var type = Encoding.ASCII.GetString(dat, 84, 4);
+			int size = type == "DXT1" ? 8 : 16;
+			var px = new int[w * h];
+			var colors = new int[4];
+			for (int b = 0; b < bw * ((h + 3) / 4); b++)
+			{
+				int o = 128 + b * size, c = o + size - 8;
+				int c0 = BitConverter.ToUInt16(dat, c), c1 = BitConverter.ToUInt16(dat, c + 2);
+				bool four = c0 > c1 || type != "DXT1";
+				colors[0] = From565(c0);
+				colors[1] = From565(c1);
+				colors[2] = four ? Mix(colors[0], colors[1], 1, 3) : Mix(colors[0], colors[1], 1, 2);
+				colors[3] = four ? Mix(colors[0], colors[1], 2, 3) : 0;
+				uint bits = BitConverter.ToUInt32(dat, c + 4);
+				int a0 = dat[o], a1 = dat[o + 1];
+				ulong alphaBits = BitConverter.ToUInt64(dat, o) >> 16;
+				for (int i = 0; i < 16; i++)
+				{
+					int x = b % bw * 4 + i % 4, y = b / bw * 4 + i / 4, k = (int)(bits >> 2 * i & 3), j = (int)(alphaBits >> 3 * i & 7);
+					if (x >= w || y >= h)
+						continue;
+					int a = type == "DXT3" ? (dat[o + i / 2] >> i % 2 * 4 & 15) * 17
+						: type != "DXT5" ? (four || k < 3 ? 255 : 0)
+						: j < 2 ? (j == 0 ? a0 : a1)
+						: a0 > a1 ? ((8 - j) * a0 + (j - 1) * a1) / 7
+						: j > 5 ? (j == 6 ? 0 : 255) : ((6 - j) * a0 + (j - 1) * a1) / 5;
+					px[y * w + x] = a << 24 | colors[k];
+				}
+			}
+			var bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb) { Tag = this };
+			var d = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+			for (int y = 0; y < h; y++)
+				Marshal.Copy(px, y * w, d.Scan0 + y * d.Stride, w);
+			bitmap.UnlockBits(d);
+			return bitmap;
+		}
+
+		static int From565(int c) => (c >> 11) * 255 / 31 << 16 | (c >> 5 & 63) * 255 / 63 << 8 | (c & 31) * 255 / 31;
+
+		/// <summary>n/d of the way from RGB p to RGB q, per channel.</summary>
+		static int Mix(int p, int q, int n, int d)
+		{
+			int r = 0;
+			for (int s = 0; s < 24; s += 8)
+				r |= ((p >> s & 255) * (d - n) + (q >> s & 255) * n) / d << s;
+			return r;
 		}
 
 		/// <summary>Only textures made by LoadImage are disposed; render targets stay with their image.</summary>

@@ -60,10 +60,11 @@ namespace CyvaNex.Tests
 
         /// <summary>
         /// DXAtlas.GetAtlas as a game calls it, in a game running on the desktop stand-in: it uploads
-        /// the sheet, which needs DXScene.Current and a renderer.
+        /// the sheet's .dat, compressed first as DXProjectCategory.UpdateAtlas does after packing.
         /// </summary>
         static DXAtlas Load(string dxatlas)
         {
+            DXHelper_Image.CompressTexture(Path.ChangeExtension(dxatlas, ".png"), "DXT5");
             DXAtlas atlas = null;
             GuiJobTests.Run(g => atlas = DXAtlas.GetAtlas(dxatlas), GuiJobTests.Wait);
             return atlas;
@@ -76,10 +77,6 @@ namespace CyvaNex.Tests
             DXTexturePackerApp.CreateAtlas(_Dir, _Dir, "Atlas", true, true);
             foreach (var ext in new[] { ".png", ".xml", ".dxatlas", ".trans" })
                 Assert.True(File.Exists(InDir("Atlas1_HQ" + ext)), ext);
-            // As DXProjectCategory.UpdateAtlas does after packing.
-            foreach (var png in Directory.GetFiles(_Dir, "Atlas*.png"))
-                DXHelper_Image.CompressTexture(png, "DXT5");
-
             DXAtlas atlas = Load(InDir("Atlas1_HQ.dxatlas"));
             Assert.Equal(new[] { "hero", "hero_shadow", "tree" }, atlas.AllEntities.OrderBy(n => n));
             Assert.Equal(_Images.Keys.OrderBy(n => n), atlas.AllImages.OrderBy(n => n));
@@ -90,6 +87,14 @@ namespace CyvaNex.Tests
             Assert.Equal(new Size(10, 20), frames[0].ImageArea.Size);
             Assert.Equal(new RectangleF(0.25f, 4 / 30f, 0.5f, 20 / 30f), frames[0].ImageAreaFactor);
             Assert.Equal(new Rectangle(0, 0, 20, 30), frames[2].AreaInParent);
+
+            // A frame on an object as DXProjectSprite.SetImageFor puts it, drawn twice its size over
+            // the black root: the source's red in the middle, nothing over its trimmed border.
+            Bitmap screen = null;
+            GuiJobTests.Run(g => g.Root.AddObject(new DXObject { Area = new RectangleF(100, 100, 40, 60), Image = atlas.FullImage, ImageArea = frames[0].ImageArea, ImageAreaFactor = frames[0].ImageAreaFactor }),
+                GuiJobTests.Wait, p => screen = DXGame.Current.CaptureScreen());
+            Assert.Equal(_Images["hero_01"].GetPixel(10, 14).ToArgb(), screen.GetPixel(120, 128).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), screen.GetPixel(105, 105).ToArgb());
 
             using (var sheet = new Bitmap(InDir("Atlas1_HQ.png")))
             {
