@@ -39,13 +39,6 @@ namespace CyvaNex.Tests
 			public override DXNode<Guard> Root => Tree;
 		}
 
-		public class TestGame : DXGame
-		{
-			protected override void OnStartFrame() { }
-			protected override void OnFinishFrame() { }
-			protected override void OnLoad() { }
-		}
-
 		public class Ping : DXMessage { }
 
 		/// <summary>
@@ -85,7 +78,7 @@ namespace CyvaNex.Tests
 		{
 			Directory.CreateDirectory(_Dir);
 			Directory.SetCurrentDirectory(_Dir);
-			new TestGame();
+			new IdleGame();
 		}
 
 		public void Dispose()

@@ -353,16 +353,6 @@ namespace CyvaNex.Tests
             }
         }
 
-        /// <summary>
-        /// A game constructed but never run, for helpers that post to DXGame.Current.
-        /// </summary>
-        class FrameGame : DXGame
-        {
-            protected override void OnStartFrame() { }
-            protected override void OnFinishFrame() { }
-            protected override void OnLoad() { }
-        }
-
         static void SetField(Type type, object target, string name, object value) =>
             type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(target, value);
 
@@ -411,7 +401,7 @@ namespace CyvaNex.Tests
             var scene = DXScene.Current;
             try
             {
-                var frames = new FrameGame();
+                var frames = new IdleGame();
                 var current = new DXScene();
                 var log = new List<string>();
                 // One frame as DXGame.OnRender and DXScene.RenderScene run it.

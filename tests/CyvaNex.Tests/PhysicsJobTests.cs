@@ -15,13 +15,6 @@ namespace CyvaNex.Tests
     /// </summary>
     public class PhysicsJobTests : IDisposable
     {
-        class PhysicsGame : DXGame
-        {
-            protected override void OnStartFrame() { }
-            protected override void OnFinishFrame() { }
-            protected override void OnLoad() { }
-        }
-
         class Ball : DXEntity
         {
             public bool Callbacks, Accept = true;
@@ -35,7 +28,7 @@ namespace CyvaNex.Tests
 
         public PhysicsJobTests()
         {
-            new PhysicsGame();
+            new IdleGame();
             if (!DXPhysicWorld.Initialized)
                 DXPhysicWorld.Init();
         }

@@ -14,13 +14,6 @@ namespace CyvaNex.Tests
 	/// </summary>
 	public class ProjectLevelTests : IDisposable
 	{
-		public class TestGame : DXGame
-		{
-			protected override void OnStartFrame() { }
-			protected override void OnFinishFrame() { }
-			protected override void OnLoad() { }
-		}
-
 		public class Tree : DXEntity
 		{
 			public class Config : DXEntityConfiguration { public int Apples { get; set; } }
@@ -33,7 +26,7 @@ namespace CyvaNex.Tests
 		{
 			Directory.CreateDirectory(_Dir);
 			Directory.SetCurrentDirectory(_Dir);
-			new TestGame();
+			new IdleGame();
 		}
 
 		public void Dispose()
@@ -89,7 +82,7 @@ namespace CyvaNex.Tests
 		static DXProject Reload(DXProject p, string file)
 		{
 			DXProject.LoadedProjects.Remove(p.ID);
-			return DXProject.LoadFromFile(Path.GetFullPath(file), typeof(TestGame).Assembly.Location);
+			return DXProject.LoadFromFile(Path.GetFullPath(file), typeof(IdleGame).Assembly.Location);
 		}
 
 		#region Job 17: levels
