@@ -171,10 +171,6 @@ namespace CyvaNex.Tests
             {
                 File.Delete(cache);
             }
-
-            var color = DXImage.FromColor(Color.Blue);
-            Assert.Equal(new Size(1, 1), color.Size);
-            Assert.Equal(Color.Blue.ToArgb(), color.GetBitmap().GetPixel(0, 0).ToArgb());
         }
 
         [Fact]

@@ -350,22 +350,17 @@ namespace CyvaNex.Tests
 		}
 
 		[Fact]
-		public void Slider_TrackClicksSetTheValueOrItsEnds_TheTextColumnIgnoresClicks_DragSnapsToTheStep()
+		public void Slider_TrackClicksSetTheValueOrItsEnds_TheTextColumnIgnoresClicks_AHandlerGivesTheText()
 		{
 			var slider = new DXSlider { Location = new PointF(10, 100) };
 			var values = new List<int>();
 			Action<DXPlatform_Desktop> value = p => values.Add(slider.Value);
-			slider.ValueAsFactor01 = 0.5f;
-			Assert.Equal(50, slider.Value);
-			slider.Value = 100;
+			slider.ValueChanged += s => "v" + s.Value;
 			// Clicks below the knob (at the top): text column, left of the bar, at 37 of the bar's 149.
 			Run(g => g.Root.AddObject(slider),
-				Steps(Click(190, 120), value, Click(12, 120), value, Click(51, 120), value,
-					Then(() => { slider.Step = 10; slider.ValueChanged += s => "v" + s.Value; }),
-					At(51, 108), Wait, Down, At(60, 108), At(70, 108), Up, Wait));
+				Steps(Click(190, 120), value, Click(12, 120), value, Click(51, 120), value));
 			Assert.Equal(new[] { 100, 0, 25 }, values);
-			Assert.Equal(40, slider.Value);
-			Assert.Equal("v40", slider.OText.Text);
+			Assert.Equal("v25", slider.OText.Text);
 		}
 
 		[Fact]

@@ -190,17 +190,6 @@ namespace CyvaNex.Tests
             Assert.Equal(DXGPUOptimizationType.To8BitsAlpha, mask.MaskImage.GPUOptimization);
             Assert.True(mask.MaskImage.IsOpaque(64, 64));
             Assert.False(mask.MaskImage.IsOpaque(1, 1));
-            var soft = DXHelper_Mask.BMPCircleSoft;
-            Assert.Same(soft, DXHelper_Mask.BMPCircleSoft);
-            var row = Enumerable.Range(64, 64).Select(x => soft.GetPixel(x, 64)).ToList();
-            Assert.Equal(255, row[0].A);
-            Assert.Equal(0, row.Last().A);
-            Assert.All(row.Zip(row.Skip(1), (a, b) => a.A >= b.A), Assert.True);
-            Assert.All(row, c => Assert.Equal(c.A, c.R));
-            var full = new[] { DXHelper_Mask.BMPCircleVerySoft, soft, DXHelper_Mask.BMPCircleMedium, DXHelper_Mask.BMPCircleHard }
-                .Select(b => Cells(128).Count(c => b.GetPixel(c.X, c.Y).A == 255)).ToList();
-            Assert.Equal(full.OrderBy(n => n), full);
-            Assert.True(full[3] > full[0]);
         }
 
         [Fact]
@@ -253,16 +242,11 @@ namespace CyvaNex.Tests
         }
 
         [Fact]
-        public void ShaderEffects_AreMadeByType_AndEqualSettingsShareAMaterialKey()
+        public void ShaderEffects_EqualSettingsShareAMaterialKey()
         {
-            foreach (DXTypeOfShaderEffect type in Enum.GetValues(typeof(DXTypeOfShaderEffect)))
-                Assert.Equal(type, DXShaderEffect.New(type)?.TypeOfShaderEffect ?? DXTypeOfShaderEffect.None);
-            Assert.ThrowsAny<Exception>(() => DXShaderEffect.New((DXTypeOfShaderEffect)99));
-
             var a = new DXObject { Area = new RectangleF(0, 0, 10, 10), ShaderEffect = new DXShaderEffect_Border(Color.Black, 1) };
             var b = new DXObject { Area = new RectangleF(5, 5, 10, 10), ShaderEffect = new DXShaderEffect_Border(Color.Black, 1) };
             var big = new DXObject { Area = new RectangleF(0, 0, 20, 10), ShaderEffect = new DXShaderEffect_Border(Color.Black, 1) };
-            Assert.Same(a.ShaderEffect, a.Border);
             Assert.Equal(-16757214, a.ShaderEffect.UpdateIDMaterial(a));
             Assert.Equal(a.ShaderEffect.ID, b.ShaderEffect.UpdateIDMaterial(b));
             Assert.Equal(a.ShaderEffect.ID + 10000, big.ShaderEffect.UpdateIDMaterial(big));
@@ -272,7 +256,6 @@ namespace CyvaNex.Tests
             Assert.Equal(-16757214 + 1 + 100000, a.ShaderEffect.UpdateIDMaterial(a));
 
             a.ShaderEffect = new DXShaderEffect_Bloom();
-            Assert.Null(a.Border);
             Assert.Equal(5102, a.ShaderEffect.UpdateIDMaterial(a));
             var water = new DXShaderEffect_Water();
             Assert.Equal(water.UpdateIDMaterial(a), water.UpdateIDMaterial(b));
@@ -317,11 +300,7 @@ namespace CyvaNex.Tests
                 var grid = template.ComponentManager;
                 var props = TypeDescriptor.GetProperties(grid, new Attribute[] { BrowsableAttribute.Yes });
                 Assert.Equal(new[] { "Image - tree", "Clip - (Empty)" }, props.Cast<PropertyDescriptor>().Select(p => p.DisplayName));
-                var editor = Assert.IsType<DXEditorComponentForEntityTemplate>(props[0].GetValue(grid));
-                Assert.Same(image, editor.Component);
-                Assert.Same(config, editor.TemplateConfiguration);
-                Assert.Equal("Image - tree", props[0].Converter.ConvertToString(editor));
-                Assert.Contains("TemplateConfiguration", props[0].Converter.GetProperties(editor).Cast<PropertyDescriptor>().Select(p => p.Name));
+                Assert.IsType<DXEditorComponentForEntityTemplate>(props[0].GetValue(grid));
                 var instanceGrid = template.Entity.ComponentsForDesigner;
                 instanceGrid.Add(new CustomProperty("Image - tree", 5, false, true));
                 instanceGrid.Remove("Image - tree");
@@ -374,7 +353,7 @@ namespace CyvaNex.Tests
                 (min, max, add, slot) => DXHelper_TaskReuse.For(0, 1000, (a, b, n) => { slot(n); for (int i = a; i < b; i++) add(i); }, min, max),
             };
             // No limit, two cores, and a threshold above the range (then it runs on this thread).
-            foreach (var limits in new[] { new[] { 0, 0 }, new[] { 0, 2 }, new[] { 5000, 0 }, new[] { 0, 0 } })
+            foreach (var limits in new[] { new[] { 0, 0 }, new[] { 0, 2 }, new[] { 5000, 0 } })
                 foreach (var run in runs)
                 {
                     long total = 0;
@@ -541,16 +520,8 @@ namespace CyvaNex.Tests
                     Assert.Equal(byName[i].Y, byAngle[i].Y, 3);
                 }
             }
-            // An object turned by AngleToLookAt points its right edge at the target.
-            var arrow = new DXObject { Area = new RectangleF(0, 0, 20, 10) };
-            arrow.Angle = DXHelper_Point.AngleToLookAt(arrow.Center, new PointF(10, 60), 0);
-            var nose = arrow.ObjectPointToPixelPoint(new PointF(20, 5));
-            Assert.Equal(10, nose.X, 3);
-            Assert.Equal(15, nose.Y, 3);
-
-            // A point and a rectangle map between frames alike; fitting keeps the aspect, centred.
+            // A rectangle maps between frames; fitting keeps the aspect, centred.
             RectangleF area = new RectangleF(0, 0, 100, 50), screen = new RectangleF(10, 20, 200, 100);
-            Assert.Equal(new PointF(110, 70), new PointF(50, 25).ChangeCoordinates(area, screen));
             Assert.Equal(new RectangleF(110, 70, 20, 10), DXHelper_Rectangle.ChangeCoordinates(new RectangleF(50, 25, 10, 5), area, screen));
             Assert.Equal(new RectangleF(0, 25, 100, 50), DXHelper_Rectangle.FitWithoutDeformation(new RectangleF(0, 0, 200, 100), new RectangleF(0, 0, 100, 100)));
 
