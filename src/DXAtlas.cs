@@ -69,6 +69,8 @@ namespace CyvaNex
 
 		public static void ReparseAllAtlas()
 		{
+			// A project without sprites has no Sprites folder.
+			if(!Directory.Exists(DXProject.Current.SpritesFolderName)) return;
 			foreach(string file in Directory.GetFiles(DXProject.Current.SpritesFolderName, "*.xml"))
 			{
 				ReparseAtlas(file);

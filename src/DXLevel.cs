@@ -717,11 +717,10 @@ namespace CyvaNex
             {
                 return;
             }
-            // This checks and creates a Levels folder relative to the working directory, not the
-            // folder inside DataFilePath.
-            if (!System.IO.Directory.Exists("Levels"))
+            // The level's folder inside the project's data folder, where the file is written.
+            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(DataFilePath)))
             {
-                System.IO.Directory.CreateDirectory("Levels");
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DataFilePath));
             }
 
             ReadEntitySceneStates();

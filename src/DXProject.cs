@@ -292,7 +292,9 @@ namespace CyvaNex
             // Each system font file is added to one shared collection, and the first family not
             // yet recorded is mapped to that file. A file whose family is already known adds no
             // entry, so a family keeps the first file that introduced it.
-            foreach (string filename in Directory.GetFiles(Environment.GetEnvironmentVariable("windir") + @"\Fonts", "*.ttf"))
+            // A missing font folder (no Windows) is not listed.
+            string fontsFolder = Environment.GetEnvironmentVariable("windir") + @"\Fonts";
+            foreach (string filename in Directory.Exists(fontsFolder) ? Directory.GetFiles(fontsFolder, "*.ttf") : new string[0])
             {
                 try
                 {
@@ -316,12 +318,11 @@ namespace CyvaNex
 
 
             // Fonts is rebuilt from scratch here, so only families used by some text template are
-            // embedded. The lookup below throws KeyNotFoundException when a template uses a family
-            // that no system .ttf file supplied.
+            // embedded, and only those that a system .ttf file supplied.
             this.Fonts.Clear();
             foreach (var fontName in fontNames)
             {
-                if (Fonts.Keys.FirstOrDefault(p => p == fontName) == null)
+                if (Fonts.Keys.FirstOrDefault(p => p == fontName) == null && fontFileNames.ContainsKey(fontName))
                 {
                     this.Fonts.Add(fontName, File.ReadAllBytes(fontFileNames[fontName]));
                 }
@@ -330,17 +331,6 @@ namespace CyvaNex
             foreach (var kv in this.Clips)
             {
                 kv.Value.RemoveObjectInstancesNotUsed();
-            }
-
-            foreach (var pair in this.GIFs)
-            {
-                pair.Value.ConvertToDXAnim();
-                pair.Value.UpdateImage();
-                var size = pair.Value.ImageSize;
-                if (size.IsEmpty)
-                {
-                    pair.Value.ImageSize = pair.Value.Image.Size;
-                }
             }
 
             // Update Project and Clips
@@ -363,20 +353,10 @@ namespace CyvaNex
                 kv.Value.Project = this;
             }
 
-            // Serialize project
-
-            try
-            {
-                ZipSerializer.Write(name, this);
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
-
             // The image archive sits beside the project file, with "dxprj" replaced by "dxgal"
             // anywhere in the path. The archive is seeded with every gallery bitmap only when no
             // manager exists yet, which happens for a project that was never loaded from disk.
+            // It is made before the GIFs, whose previews are written to it.
             if (ZipImageManager == null)
             {
                 ZipImageManager = new ZipResourceManager(name.Replace(DXProject.ProjectExtension, "dxgal"));
@@ -386,6 +366,28 @@ namespace CyvaNex
                 {
                     ZipImageManager.SetImage(image_kv.ID.ToString(), image_kv.Bitmap);
                 }
+            }
+
+            foreach (var pair in this.GIFs)
+            {
+                pair.Value.ConvertToDXAnim();
+                pair.Value.UpdateImage();
+                var size = pair.Value.ImageSize;
+                if (size.IsEmpty)
+                {
+                    pair.Value.ImageSize = pair.Value.Image.Size;
+                }
+            }
+
+            // Serialize project
+
+            try
+            {
+                ZipSerializer.Write(name, this);
+            }
+            catch (Exception e)
+            {
+                throw e;
             }
 
             // Entries left in the gallery archive whose key is neither a gallery image ID nor a

@@ -203,6 +203,7 @@ namespace CyvaNex
 				// the image at the saved file.
 				this._Image.UnloadFromGPU();
 				this._Image.UnloadBitmap();
+				Directory.CreateDirectory(Path.GetDirectoryName(this.GeneratedFileName));
 				value.Save(this.GeneratedFileName);
 				this._Image.FileName = this.GeneratedFileName;
 				this._Image.UpdateTransparencyData();

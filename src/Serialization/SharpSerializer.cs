@@ -182,6 +182,8 @@ namespace CyvaNex.Serialization
 			else if (value is IList list)
 			{
 				p.Kind = PropertyKind.Collection;
+				if (value is Array a && a.Rank > 1)
+					p.Dimensions = Enumerable.Range(0, a.Rank).Select(a.GetLength).ToArray();
 				var itemType = Arguments(t, typeof(IEnumerable<>))[0];
 				foreach (var item in list)
 					p.Items.Add(ToTree(null, item, itemType));
@@ -221,9 +223,15 @@ namespace CyvaNex.Serialization
 				return Register(p, FromSimple(p.Value, t));
 			if (t.IsArray)
 			{
-				var array = (Array)Register(p, Array.CreateInstance(t.GetElementType(), p.Items.Count));
+				var lengths = p.Dimensions ?? new[] { p.Items.Count };
+				var array = (Array)Register(p, Array.CreateInstance(t.GetElementType(), lengths));
+				var index = new int[lengths.Length];
 				for (int i = 0; i < p.Items.Count; i++)
-					array.SetValue(FromTree(p.Items[i], t.GetElementType()), i);
+				{
+					for (int d = lengths.Length - 1, n = i; d >= 0; n /= lengths[d], d--)
+						index[d] = n % lengths[d];
+					array.SetValue(FromTree(p.Items[i], t.GetElementType()), index);
+				}
 				return array;
 			}
 
@@ -380,6 +388,7 @@ namespace CyvaNex.Serialization
 				p.Name == null ? null : new XAttribute("name", p.Name),
 				p.Type == null ? null : new XAttribute("type", TypeName(p.Type)),
 				p.Id == 0 ? null : new XAttribute("id", p.Id),
+				p.Dimensions == null ? null : new XAttribute("dimensions", string.Join(",", p.Dimensions)),
 				p.Value is byte[] bytes ? new XAttribute("bytes", Convert.ToBase64String(bytes)) : p.Value == null ? null : new XAttribute("value", p.Value),
 				p.Items.Select(ToXml));
 		}
@@ -394,6 +403,7 @@ namespace CyvaNex.Serialization
 				Name = (string)e.Attribute("name"),
 				Type = type == null ? null : ToType(type),
 				Id = (int?)e.Attribute("id") ?? 0,
+				Dimensions = ((string)e.Attribute("dimensions"))?.Split(',').Select(int.Parse).ToArray(),
 				Value = bytes != null ? Convert.FromBase64String(bytes) : (object)(string)e.Attribute("value"),
 				Items = e.Elements().Select(FromXml).ToList()
 			};
@@ -432,6 +442,14 @@ namespace CyvaNex.Serialization
 				w.Write((byte)1);
 				w.Write((string)p.Value);
 			}
+			else if (p.Dimensions != null)
+			{
+				// A collection holds no value: kind 3 carries its array lengths instead.
+				w.Write((byte)3);
+				w.WriteNumber(p.Dimensions.Length);
+				foreach (var n in p.Dimensions)
+					w.WriteNumber(n);
+			}
 			else
 				w.Write((byte)0);
 			w.WriteNumber(p.Items.Count);
@@ -447,6 +465,8 @@ namespace CyvaNex.Serialization
 			p.Id = r.ReadNumber();
 			var valueKind = r.ReadByte();
 			p.Value = valueKind == 2 ? r.ReadBytes(r.ReadNumber()) : valueKind == 1 ? r.ReadString() : null;
+			if (valueKind == 3)
+				p.Dimensions = Enumerable.Range(0, r.ReadNumber()).Select(_ => r.ReadNumber()).ToArray();
 			for (int n = r.ReadNumber(); n > 0; n--)
 				p.Items.Add(Read(r));
 			return p;

@@ -282,6 +282,8 @@ namespace CyvaNex.Tests
             Assert.Equal(new[] { "a started", "a animated", "b started", "b animated", "b finished" }, log);
         }
 
+        public class Grid { public int[,] Cells { get; set; } }
+
         // Job 19
         [Fact]
         public void Clip_ClonesDeeply_SkipsExcludedProperties_AndRoundTripsThroughZipAndXml()
@@ -313,6 +315,17 @@ namespace CyvaNex.Tests
             Assert.Equal(expected, SharpSerializer.SerializeToString(copy));
             Assert.Equal(expected, SharpSerializer.SerializeToString(ZipSerializer.Read(zip)));
             Assert.Equal(expected, SharpSerializer.SerializeToString(SharpSerializer.DeserializeFromFileXML(xml)));
+
+            // A two-dimensional array keeps its lengths and cells.
+            var grid = new Grid { Cells = new[,] { { 1, 2, 3 }, { 4, 5, 6 } } };
+            ZipSerializer.Write(zip, grid);
+            SharpSerializer.SerializeToFileXML(grid, xml);
+            foreach (var copied in new[] { SharpSerializer.Clone(grid), ZipSerializer.Read(zip), SharpSerializer.DeserializeFromFileXML(xml) })
+            {
+                var cells = ((Grid)copied).Cells;
+                Assert.Equal(new[] { 2, 3 }, new[] { cells.GetLength(0), cells.GetLength(1) });
+                Assert.Equal(grid.Cells, cells);
+            }
         }
     }
 }

@@ -93,7 +93,6 @@ namespace CyvaNex.Tests
 		static DXProjectImage AddImage(DXProject p, string name, int width, int height, DXProjectCategory category = null)
 		{
 			var img = new DXProjectImage { Project = p, Name = name, Category = category };
-			Directory.CreateDirectory(Path.GetDirectoryName(img.GeneratedFileName));
 			using (var bitmap = new Bitmap(width, height))
 				img.Bitmap = bitmap;
 			p.ImageGallery.Add(img.ID, img);

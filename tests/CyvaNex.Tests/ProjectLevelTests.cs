@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using CyvaNex;
@@ -41,21 +42,18 @@ namespace CyvaNex.Tests
 		}
 
 		/// <summary>
-		/// A registered project with the folders SaveToFile lists (Sprites, and %windir%\Fonts, which is "\Fonts" on Linux).
+		/// A project built in code, registered as its caller must.
 		/// </summary>
 		static DXProject NewProject(string name)
 		{
 			var p = new DXProject { Name = name };
 			DXProject.LoadedProjects.Add(p.ID, p);
-			Directory.CreateDirectory(Path.Combine(name + "_Data", "Sprites"));
-			Directory.CreateDirectory(@"\Fonts");
 			return p;
 		}
 
 		static DXProjectImage AddImage(DXProject p, string name, Color color, DXProjectCategory category = null)
 		{
 			var img = new DXProjectImage { Project = p, Name = name, Category = category };
-			Directory.CreateDirectory(Path.GetDirectoryName(img.GeneratedFileName));
 			using (var bitmap = new Bitmap(8, 8))
 			{
 				using (var g = Graphics.FromImage(bitmap))
@@ -162,8 +160,17 @@ namespace CyvaNex.Tests
 			var level = new DXProjectLevel { NCells = 32, Name = "One" };
 			p.Levels.Add(level.ID, level);
 			level.CreateEntity(template, new Point(5, 6));
+			var text = new DXProjectTextTemplate { Project = p, Name = "Title" };
+			p.TextTemplates.Add(text.ID, text);
+			var gif = new DXProjectGIF { Project = p, Name = "Spin", FileName = Path.Combine(p.AnimFolder, "Spin.gif") };
+			p.GIFs.Add(gif.ID, gif);
+			Directory.CreateDirectory(p.AnimFolder); // the user puts the GIF there
+			using (var bitmap = new Bitmap(6, 4))
+				bitmap.Save(gif.FileName, ImageFormat.Gif);
 
 			p.SaveToFile("Tiny.dxprj");
+			Assert.True(File.Exists(Path.Combine("Tiny_Data", "Levels", level.FileName + ".dxlevel")));
+			Assert.False(Directory.Exists("Levels"));
 			var q = Reload(p, "Tiny.dxprj");
 
 			Assert.NotSame(p, q);
@@ -175,7 +182,9 @@ namespace CyvaNex.Tests
 			Assert.Equal("Fruit", img2.Category.Name);
 			Assert.Equal(Path.Combine("Tiny_Data", "Images", "Fruit", "Red.png"), img2.FileName);
 			Assert.Equal(Color.Red.ToArgb(), img2.Bitmap.GetPixel(4, 4).ToArgb());
-			Assert.Equal(new[] { img.ID.ToString() }, new ZipResourceManager("Tiny.dxgal").AllImageKeys);
+			Assert.Equal(new[] { img.ID.ToString(), gif.ID.ToString() }, new ZipResourceManager("Tiny.dxgal").AllImageKeys.OrderBy(k => k != img.ID.ToString()));
+			Assert.Equal("Title", q.TextTemplates[text.ID].Name);
+			Assert.Equal(new Size(6, 4), q.GIFs[gif.ID].Image.Size);
 			var level2 = q.LevelFromID(level.ID);
 			Assert.Equal(32, level2.NCells);
 			Assert.Equal(new Point(5, 6), Assert.Single(level2.Entities).Cell);

@@ -42,6 +42,11 @@ namespace CyvaNex.Serialization.Core
 		/// </summary>
 		public int Id;
 
+		/// <summary>
+		/// The lengths of a multi-dimensional array, whose items are its elements in row-major order; else null.
+		/// </summary>
+		public int[] Dimensions;
+
 		public List<Property> Items = new List<Property>();
 	}
 }
