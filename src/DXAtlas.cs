@@ -13,18 +13,17 @@ namespace CyvaNex
 		public static DXAtlasQualityType Quality = DXAtlasQualityType.HQ;
 
 		/// <summary>
-		/// Inserts "_" plus the current quality before the first dot, e.g. "hero.dxatlas" becomes
-		/// "hero_HQ.dxatlas" when Quality is HQ. Replace hits every dot, so a dotted folder path is
-		/// rewritten too.
+		/// Inserts "_" plus the current quality before the extension, e.g. "hero.dxatlas" becomes
+		/// "hero_HQ.dxatlas" when Quality is HQ.
 		/// </summary>
 		public static string GetFileNameWithQuality(string fileName)
 		{
 			string newfileName = fileName;
 
-			if(fileName.Contains("."))
+			if(Path.HasExtension(fileName))
 			{
 				// filename.dxatlas / filename.xml
-				newfileName = fileName.Replace(".", "_" + DXHelper_Enum.ToString(Quality) + ".");
+				newfileName = Path.ChangeExtension(fileName, null) + "_" + DXHelper_Enum.ToString(Quality) + Path.GetExtension(fileName);
 			}
 			else
 			{

@@ -1,7 +1,8 @@
 // A plain stand-in for CodeAndWeb's TexturePacker command line (commercial, not available here),
 // doing only what DXTexturePackerApp.CreateAtlas asks of it:
 //   TexturePacker <imagesFolder> DXTemplate.tps|DXTemplateNoTrim.tps --data <x{n1}{v}.xml> --sheet <x{n1}{v}.png> [--force-publish]
-// The images of the folder (not its subfolders) are shelf-packed, never rotated, 2 pixels apart,
+// The images of the folder (not its subfolders) are shelf-packed, never rotated, 3 pixels apart
+// (no less than the engine grows each sprite's .trans, so no sprite reads opaque in another),
 // into sheets of at most 2048x2048 numbered from 1 ({n1}), once per variant {v}: _HQ (scale 1),
 // _MQ (0.5) and _LQ (0.25), the qualities DXAtlas loads. Beside each sheet it writes the data file
 // in TexturePacker's "Generic XML" format. DXTemplate.tps trims fully transparent borders
@@ -21,7 +22,7 @@ namespace TexturePackerStandIn
 {
     static class Program
     {
-        const int MaxSize = 2048, Padding = 2;
+        const int MaxSize = 2048, Padding = 3;
 
         static readonly string[] Extensions = { ".png", ".bmp", ".gif", ".jpg", ".jpeg", ".tif", ".tiff" };
 

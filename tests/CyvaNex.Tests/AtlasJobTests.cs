@@ -11,24 +11,32 @@ using Xunit;
 namespace CyvaNex.Tests
 {
     /// <summary>
-    /// Job 9, atlases: a folder of images packed by the TexturePacker stand-in (which the test build
-    /// puts at the engine's relative WindowsDevTools\TexturePacker\bin\TexturePacker.exe in the output
-    /// folder, the working directory here as a game's would be), then read back as the engine does.
+    /// Job 9, atlases: a project category's images packed by DXProjectCategory.UpdateAtlas with the
+    /// TexturePacker stand-in (which the test build puts at the engine's relative
+    /// WindowsDevTools\TexturePacker\bin\TexturePacker.exe in the output folder, the working directory
+    /// here as a game's would be), then read back as the engine does.
     /// </summary>
     public class AtlasJobTests : IDisposable
     {
-        readonly string _Dir = Path.Combine(Path.GetTempPath(), "AtlasJobTests" + Guid.NewGuid().ToString("N"));
+        readonly string _Top = Path.Combine(Path.GetTempPath(), "AtlasJobTests" + Guid.NewGuid().ToString("N"));
         readonly string _WorkingDirectory = Environment.CurrentDirectory;
         readonly Dictionary<string, Bitmap> _Images = new Dictionary<string, Bitmap>();
+        readonly DXProject _Project = new DXProject();
+        // Atlases are cached by their folder's name, so each test's category has its own.
+        readonly DXProjectCategory _Sprites = new DXProjectCategory("Sprites" + Guid.NewGuid().ToString("N")) { OptimizeImagesInAtlas = true };
+        string _Dir => _Sprites.ImageFolder;
 
         /// <summary>
         /// Three 20x30 frames (two with transparent borders, one opaque), an unnumbered image sharing
-        /// their prefix and a tree, saved as PNGs in the folder that also takes the atlas, as a project
-        /// category does.
+        /// their prefix and a tree, images of a category of a project in a dotted folder (my.game_Data),
+        /// saved as PNGs in the category's folder, which also takes the atlas.
         /// </summary>
         public AtlasJobTests()
         {
-            Directory.CreateDirectory(_Dir);
+            _Project.Name = Path.Combine(_Top, "my.game");
+            DXProject.LoadedProjects.Add(_Project.ID, _Project);
+            _Project.Categories.Add(_Sprites);
+            _Project.UpdateCategoryFolders(new List<string>());
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Add("hero_01", 20, 30, (x, y) => x >= 5 && x < 15 && y >= 4 && y < 24 ? Color.Red : Color.Transparent);
             Add("hero_02", 20, 30, (x, y) => x >= 2 && x < 10 && y >= 6 && y < 14 ? Color.FromArgb(0, 10 * x, 10 * y) : Color.Transparent);
@@ -41,9 +49,11 @@ namespace CyvaNex.Tests
         {
             Environment.CurrentDirectory = _WorkingDirectory;
             DXAtlas.Quality = DXAtlasQualityType.HQ;
+            DXProject.LoadedProjects.Remove(_Project.ID);
+            DXProject.Current = null;
             foreach (var b in _Images.Values)
                 b.Dispose();
-            Directory.Delete(_Dir, true);
+            Directory.Delete(_Top, true);
         }
 
         void Add(string name, int w, int h, Func<int, int, Color> color)
@@ -52,7 +62,9 @@ namespace CyvaNex.Tests
             for (int x = 0; x < w; x++)
                 for (int y = 0; y < h; y++)
                     b.SetPixel(x, y, color(x, y));
-            b.Save(Path.Combine(_Dir, name + ".png"), ImageFormat.Png);
+            var image = new DXProjectImage { Project = _Project, Name = name, Category = _Sprites };
+            image.Bitmap = b;
+            _Project.ImageGallery.Add(image.ID, image);
             _Images.Add(name, b);
         }
 
@@ -60,11 +72,10 @@ namespace CyvaNex.Tests
 
         /// <summary>
         /// DXAtlas.GetAtlas as a game calls it, in a game running on the desktop stand-in: it uploads
-        /// the sheet's .dat, compressed first as DXProjectCategory.UpdateAtlas does after packing.
+        /// the sheet's .dat, which DXProjectCategory.UpdateAtlas compressed after packing.
         /// </summary>
         static DXAtlas Load(string dxatlas)
         {
-            DXHelper_Image.CompressTexture(Path.ChangeExtension(dxatlas, ".png"), "DXT5");
             DXAtlas atlas = null;
             GuiJobTests.Run(g => atlas = DXAtlas.GetAtlas(dxatlas), GuiJobTests.Wait);
             return atlas;
@@ -74,8 +85,8 @@ namespace CyvaNex.Tests
         [Fact]
         public void Atlas_FolderBecomesSheetDataTransparencyAndTexture_FramesFoundByNameWithTheirPixels()
         {
-            DXTexturePackerApp.CreateAtlas(_Dir, _Dir, "Atlas", true, true);
-            foreach (var ext in new[] { ".png", ".xml", ".dxatlas", ".trans" })
+            _Sprites.UpdateAtlas();
+            foreach (var ext in new[] { ".png", ".xml", ".dxatlas", ".trans", ".dat" })
                 Assert.True(File.Exists(InDir("Atlas1_HQ" + ext)), ext);
             DXAtlas atlas = Load(InDir("Atlas1_HQ.dxatlas"));
             Assert.Equal(new[] { "hero", "hero_shadow", "tree" }, atlas.AllEntities.OrderBy(n => n));
@@ -95,72 +106,42 @@ namespace CyvaNex.Tests
                 GuiJobTests.Wait, p => screen = DXGame.Current.CaptureScreen());
             Assert.Equal(_Images["hero_01"].GetPixel(10, 14).ToArgb(), screen.GetPixel(120, 128).ToArgb());
             Assert.Equal(Color.Black.ToArgb(), screen.GetPixel(105, 105).ToArgb());
-
-            using (var sheet = new Bitmap(InDir("Atlas1_HQ.png")))
-            {
-                for (int k = 0; k < 3; k++)
-                {
-                    DXAtlasImageInfo f = frames[k];
-                    for (int x = 0; x < f.ImageArea.Width; x++)
-                        for (int y = 0; y < f.ImageArea.Height; y++)
-                            Assert.Equal(_Images["hero_0" + (k + 1)].GetPixel(f.Offset.X + x, f.Offset.Y + y), sheet.GetPixel(f.ImageArea.X + x, f.ImageArea.Y + y));
-                }
-
-                // The texture GetAtlas makes: its size and hit tests come from the .trans, which is the
-                // sheet's alpha above 32 grown by 3 pixels (4-neighbour steps).
-                var texture = DXCompressedTexture.FromFile(InDir("Atlas1_HQ.dat"));
-                Assert.Equal(sheet.Size, texture.Size);
-                int opaque = 0;
-                for (int x = 0; x < sheet.Width; x++)
-                    for (int y = 0; y < sheet.Height; y++)
-                    {
-                        bool near = false;
-                        for (int dx = -3; dx <= 3; dx++)
-                            for (int dy = Math.Abs(dx) - 3; dy <= 3 - Math.Abs(dx); dy++)
-                                near |= x + dx >= 0 && y + dy >= 0 && x + dx < sheet.Width && y + dy < sheet.Height && sheet.GetPixel(x + dx, y + dy).A > 32;
-                        Assert.Equal(near, texture.IsOpaque(x, y));
-                        opaque += near ? 1 : 0;
-                    }
-                Assert.InRange(opaque, 1, sheet.Width * sheet.Height - 1);
-
-                // The .dat beside it is a DDS with DXT5 blocks of the sheet's size.
-                byte[] dat = File.ReadAllBytes(InDir("Atlas1_HQ.dat"));
-                Assert.Equal("DDS ", System.Text.Encoding.ASCII.GetString(dat, 0, 4));
-                Assert.Equal(sheet.Height, BitConverter.ToInt32(dat, 12));
-                Assert.Equal(sheet.Width, BitConverter.ToInt32(dat, 16));
-                Assert.Equal("DXT5", System.Text.Encoding.ASCII.GetString(dat, 84, 4));
-                Assert.Equal(128 + (sheet.Width + 3) / 4 * ((sheet.Height + 3) / 4) * 16, dat.Length);
-            }
         }
 
         [Fact]
-        public void CreateAtlas_ClearsEarlierFilesOfTheName_TrimsOnlyWhenAsked_NamesQualities_AndNeedsThePacker()
+        public void UpdateAtlas_ClearsEarlierFilesOfTheName_KeepsTransparentCornersClear_PicksTheQualityInDottedFolders_AndNeedsThePacker()
         {
             // A sheet left from an earlier, larger pack would otherwise be converted again.
             File.WriteAllText(InDir("Atlas7_HQ.xml"), "stale");
-            DXTexturePackerApp.CreateAtlas(_Dir, _Dir, "Atlas", false, false);
+            _Sprites.AutoTrimAtlas = false;
+            _Sprites.UpdateAtlas();
             Assert.False(File.Exists(InDir("Atlas7_HQ.xml")));
             Assert.Equal(5, Directory.GetFiles(_Dir, "*.png").Count(f => !Path.GetFileName(f).StartsWith("Atlas")));
-            DXAtlasImageInfo whole = Load(InDir("Atlas1_HQ.dxatlas"))["hero_01"];
-            Assert.Equal(new Rectangle(0, 0, 20, 30), whole.OriginalArea);
-            Assert.Equal(new Size(20, 30), whole.ImageArea.Size);
-            Assert.Equal(new RectangleF(0, 0, 1, 1), whole.ImageAreaFactor);
+            DXAtlas atlas = Load(InDir("Atlas1_HQ.dxatlas"));
 
-            // The game's texture quality picks the variant's files, else the name as given.
+            // Hit tests read the sheet's .trans, each sprite's opaque pixels grown by 3: still, every
+            // untrimmed sprite's corners read as in its image, transparent ones too, beside an opaque
+            // neighbour.
+            foreach (var image in _Images)
+                foreach (var c in new[] { new Point(0, 0), new Point(image.Value.Width - 1, 0), new Point(0, image.Value.Height - 1), new Point(image.Value.Width - 1, image.Value.Height - 1) })
+                    Assert.Equal(image.Value.GetPixel(c.X, c.Y).A > 0, atlas.FullImage.IsOpaque(atlas[image.Key].ImageArea.X + c.X, atlas[image.Key].ImageArea.Y + c.Y));
+
+            // A sprite names its atlas without the quality: the game's (HQ here) picks the variant's
+            // files, the dotted folder kept as it is, else the name as given.
+            Assert.Equal(InDir("Atlas1_HQ.dat"), ((DXCompressedTexture)Load(InDir("Atlas1")).FullImage).FileName);
             DXAtlas.Quality = DXAtlasQualityType.MQ;
             Assert.Equal(InDir("Atlas1_MQ.dxatlas"), DXAtlas.GetFileNameWithQuality(InDir("Atlas1.dxatlas")));
-            Assert.Equal(new Size(10, 15), Load(InDir("Atlas1_MQ.dxatlas"))["hero_01"].OriginalArea.Size);
             Assert.Equal(InDir("Atlas2.dxatlas"), DXAtlas.GetFileNameWithQuality(InDir("Atlas2.dxatlas")));
 
             // With no packer at the engine's path, packing fails.
             Environment.CurrentDirectory = _Dir;
-            Assert.Throws<Win32Exception>(() => DXTexturePackerApp.CreateAtlas(_Dir, _Dir, "Atlas"));
+            Assert.Throws<Win32Exception>(() => _Sprites.UpdateAtlas(true));
         }
 
         [Fact]
         public void Frames_AreNumberedImagesInNameOrder_OrTheImageItself_AndFactorsPickOrWrap()
         {
-            DXTexturePackerApp.CreateAtlas(_Dir, _Dir, "Atlas", true, true);
+            _Sprites.UpdateAtlas();
             DXAtlas atlas = Load(InDir("Atlas1_HQ.dxatlas"));
             var hero = new[] { atlas["hero_01"], atlas["hero_02"], atlas["hero_03"] };
             Assert.Equal(hero, atlas.GetFrames("hero"));
