@@ -18,7 +18,7 @@ namespace CyvaNex
 		/// </summary>
 		public static Bitmap BMPCircleVerySoft => _BMPCircleVerySoft ?? (_BMPCircleVerySoft = Resources.MaskCircleVerySoft);
 		public static Bitmap BMPCircleSoft => _BMPCircleSoft ?? (_BMPCircleSoft = Resources.MaskCircleSoft);
-		public static Bitmap BMPCircleMedium => _BMPCircleMedium ?? (_BMPCircleMedium = Resources.MaskCircleMedium);
+		public static Bitmap BMPCircleMedium => _BMPCircleMedium ?? (_BMPCircleMedium = Resources.MaskCircleVeryMedium);
 		public static Bitmap BMPCircleHard => _BMPCircleHard ?? (_BMPCircleHard = Resources.MaskCircleHard);
 		
 		#endregion

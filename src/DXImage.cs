@@ -493,13 +493,13 @@ namespace CyvaNex
             }
         }
 
-        public void SetBitmap(Bitmap bmp)
+        public void SetBitmap(Bitmap bmp, bool reloaded = false)
         {
             // Images without a bitmap ignore this call.
             if (!HasBitmap) return;
             // A texture built from the old bitmap would be stale, so it is dropped and re-uploaded
-            // after the swap.
-            bool wasInGpu = InGPU;
+            // after the swap; a bitmap reloaded from the image's own source matches it and is kept.
+            bool wasInGpu = InGPU && !reloaded;
             if (wasInGpu)
             {
                 UnloadFromGPU();
@@ -558,7 +558,7 @@ namespace CyvaNex
 
             if (_Bitmap == null)
             {
-                SetBitmap(LoadBitmap());
+                LoadBitmap();
             }
             return _Bitmap;
         }
@@ -582,7 +582,7 @@ namespace CyvaNex
             }
             else
             {
-                SetBitmap(OnLoadBitmap());
+                SetBitmap(OnLoadBitmap(), true);
                 // The timestamp is set only on the non-forced path, after a fresh load.
                 LoadedInMemoryTime = DateTime.Now; // use this time to check if a bitmap was not loaded before / current version..
             }

@@ -118,7 +118,7 @@ namespace CyvaNex {
                     if (File.Exists(cryptedFileName)) {
                         return GetBitmapScaledWithGameQuality(GetBitmapFromFile(cryptedFileName));
                     }
-                    return DXImage.Empty.GetBitmap();
+                    return new Bitmap(DXImage.Empty.GetBitmap());
                 }
             }
             return GetBitmapScaledWithGameQuality(GetBitmapFromFile(FileName));
@@ -134,8 +134,7 @@ namespace CyvaNex {
 
         public override string UniqueName {
             get {
-                Path.GetFullPath(FileName);
-                return Path.GetFileNameWithoutExtension(FileName);
+                return Path.GetFullPath(FileName).Replace(Path.DirectorySeparatorChar, '_').Replace(':', '_');
             }
         }
         public override DateTime LastWriteTime {

@@ -152,7 +152,7 @@ namespace CyvaNex
 		{
 			// Clipped child has to be a different  rect that one obtained using mask's area X/Y.
 			// Because OnRender is called before than OnPreRender, and layout is updated in OnPreRender.
-			var ClippedChild = new RectangleF(item.X - _OContent.X, item.Y - _OContent.Y, item.Width, item.Height);
+			var ClippedChild = new RectangleF(item.X + _OContent.X, item.Y + _OContent.Y, item.Width, item.Height);
 			// True means no overlap with InnerArea, so the child can be skipped.
 			return !InnerArea.IntersectsWith(ClippedChild);
 		}

@@ -159,7 +159,7 @@ namespace CyvaNex
             oText.Height = size.Height;
            
             // Offsets are baselines, so the text object hangs above offsetY.
-            oText.Bottom = _Padding.Y + offsetY - oText.Height;
+            oText.Bottom = _Padding.Y + offsetY;
             oText.ColorHue = rt.ColorHue;
 
             if (rt.OnClick != null)
@@ -296,7 +296,7 @@ namespace CyvaNex
 
                        
                         currentWord = rt.Text.Substring(iStartWord, lastWordLength);
-                        AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, size);
+                        if (lastWordLength > 0) AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, ComputeTextSize(rt, currentWord));
 
                         currentLine++;
 
@@ -342,7 +342,7 @@ namespace CyvaNex
                         if (lastWordLength > 0)
                         {
                             currentWord = rt.Text.Substring(iStartWord, lastWordLength);
-                            AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, size);
+                            AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, ComputeTextSize(rt, currentWord));
                         }
 
                         iStartWord += lastWordLength;

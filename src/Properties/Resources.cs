@@ -12,7 +12,7 @@ namespace CyvaNex.Properties
 	{
 		internal static Bitmap MaskCircleVerySoft => MaskCircle(0f);
 		internal static Bitmap MaskCircleSoft => MaskCircle(0.3f);
-		internal static Bitmap MaskCircleMedium => MaskCircle(0.6f);
+		internal static Bitmap MaskCircleVeryMedium => MaskCircle(0.6f);
 		internal static Bitmap MaskCircleHard => MaskCircle(0.85f);
 
 		/// <summary>

@@ -145,8 +145,11 @@ namespace CyvaNex.Tests
             bmp.SetPixel(0, 0, Color.Red);
             bmp.SetPixel(1, 0, Color.FromArgb(0, 255, 0, 0));
             bmp.SetPixel(2, 0, Color.White);
-            var file = Path.Combine(_Dir, "img" + Guid.NewGuid().ToString("N") + ".png");
+            // Same-named files in two folders: each keeps its own mipmap cache.
+            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_Dir, "a")).FullName, "img.png");
             bmp.Save(file);
+            var otherFile = Path.Combine(Directory.CreateDirectory(Path.Combine(_Dir, "b")).FullName, "img.png");
+            new Bitmap(2, 2).Save(otherFile);
 
             var image = DXImage.FromFile(file);
             Assert.Equal(new Size(8, 4), image.Size);
@@ -160,16 +163,40 @@ namespace CyvaNex.Tests
             Assert.False(mask.IsOpaque(0, 0));
             Assert.True(mask.IsOpaque(2, 0));
 
-            var cache = Path.Combine(DXImage.MipMapsFolder, image.UniqueName);
+            var other = DXImage.FromFile(otherFile);
+            var caches = new[] { image, other }.Select(i => Path.Combine(DXImage.MipMapsFolder, i.UniqueName));
             try
             {
                 // The second call reads the cached chain.
                 for (int n = 0; n < 2; n++)
                     Assert.Equal(new[] { new Size(8, 4), new Size(4, 2), new Size(2, 1), new Size(1, 1) }, image.GetMipmaps().Select(b => b.Size));
+                Assert.Equal(new[] { new Size(2, 2), new Size(1, 1) }, other.GetMipmaps().Select(b => b.Size));
+
+                // In a game: a drawn image keeps giving its bitmap, and a missing file draws as a
+                // copy of DXImage.Empty, which later frames still draw.
+                Color pixel = Color.Empty;
+                Bitmap level0 = null;
+                DXObject root = null;
+                var game = GuiJobTests.Run(g =>
+                {
+                    root = g.Root;
+                    root.AddObject(new DXObject { Image = image, Area = new RectangleF(0, 0, 8, 4) });
+                    root.AddObject(new DXObject { Image = DXImage.FromFile(Path.Combine(_Dir, "missing.png")), Area = new RectangleF(0, 10, 8, 4) });
+                }, GuiJobTests.Wait, p =>
+                {
+                    pixel = image.GetPixel(0, 0);
+                    level0 = image.GetMipmaps()[0];
+                    root.AddObject(new DXObject { Image = DXImage.Empty, Area = new RectangleF(0, 20, 8, 4), Z = 1 });
+                    root.AddObject(new DXObject { Image = DXImage.FromColor(Color.Lime), Area = new RectangleF(100, 100, 8, 4), Z = 2 });
+                });
+                Assert.Equal(Color.Red.ToArgb(), pixel.ToArgb());
+                Assert.Equal(new Size(8, 4), level0.Size);
+                Assert.Equal(Color.Lime.ToArgb(), game.CaptureScreen().GetPixel(102, 102).ToArgb());
             }
             finally
             {
-                File.Delete(cache);
+                foreach (var cache in caches)
+                    File.Delete(cache);
             }
 
             var color = DXImage.FromColor(Color.Blue);
@@ -224,6 +251,21 @@ namespace CyvaNex.Tests
             // A narrow width wraps the words into more lines.
             text.Text = "Hello world again";
             Assert.True(text.ComputeHeight(40) > text.ComputeHeight(1000));
+
+            // Rich text in a game: runs of two sizes share the first line's baseline, each wrapped
+            // piece is sized by its own text, and a run whose first word doesn't fit starts a line
+            // without leaving an empty piece.
+            var rich = new DXRichTextObject("RICH", null, 200) { LineHeight = 30 };
+            var big = new DXTextRenderer { ColorText = Color.Red, Font = new Font(FontFamily.GenericSansSerif, 20) };
+            rich.AddText(big, "Big ");
+            var small = new DXTextRenderer { ColorText = Color.Lime };
+            rich.AddText(small, "small words wrap here and there again ");
+            rich.AddText(big, "Overflowing");
+            rich.AddText(small, "ab cdefghijklmnop");
+            GuiJobTests.Run(g => g.Root.AddObject(rich), GuiJobTests.Wait);
+            var pieces = rich.Children.Cast<DXTextObject>().ToList();
+            Assert.Equal(new[] { 30f, 30f, 60f, 90f, 90f, 120f }, pieces.Select(t => t.Bottom).OrderBy(b => b));
+            Assert.All(pieces, t => Assert.Equal(t.TextRenderer.ComputeSize(t.Text).Width + 1, t.Width, 2));
         }
 
         // Job 11

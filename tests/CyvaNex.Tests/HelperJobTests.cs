@@ -246,8 +246,10 @@ namespace CyvaNex.Tests
             Assert.Equal(new PointF(0, 300), list.MaskLocation);
             list.MaskLocation = new PointF(0, 300);
             Assert.Equal(2, changes);
-            Assert.True(list.ClipObject(items[3]));
-            Assert.False(list.ClipObject(items[0]));
+            // Drawn in a game, the content moves up by 300: the last row is in view, the first out.
+            GuiJobTests.Run(g => g.Root.AddObject(list), GuiJobTests.Wait);
+            Assert.False(list.ClipObject(items[3]));
+            Assert.True(list.ClipObject(items[0]));
             list.RemoveAllChildren();
             Assert.Equal(0, list.ScrollRange);
         }
