@@ -1616,8 +1616,8 @@ namespace CyvaNex
             var ilf = InputStateLastFrame;
 
             var mi = ilf.Mouse;
-            var i_mouseIn = ScreenParameters.RenderArea.Contains(i.Mouse.Position);
-            var i_mouseInOld = ScreenParameters.RenderArea.Contains(ilf.Mouse.Position);
+            var i_mouseIn = ScreenParameters.ViewArea.Contains(i.Mouse.Position);
+            var i_mouseInOld = ScreenParameters.ViewArea.Contains(ilf.Mouse.Position);
             if (i_mouseInOld == true && i_mouseIn == false) ProcessMouseLeave();
             if (i_mouseInOld == false && i_mouseIn == true) ProcessMouseEnter();
 
@@ -1906,7 +1906,7 @@ namespace CyvaNex
                         ProcessMouseDoubleClick(position);
                         o.OnMouseDoubleClick();
                     }
-                    _PreviousClickTime = 0;
+                    t = 0;
                 }
             }
             _LastMouseDownPosition = position;
@@ -2324,14 +2324,13 @@ namespace CyvaNex
             if (UseObjectCursors)
                 DXHelper_Cursor.Hide();
 
-            if (cursor != null)
             {
                 if(UseObjectCursors)
                 {
                     if (cursor != null && (cursor is DXObjectCursor) == false)
                         throw new Exception("If UseObjectCursors == true then the Cursors must be DXObjectCursor");
 
-                    var id = (cursor as DXObjectCursor).ID;
+                    var id = (cursor as DXObjectCursor)?.ID;
                     var ic = DXObjectCursor.CurrentCursor;
                     if (!this.CursorLocked || force)
                     {
@@ -2365,13 +2364,13 @@ namespace CyvaNex
                             _Cursor = cursor;
                         }
 
+                        if (DXHelper_Environment.IsLinux && !DXHelper_Cursor.IsVisible)
+                            _Cursor = DXHelper_Cursor.InvisibleCursor;
                         var cm = DXPlatform.Current.GetCursorManager();
 
                         cm.SetNativeCursor(_Cursor);
                     }
                 }
-                if (DXHelper_Environment.IsLinux && !DXHelper_Cursor.IsVisible)
-                    _Cursor = DXHelper_Cursor.InvisibleCursor;
             }
         }
         public bool UseObjectCursors;

@@ -5,8 +5,8 @@ using System.Linq;
 namespace CyvaNex
 {
 	/// <summary>
-	/// Platform layer loaded by reflection; Current goes through DXGame.Current, so it needs an
-	/// active game.
+	/// Platform layer loaded by reflection; Current is the platform of DXGame.Current, null while
+	/// there is no game.
 	/// </summary>
 	public abstract class DXPlatform
 	{
@@ -21,7 +21,7 @@ namespace CyvaNex
 		{
 			get
 			{
-				return DXGame.Current.Platform;
+				return DXGame.Current?.Platform;
 			}
 		}
 

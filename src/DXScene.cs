@@ -805,7 +805,7 @@ namespace CyvaNex
 
 		public static Bitmap RenderObjectToBitmap(DXObject o, int maxDimension)
 		{
-			return RenderObjectToBitmap(o, maxDimension, o.Area);
+			return RenderObjectToBitmap(o, maxDimension, o.InnerArea);
 		}
 
 		public static Bitmap RenderObjectToBitmap(DXObject o, int maxDimension, RectangleF cameraArea)
@@ -818,7 +818,7 @@ namespace CyvaNex
 
         public static DXImageNativeTexture RenderObjectToImage(DXObject o, int maxDimension)
         {
-            return RenderObjectToImage(o, maxDimension, o.Area);
+            return RenderObjectToImage(o, maxDimension, o.InnerArea);
         }
 
         public static DXImageNativeTexture RenderObjectToImage(DXObject o, int maxDimension, RectangleF cameraArea)
@@ -866,6 +866,7 @@ namespace CyvaNex
             // unset draw positions.
             scene.RenderScene();
             scene.RenderScene();
+            _Current = DXGame.Current.Scene;
             DXGame.Current.ClearEntities();
             o.RemoveFromScene();
             if (parent != null)

@@ -68,7 +68,7 @@ namespace CyvaNex
 			_Graphics.PixelOffsetMode = PixelOffsetMode.Half;
 			_Graphics.Clear(backColor);
 			if (target == null)
-				_Graphics.TranslateTransform(renderArea.X, renderArea.Y);
+				_Graphics.TranslateTransform(DXScreenParameters.Current.RenderOffset.X, DXScreenParameters.Current.RenderOffset.Y);
 			else if (!renderArea.IsEmpty)
 				_Graphics.ScaleTransform(size.Width / (float)renderArea.Width, size.Height / (float)renderArea.Height);
 			_ScissorOffset = renderArea.Location;

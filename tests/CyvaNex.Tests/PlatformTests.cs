@@ -32,6 +32,9 @@ namespace CyvaNex.Tests
             protected override void OnShow() => Log.Add("show");
             protected override bool OnKeyDown(DXKeys key) { Log.Add("key " + key); return true; }
             protected override bool OnInputChar(char c) { Log.Add("char " + c); return true; }
+            protected override bool OnMouseDoubleClick() { Log.Add("double"); return true; }
+            protected override void OnMouseEnter() => Log.Add("enter");
+            protected override void OnMouseLeave() => Log.Add("leave");
             protected override void OnStartFrame() { }
             protected override void OnFinishFrame() { }
         }
@@ -95,34 +98,44 @@ namespace CyvaNex.Tests
         [Fact]
         public void Input_ScriptedClickKeyAndCharReachTheObjectAndTheGame()
         {
-            var game = Run(6, beforeFrame: (p, g, n) =>
+            var game = Run(12, beforeFrame: (p, g, n) =>
             {
                 if (n == 0) p.MousePosition = new Point(50, 30);
                 if (n == 1) p.Buttons.Add(DXMouseState.TButton.Left);
                 if (n == 2) p.Buttons.Clear();
                 if (n == 3) { p.Keys.Add(DXKeys.A); p.Chars.Enqueue('a'); }
                 if (n == 4) p.Keys.Clear();
+                if (n == 5) Thread.Sleep(600); // past the double-click time, then a triple click: one double click
+                if (n >= 5 && n <= 10) { if (n % 2 == 1) p.Buttons.Add(DXMouseState.TButton.Left); else p.Buttons.Clear(); }
             });
 
-            Assert.Equal(new[] { "load", "show", "down RED", "up RED", "key A", "char a" }, game.Log);
+            Assert.Equal(new[] { "load", "show", "down RED", "up RED", "key A", "char a",
+                "down RED", "up RED", "double", "down RED", "up RED", "down RED", "up RED" }, game.Log);
         }
 
         [Fact]
         public void Cursors_NativeCursorOfTheObjectUnderTheMouse_ObjectCursorFollowsTheMouseMinusItsHotSpot()
         {
-            Cursor native = null;
-            Run(3, g => g.Red.Cursor = DXDefaultCursors.Hand, (p, g, n) =>
+            var native = new List<Cursor>();
+            var game = Run(8, g => { g.Red.Cursor = DXDefaultCursors.Hand; g.Blue.MouseClickInteractionEnabled = true; }, (p, g, n) =>
             {
-                p.MousePosition = new Point(50, 30);
-                native = p.View.Cursor;
+                native.Add(p.View.Cursor);
+                p.MousePosition = n < 3 || n > 4 ? new Point(50, 30) : new Point(130, 60); // RED, then BLUE (no cursor), then RED hidden
+                if (n == 5) g.CursorVisible = false;
             });
-            Assert.Equal(Cursors.Hand, native);
+            game.CursorVisible = true;
+            Assert.Equal(Cursors.Hand, native[3]);
+            Assert.Equal(Cursors.Default, native[5]);
+            Assert.Same(DXHelper_Cursor.InvisibleCursor, native[7]);
 
             var cursor = new DXObjectCursor("ARROW", new Bitmap(8, 8), new Size(8, 8), new Point(4, 2));
+            var hand = new DXObjectCursor("HAND", new Bitmap(8, 8), new Size(8, 8), Point.Empty);
             try
             {
-                Run(3, g => { g.UseObjectCursors = true; g.DefaultSceneCursor = cursor; }, (p, g, n) => p.MousePosition = new Point(100, 50));
-                Assert.Equal(new PointF(96, 48), cursor.Location);
+                Run(5, g => { g.UseObjectCursors = true; g.DefaultSceneCursor = cursor; g.Red.Cursor = hand; g.Blue.MouseClickInteractionEnabled = true; },
+                    (p, g, n) => p.MousePosition = n < 2 ? new Point(50, 30) : new Point(130, 60));
+                Assert.Same(cursor, DXObjectCursor.CurrentCursor);
+                Assert.Equal(new PointF(126, 58), cursor.Location);
             }
             finally
             {
@@ -133,13 +146,20 @@ namespace CyvaNex.Tests
         [Fact]
         public void ScreenParameters_RenderAreaFitsTheAspectRatio_AndAChangeResizesTheWindow()
         {
+            var previous = DXGame.Current;
+            DXGame.Current = null; // full-screen parameters made before any game exists
+            var fullScreen = new DXScreenParameters_FullScreen(16 / 9f);
+            DXGame.Current = previous;
+            Assert.Equal(Size.Empty, fullScreen.Size);
+
             Rectangle renderArea = Rectangle.Empty;
             Point offset = Point.Empty, mouse = Point.Empty;
             Bitmap frame = null;
-            var game = Run(6, g => g.Red.Area = new RectangleF(0, 0, 10, 10), (p, g, n) =>
+            var xs = new[] { 100, 30, 100, 380, 100 }; // window x: in the view, left of it, in, right of it, in
+            var game = Run(8, g => g.Red.Area = new RectangleF(0, 0, 10, 10), (p, g, n) =>
             {
-                p.MousePosition = new Point(100, 100);
-                if (n != 2) return;
+                p.MousePosition = new Point(xs[Math.Min(n, 4)], 100);
+                if (n != 5) return;
                 renderArea = g.ScreenParameters.RenderArea;
                 offset = g.ScreenParameters.RenderOffset;
                 mouse = g.InputState.Mouse.Position;
@@ -150,7 +170,9 @@ namespace CyvaNex.Tests
             Assert.Equal(new Size(267, 200), renderArea.Size);
             Assert.Equal(new Point(66, 0), offset);
             Assert.Equal(new Point(34, 100), mouse);
-            Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 70, 5).ToArgb());
+            Assert.Equal(new[] { "load", "show", "leave", "enter", "leave", "enter" }, game.Log);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 66, 5).ToArgb()); // drawn at the offset the mouse is mapped by
+            Assert.Equal(Color.Black.ToArgb(), Pixel(frame, 76, 5).ToArgb());
             Assert.Equal(new Size(300, 300), game.Platform.GetWindowClientArea().Size);
             Assert.Equal(new Size(300, 300), game.CaptureScreen().Size);
         }
@@ -211,14 +233,20 @@ namespace CyvaNex.Tests
         [Fact]
         public void RenderObjectToBitmap_AndCaptureScreen_GiveThePixels()
         {
-            Bitmap rendered = null;
+            Bitmap rendered = null, image = null;
+            DXScene current = null;
             var game = Run(2, beforeFrame: (p, g, n) =>
             {
                 if (n != 1) return;
-                var o = new DXObject("O", DXImage.FromColor(Color.Red)) { Area = new RectangleF(0, 0, 200, 100) };
+                var o = new DXObject("O", DXImage.FromColor(Color.Red)) { Area = new RectangleF(300, 500, 200, 100) }; // not at the origin
                 o.AddObject(new DXObject("RIGHT", DXImage.FromColor(Color.Blue)) { Area = new RectangleF(100, 0, 100, 100) });
                 rendered = DXScene.RenderObjectToBitmap(o, 256);
+                image = p.Renderer.BitmapFromTexture(DXScene.RenderObjectToImage(o, 256));
+                current = DXScene.Current;
             });
+
+            Assert.Same(game.Scene, current);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(image, 60, 64).ToArgb());
 
             Assert.Equal(new Size(256, 128), rendered.Size);
             Assert.Equal(Color.Red.ToArgb(), Pixel(rendered, 60, 64).ToArgb());
