@@ -264,8 +264,8 @@ namespace CyvaNex
 
         internal void Load()
         {
-            LoadPhysics();
             StartScene((DXObject)null);
+            LoadPhysics();
             if (_OAccesibility == null)
                 _OAccesibility = new DXObject("ACCESIBILITY", DXImage.FromColor(Color.BlueViolet));
             OnLoad();
