@@ -1729,7 +1729,15 @@ namespace CyvaNex {
 
         public bool CollidesWith(DXEntity o, PointF? position = null) {
             if (this == o) return false;
-            throw new NotImplementedException();
+            // A given position is taken as this entity's centre.
+            PointF center = position ?? Position;
+            RectangleF area = DXHelper_Rectangle.FromCenter(center, _Size.Width, _Size.Height);
+            if (PhysicalShape == DXPhysicalShape.Circle && o.PhysicalShape == DXPhysicalShape.Circle) {
+                float r = (_Size.Width + o._Size.Width) * 0.5f;
+                return DXHelper_Point.Distance2(center, o.Position) < r * r;
+            } else if (PhysicalShape == DXPhysicalShape.Circle && o.PhysicalShape == DXPhysicalShape.Rectangle) return DXHelper_Circle.IntersectWithRectangle(area, o.Area);
+            else if (PhysicalShape == DXPhysicalShape.Rectangle && o.PhysicalShape == DXPhysicalShape.Circle) return DXHelper_Circle.IntersectWithRectangle(o.Area, area);
+            else return area.IntersectsWith(o.Area);
         }
 
         public float DistanceExternalTo(DXEntity o) {
@@ -1762,14 +1770,14 @@ namespace CyvaNex {
                 // by the sum of their radii.
                 float nRange = range - (_Size.Width - entity._Size.Width) * 0.5f; // se ajusta el rango de acuerdo a tama os
                 return DXHelper_Point.Distance2(Position, entity.Position) <= nRange * nRange;
-            } else throw new NotImplementedException();
+            } else return DistanceExternalTo(entity) <= range;
         }
 
         public bool IsNearTo(PointF point, float range) {
             if (PhysicalShape == DXPhysicalShape.Circle) {
                 float nRange = range - (_Size.Width * 0.5f); // se ajusta el rango de acuerdo a tama os
                 return DXHelper_Point.Distance2(Position, point) <= nRange * nRange;
-            } else throw new NotImplementedException();
+            } else return DXHelper_Point.Distance(NearestPointTo(point), point) <= range;
         }
 
         public PointF NearestPointTo(PointF p) {

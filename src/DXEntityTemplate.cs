@@ -135,11 +135,10 @@ public sealed class DXEntityTemplate : ICloneable
 		}
 		set
 		{
+			// Keeps ClassName in step so the type can be rebuilt after deserialization.
+			if (value == null)  ClassName = null;
+			else  ClassName = value.Name;
 			_ClassType = value;
-			// Keeps ClassName in step so the type can be rebuilt after deserialization; note this
-			// also re-resolves _ClassType through the ClassName setter.
-			if (_ClassType == null)  ClassName = null;
-			else  ClassName = _ClassType.Name;
 		}
 	}
 	Type _ClassType;

@@ -228,8 +228,7 @@ namespace CyvaNex
 
             RenderAsControl = true;
             Init(platform, new DXScreenParameters_Window(new Rectangle(0, 0, 100, 100), (float?)null));
-            CreateFrameRateLabelObject();
-            this.Load();
+            Show();
             return platform.RunAsControl();
         }
 
@@ -276,7 +275,7 @@ namespace CyvaNex
         {
             DXLog.Write("Run - Start");
 
-            if (DXScreenParameters.Current is DXScreenParameters_Window)
+            if (DXScreenParameters.Current is DXScreenParameters_Window && !RenderAsControl)
             {
                 if (!DXPlatform.Current.SupportsRenderingAsWindow)
                     throw new NotSupportedException("The selected platform does not support rendering in child controls.");
@@ -1404,6 +1403,8 @@ namespace CyvaNex
         public void LoadPhysics()
         {
             _CancelPhysics = false;
+            if (!DXPhysicWorld.Initialized)
+                DXPhysicWorld.Init();
 
             double tickInterval = 2d;
             double nextTick = DXHelper_Environment.Ticks + tickInterval;

@@ -459,7 +459,7 @@ namespace CyvaNex
             {
                 lock (DXGame.SyncDrawing)
                 {
-                    var renderer = DXPlatform.Current.GetRenderer();
+                    var renderer = DXPlatform.Current?.GetRenderer();
                     if (renderer != null)
                         renderer.UnloadImage(GPUTexture);
                     GPUTexture = null;

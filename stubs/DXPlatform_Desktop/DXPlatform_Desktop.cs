@@ -141,7 +141,7 @@ namespace CyvaNex
 		}
 
 		/// <summary>
-		/// The game already ran Init and Load; a timer on the message loop of the host renders
+		/// The game already ran Init and Show; a timer on the message loop of the host renders
 		/// each frame into the returned control.
 		/// </summary>
 		public override IntPtr RunAsControl()

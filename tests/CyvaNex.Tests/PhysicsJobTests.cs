@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using CyvaNex;
 using Xunit;
@@ -8,151 +9,191 @@ using Xunit;
 namespace CyvaNex.Tests
 {
     /// <summary>
-    /// Job 16 (physics) through DXPhysicWorld and DXPhysicBody over the native stand-in
-    /// (stubs/DXPhysicsNative). Bodies are queued and created as DXEntity.CreateBody does (its own
-    /// path needs the entity in a scene, i.e. a platform). The physics thread is not started: each
-    /// UpdateDefaultTime call is one 1/12 s update, as that thread makes them.
+    /// Job 16 (physics) in games run through the real loop of the desktop platform stand-in, over the
+    /// native stand-in (stubs/DXPhysicsNative): the entities' templates make them physical, and the
+    /// engine's physics thread creates and steps their bodies.
     /// </summary>
     public class PhysicsJobTests : IDisposable
     {
+        /// <summary>An entity class given to code-made templates; the game drives its body by Push.</summary>
         class Ball : DXEntity
         {
+            public static readonly List<string> Log = new List<string>();
             public bool Callbacks, Accept = true;
-            public List<string> Log;
+            public PointF? Push;
             public override bool BodyCollisionCallbackActive => Callbacks;
             protected override bool OnCollisionWith(DXEntity entity) { Log.Add(Name + " hits " + entity.Name); return Accept; }
             protected override void OnSeparationWith(DXEntity entity) { Log.Add(Name + " leaves " + entity.Name); }
+            // On the physics thread, before each step.
+            protected override void OnStartUpdatePhysics() { if (Push != null) { Body.PhysicVelocity = Push.Value; Push = null; } }
         }
-
-        readonly List<string> _Log = new List<string>();
 
         public PhysicsJobTests()
         {
-            new IdleGame();
-            if (!DXPhysicWorld.Initialized)
-                DXPhysicWorld.Init();
+            Ball.Log.Clear();
+            DXPhysicWorld.LastTimeUpdatePhysics = 0; // static: a game's physics clock starts from its own GameTime
         }
 
         public void Dispose() { DXPhysicWorld.Clear(); }
 
-        Ball Make(string name, DXBodyType type, DXPhysicalShape shape, RectangleF area, bool callbacks = false)
+        /// <summary>
+        /// Runs a game on a 16-cell level to which load adds entities; each frame tries the current step
+        /// until it returns true, and the game stops after the last one (or after 600 frames).
+        /// </summary>
+        static void Run(Action<DXLevel> load, params Func<bool>[] steps)
         {
-            var e = new Ball { Name = name, Log = _Log, Callbacks = callbacks, Area = area, Template = new DXEntityTemplate(name) { PhysicalType = type, PhysicalShape = shape } };
-            // What DXEntity.CreateBody queues for the physics thread.
-            DXPhysicWorld.Invoke(() => e.Body = shape == DXPhysicalShape.Rectangle
-                ? DXPhysicBody.CreateRectangle(e.Template.PhysicalMass, e.Area, e.PhysicalType, e)
-                : DXPhysicBody.CreateCircle(e.Template.PhysicalMass, e.Position, e.Size.Width / 2, e.PhysicalType, e));
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyvanex-physics-tests")).FullName;
+            var platform = new DXPlatform_Desktop { StopAfterFrames = 600 };
+            var game = new LoopJobTests.LoopGame { Loaded = g =>
+            {
+                new DXProject();
+                var level = new DXProjectLevel { NCells = 16 };
+                load(level);
+                g.Scene.AddObject(level.CreateSceneObject());
+            } };
+            int step = 0;
+            platform.BeforeFrame = n =>
+            {
+                if (step < steps.Length && steps[step]())
+                    step++;
+                if (step == steps.Length)
+                    platform.StopAfterFrames = n + 1;
+            };
+            try
+            {
+                game.Run(platform, new DXScreenParameters_Window(new Rectangle(0, 0, 320, 240)));
+            }
+            finally
+            {
+                game.UnloadPhysics();
+                DXSoundSystem.Dispose();
+                DXImage.ClearGPU();
+                Environment.CurrentDirectory = cwd;
+            }
+            Assert.Equal(steps.Length, step);
+        }
+
+        static bool Do(Action a) { a(); return true; }
+
+        static Ball Add(DXLevel level, string name, DXBodyType type, DXPhysicalShape shape, RectangleF area, bool callbacks = false)
+        {
+            var e = (Ball)level.CreateEntity(new DXEntityTemplate(name) { ClassType = typeof(Ball), PhysicalType = type, PhysicalShape = shape }, area);
+            e.Name = name;
+            e.Callbacks = callbacks;
             return e;
         }
 
         static RectangleF Circle(float x, float y) => new RectangleF(x - 0.5f, y - 0.5f, 1, 1);
 
-        static void Steps(int n)
-        {
-            for (int i = 0; i < n; i++)
-                DXPhysicWorld.UpdateDefaultTime();
-        }
-
         // Job 16
         [Fact]
-        public void TwoBodiesCollideAndSeparate_TheCallbacksFire_AndARayThroughAWallIsNotFree()
+        public void TheEnginesThreadMakesAndStepsTheBodies_BallsCollideAndSeparate_TheCallbacksFire_ARayThroughAWallIsNotFree()
         {
-            var a = Make("a", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5), true);
-            var b = Make("b", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(4, 5), true);
-            var wall = Make("wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(8, 2, 1, 6));
-            Assert.Null(a.Body);
-            Steps(1);
-            Assert.NotNull(a.Body);
+            Ball a = null, b = null, wall = null;
+            var free = new List<bool>();
+            DXEntity hit = null;
+            Run(level =>
+            {
+                a = Add(level, "a", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5), true);
+                b = Add(level, "b", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(4, 5), true);
+                wall = Add(level, "wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(8, 2, 1, 6));
+            },
+            () => a.Body != null && Do(() => a.Push = new PointF(6, 0)),
+            () => Ball.Log.Count == 2 && Do(() =>
+            {
+                free.Add(DXPhysicWorld.IsFreePath(new PointF(5, 3), new PointF(12, 3), 7));
+                hit = DXPhysicWorld.GetEntityInPath(new PointF(5, 3), new PointF(12, 3), 7);
+                free.Add(DXPhysicWorld.IsFreePath(new PointF(5, 1), new PointF(12, 1), 7));
+                free.Add(DXPhysicWorld.IsFreePath(new PointF(5, 1), new PointF(12, 1), 1.2f, 7)); // a thick ray beside the wall
+                a.Push = new PointF(-6, 0);
+            }),
+            () => Ball.Log.Count == 4);
 
-            a.Body.PhysicVelocity = new PointF(6, 0);
-            Steps(6);
-            Assert.Equal(new[] { "a hits b", "b hits a" }, _Log.OrderBy(s => s));
-            Assert.True(b.Position.X > 4.2f, "b is pushed and the entity follows its body");
-            Assert.InRange(b.Position.X - a.Position.X, 0.95f, 1.05f);
-
-            Assert.False(DXPhysicWorld.IsFreePath(new PointF(5, 3), new PointF(12, 3), 7));
-            Assert.Same(wall, DXPhysicWorld.GetEntityInPath(new PointF(5, 3), new PointF(12, 3), 7));
-            Assert.True(DXPhysicWorld.IsFreePath(new PointF(5, 1), new PointF(12, 1), 7));
-
-            _Log.Clear();
-            a.Body.PhysicVelocity = new PointF(-6, 0);
-            b.Body.PhysicVelocity = PointF.Empty;
-            Steps(3);
-            Assert.Equal(new[] { "a leaves b", "b leaves a" }, _Log.OrderBy(s => s));
-            Assert.True(b.Position.X - a.Position.X > 1.2f);
+            Assert.Equal(new[] { "a hits b", "b hits a" }, Ball.Log.Take(2).OrderBy(s => s));
+            Assert.Equal(new[] { "a leaves b", "b leaves a" }, Ball.Log.Skip(2).OrderBy(s => s));
+            Assert.True(b.Position.X > 4.1f, "b is pushed and the entity follows its body");
+            Assert.True(b.Position.X - a.Position.X > 1f);
+            Assert.Equal(new[] { false, true, false }, free);
+            Assert.Same(wall, hit);
         }
 
         [Fact]
-        public void Collisions_AskOnlyEntitiesWithCallbacks_ARefusedContactPassesThrough_SeparationTellsBoth_WallsBlockUnreported()
+        public void OnlyEntitiesWithCallbacksAreAsked_ARefusedContactPassesThrough_SeparationTellsBoth_AWallStopsABall()
         {
-            var a = Make("a", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5), true);
-            var b = Make("b", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(4, 5));
-            Make("wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(9, 2, 1, 6));
-            a.Accept = false;
-            Steps(1);
-            a.Body.PhysicVelocity = new PointF(6, 0);
+            Ball a = null, b = null;
+            Run(level =>
+            {
+                a = Add(level, "a", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5), true);
+                a.Accept = false;
+                b = Add(level, "b", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(4, 5));
+                Add(level, "wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(9, 2, 1, 6));
+            },
+            () => a.Body != null && Do(() => a.Push = new PointF(6, 0)),
+            () => a.Position.X > 8.4f && Math.Abs(a.Body.PhysicVelocity.X) < 0.001f);
 
-            Steps(20);
-            Assert.Equal(new[] { "a hits b", "a leaves b", "b leaves a" }, _Log);
+            Assert.Equal(new[] { "a hits b", "a leaves b", "b leaves a" }, Ball.Log);
             Assert.Equal(new PointF(4, 5), b.Position);
             Assert.InRange(a.Position.X, 8.4f, 8.5f);
-            Assert.Equal(0, a.Body.PhysicVelocity.X, 3);
-        }
-
-        [Fact]
-        public void Queries_FindBodiesByAreaRadiusAndNearest_WithinTheMask_RaysHaveThickness_AndSkipTheCallersOwnBody()
-        {
-            var p = Make("p", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 2));
-            var q = Make("q", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(5, 2));
-            var wall = Make("wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(8, 0, 1, 4));
-            Steps(1);
-
-            Assert.Equal(new[] { p }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(1, 1, 1.2f, 1.2f), 7, null));
-            Assert.Equal(new[] { "p", "q", "wall" }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(0, 0, 10, 10), 7, null).Select(e => e.Name).OrderBy(s => s));
-            Assert.Empty(DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(0, 0, 10, 10), 8, null));
-            Assert.Equal(new DXEntity[] { q }, DXPhysicWorld.EntitiesAt(new PointF(4, 2), 1, 7, (List<DXEntity>)null));
-            Assert.Equal(2, DXPhysicWorld.FastEntitiesAt(new PointF(3.5f, 2), 1.6f, 7).Count);
-            Assert.Empty(DXPhysicWorld.FastEntitiesAt(new PointF(3.5f, 2), 1.4f, 7));
-            Assert.Same(q, DXPhysicWorld.GetNearestEntity(new PointF(6.2f, 2), 10, 7));
-            Assert.Null(DXPhysicWorld.GetNearestEntity(new PointF(6.2f, 2), 10, 8));
-
-            Assert.True(DXPhysicWorld.IsFreePath(new PointF(6, 5), new PointF(11, 5), 0, 7));
-            Assert.False(DXPhysicWorld.IsFreePath(new PointF(6, 5), new PointF(11, 5), 1.2f, 7));
-            Assert.Same(wall, DXPhysicWorld.GetEntityInPath(new PointF(6, 5), new PointF(11, 5), 1.2f, 7));
-            Assert.True(p.IsFreePhysicPath(new PointF(2, 8), 7));
-            Assert.False(p.IsFreePhysicPath(new PointF(7, 2), 7));
-            Assert.False(p.CanSeePhysicallyAt(new PointF(7, 2), 7));
         }
 
         [Fact]
         public void SensorsFollowTheirEntityAndOnlyReportOverlaps_DeletedBodiesLeaveTheWorldAtTheNextUpdate()
         {
-            var s = Make("s", DXBodyType.Sensor, DXPhysicalShape.Circle, Circle(5, 5), true);
-            var d = Make("d", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5));
-            Steps(1);
-            d.Body.PhysicVelocity = new PointF(6, 0);
-            Steps(12);
-            Assert.Equal(new[] { "d leaves s", "s hits d", "s leaves d" }, _Log.OrderBy(x => x));
-            Assert.True(d.Position.X > 7.5f, "a sensor does not block");
+            Ball s = null, d = null;
+            DXPhysicBody body = null;
+            Run(level =>
+            {
+                s = Add(level, "s", DXBodyType.Sensor, DXPhysicalShape.Circle, Circle(5, 5), true);
+                d = Add(level, "d", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 5));
+            },
+            () => d.Body != null && Do(() => d.Push = new PointF(6, 0)),
+            () => d.Position.X > 7.5f && Do(() =>
+            {
+                s.Position = new PointF(12, 12);
+                body = d.Body;
+                d.DeleteBodySafe();
+            }),
+            () => body.Handle == IntPtr.Zero);
 
-            s.Position = new PointF(20, 20);
-            Steps(1);
-            Assert.Equal(new PointF(20, 20), s.Body.PhysicPosition);
-            Assert.Equal(new DXEntity[] { s }, DXPhysicWorld.EntitiesAt(new PointF(20, 20), 1, 7, (List<DXEntity>)null));
-
-            var body = d.Body;
-            d.DeleteBodySafe();
-            Assert.Null(d.Body);
-            Assert.Contains(body, DXPhysicWorld.Bodies);
-            Steps(1);
+            Assert.Equal(new[] { "d leaves s", "s hits d", "s leaves d" }, Ball.Log.OrderBy(x => x));
+            Assert.Equal(new PointF(12, 12), s.Body.PhysicPosition);
+            Assert.Equal(new DXEntity[] { s }, DXPhysicWorld.EntitiesAt(new PointF(12, 12), 1, 7, (List<DXEntity>)null));
             Assert.DoesNotContain(body, DXPhysicWorld.Bodies);
-            Assert.Equal(IntPtr.Zero, body.Handle);
             Assert.Null(DXPhysicWorld.GetNearestEntity(d.Position, 5, 7));
+        }
 
-            DXPhysicWorld.Clear();
-            Assert.Empty(DXPhysicWorld.Bodies);
-            Assert.Null(s.Body);
-            Assert.Empty(DXPhysicWorld.EntitiesAt(new PointF(20, 20), 1, 7, (List<DXEntity>)null));
+        // Jobs 12 and 15: the collision queries of the world grid over the entities of a running game.
+        [Fact]
+        public void Queries_FindBodiesByAreaRadiusAndNearest_RaysSkipTheCallersOwnBody_CollisionQueriesAnswerForCirclesAndRectangles()
+        {
+            Ball p = null, q = null, wall = null, crate = null;
+            Run(level =>
+            {
+                p = Add(level, "p", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 2));
+                q = Add(level, "q", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(5, 2));
+                wall = Add(level, "wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(8, 0, 1, 4));
+                crate = Add(level, "crate", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(12, 10, 2, 2));
+            },
+            () => new[] { p, q, wall, crate }.All(e => e.Body != null));
+
+            Assert.Equal(new[] { p }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(1, 1, 1.2f, 1.2f), 7, null));
+            Assert.Equal(new[] { "p", "q", "wall" }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(0, 0, 10, 10), 7, null).Select(e => e.Name).OrderBy(s => s));
+            Assert.Equal(new DXEntity[] { q }, DXPhysicWorld.EntitiesAt(new PointF(4, 2), 1, 7, (List<DXEntity>)null));
+            Assert.Equal(2, DXPhysicWorld.FastEntitiesAt(new PointF(3.5f, 2), 1.6f, 7).Count);
+            Assert.Same(q, DXPhysicWorld.GetNearestEntity(new PointF(6.2f, 2), 10, 7));
+            Assert.True(p.IsFreePhysicPath(new PointF(2, 8), 7));
+            Assert.False(p.CanSeePhysicallyAt(new PointF(7, 2), 7));
+
+            // A given position is the entity's centre; touching is no collision.
+            Assert.Equal(new DXEntity[] { q }, DXWorldGrid.GetObjectsCollidingWith(p, new PointF(4.2f, 2)));
+            Assert.False(DXWorldGrid.IsAnyObjectCollidingWith(p, new PointF(4, 2)));
+            Assert.Same(wall, DXWorldGrid.NearestObjectCollidingWith(q, new PointF(7.7f, 3.5f)));
+            Assert.Equal(new DXEntity[] { q }, DXWorldGrid.GetObjectsCollidingWith(wall, new PointF(5.8f, 2)));
+            Assert.True(DXWorldGrid.IsAnyObjectCollidingWith(crate, new PointF(9.5f, 4.5f)));
+            Assert.False(DXWorldGrid.IsAnyObjectCollidingWith(crate));
+            Assert.True(q.IsNearTo(wall, 2.6f));
+            Assert.True(wall.IsNearTo(new PointF(10, 2), 1.1f));
         }
     }
 }

@@ -43,7 +43,8 @@ namespace CyvaNex.Tests
         {
             var cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Directory.CreateDirectory(TempDir).FullName;
-            var platform = new DXPlatform_Desktop { StopAfterFrames = frames };
+            var platform = (DXPlatform_Desktop)DXPlatform.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DXPlatform_Desktop.dll"));
+            platform.StopAfterFrames = frames;
             var game = new TestGame { Loaded = load };
             platform.BeforeFrame = n => beforeFrame?.Invoke(platform, game, n);
             try
@@ -175,12 +176,13 @@ namespace CyvaNex.Tests
         }
 
         [Fact]
-        public void RunAsControl_RendersIntoTheHostedControl()
+        public void RunAsControl_ShowsTheGame_RendersIntoTheHostedControl()
         {
             var cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Directory.CreateDirectory(TempDir).FullName;
             var platform = new DXPlatform_Desktop { StopAfterFrames = 5 };
             var game = new TestGame();
+            LoopJobTests.FrameCounter.Last = null;
             try
             {
                 var control = Control.FromHandle(game.RunAsControl(platform));
@@ -193,6 +195,8 @@ namespace CyvaNex.Tests
                         Application.DoEvents();
 
                     Assert.Equal(5, platform.FrameCount);
+                    Assert.Equal(new[] { "load", "show" }, game.Log);
+                    Assert.Equal(5, LoopJobTests.FrameCounter.Last.StartFrames);
                     var frame = game.CaptureScreen();
                     Assert.Equal(new Size(200, 100), frame.Size);
                     Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 50, 30).ToArgb());
