@@ -628,12 +628,12 @@ namespace CyvaNex
             Rectangle rect = new Rectangle(0, 0, sb.Area.Width, sb.Area.Height);
             for (int x = 0; x < NCells; x++)
             {
-                if (x < NCells - rect.Width)
+                if (x <= NCells - rect.Width)
                 {
                     rect.X = x;
                     for (int y = 0; y < NCells; y++)
                     {
-                        if (y < NCells - rect.Height)
+                        if (y <= NCells - rect.Height)
                         {
                             bool found = true;
                             rect.Y = y;

@@ -59,12 +59,10 @@ namespace CyvaNex
 		/// <returns></returns>
 		public static float RoundToMultipleOf(float n, int module)
 		{
-			// Float division here is not truncated, so the result is n+module or n itself rather
-			// than a multiple.
 			if ((n % module) >= (module / 2.0f))
-				return (n / module + 1) * module;
+				return ((int)(n / module) + 1) * module;
 			else
-				return n / module * module;
+				return (int)(n / module) * module;
 		}
 
 		/// <summary>

@@ -16,13 +16,12 @@ namespace CyvaNex
         /// lienzo especificado</param>
         public static void ProcessCells(Rectangle rect, int nCells, Action<int, int> action)
         {
-            // Each edge is clamped to 0..nCells-1 and the loops stop before right and bottom, so
-            // cells in the last row or column (index nCells-1) are never visited, even when the
-            // rectangle covers them.
+            // The exclusive right and bottom edges are clamped to nCells, so the loops stop at the
+            // last row or column (index nCells-1).
             int left = DXMath.Limit(0, rect.X, nCells - 1);
             int top = DXMath.Limit(0, rect.Y, nCells - 1);
-            int right = DXMath.Limit(0, rect.Right, nCells - 1);
-            int bottom = DXMath.Limit(0, rect.Bottom, nCells - 1);
+            int right = DXMath.Limit(0, rect.Right, nCells);
+            int bottom = DXMath.Limit(0, rect.Bottom, nCells);
             // The outer loop walks X values and passes them as the first argument named row;
             // callers receive (x, y), not (row, col) in the matrix sense.
             for (int row = left; row < right; row++)
@@ -36,12 +35,11 @@ namespace CyvaNex
 
         public static void ProcessCells(Rectangle rect, int nCells, Func<int, int, bool> action)
         {
-            // Same clamping as the Action overload, so the last index nCells-1 is never reached
-            // here either.
+            // Same clamping as the Action overload.
             int left = DXMath.Limit(0, rect.X, nCells - 1);
             int top = DXMath.Limit(0, rect.Y, nCells - 1);
-            int right = DXMath.Limit(0, rect.Right, nCells - 1);
-            int bottom = DXMath.Limit(0, rect.Bottom, nCells - 1);
+            int right = DXMath.Limit(0, rect.Right, nCells);
+            int bottom = DXMath.Limit(0, rect.Bottom, nCells);
             for (int row = left; row < right; row++)
             {
                 for (int col = top; col < bottom; col++)

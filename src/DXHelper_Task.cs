@@ -208,9 +208,6 @@ namespace CyvaNex
 
         public static void ExecuteWithDelay(string id, int delayMs, Action action)
         {
-            // Any earlier pending script with this id is removed first, so repeated calls restart
-            // the delay instead of stacking up.
-            DXScene.Current.Scripts.RemoveAll(s => s.ID == id);
             var scrDelay = new DXScript(id, delayMs);
             scrDelay.OnScriptStarted += (s) =>
                 {
@@ -218,6 +215,9 @@ namespace CyvaNex
                 };
             DXGame.Current.InvokeOnStartFrame(() =>
             {
+                // Any earlier script with this id, started in an earlier frame or this one, is
+                // removed first, so repeated calls restart the delay instead of stacking up.
+                DXScene.Current.Scripts.RemoveAll(s => s.ID == id);
                 DXScene.Current.StartScript(scrDelay);
             });
 

@@ -85,6 +85,7 @@ namespace CyvaNex
             _Initialized = true;
             _CurrentTime = DXHelper_Environment.Ticks;
             // The loop runs until Dispose sets _FinishSoundSystem.
+            _FinishSoundSystem = false;
             _TaskSoundSystem = new Thread(SoundLoop);
             _TaskSoundSystem.Name = "DXSoundSystem";
             _TaskSoundSystem.Start();
@@ -132,8 +133,7 @@ namespace CyvaNex
             _TaskSoundSystem?.Join();
             lock (_Sync)
             {
-                // The flag is set before Join so the loop can leave its while condition.
-                _FinishSoundSystem = true;
+                _Initialized = false;
                 _CurrentSounds.Clear();
                 _SoundsDatePlayToRemove.Clear();
                 _SoundsToStop.Clear();
@@ -143,7 +143,6 @@ namespace CyvaNex
                 {
                     // Join comes before Finish so the player is shut down only after the loop has
                     // stopped.
-                    _TaskSoundSystem.Join();
                     if (_SoundPlayer != null)
                         _SoundPlayer.Finish();
                     _TaskSoundSystem = null;
@@ -976,6 +975,7 @@ namespace CyvaNex
                     var sound = GetSoundFromID(idSound);
                     if (sound == null)
                         return;
+                    sound.Position = position;
                     _SoundPlayer.SetSoundPosition(idSound, position, 0);
                 }
                 catch (Exception)when(!DXGame.IsDebuggerAttached)
@@ -1162,6 +1162,10 @@ namespace CyvaNex
                 volume = DXMath.Limit(0, 1 - (distance - sound.MinDistance) / (sound.MaxDistance - sound.MinDistance), 1);
             }
 
+            // Scaled by InitialVolume, so 0.5 from distance with an InitialVolume of 0.6 gives
+            // 0.3.
+            volume *= sound.InitialVolume;
+
             // In soft mode the volume moves at most DefaultMaxDeltaVolume per update. With 0.1,
             // going from 0.2 toward 0.8 gives 0.3 this update.
             if (soft)
@@ -1171,10 +1175,7 @@ namespace CyvaNex
                 else if (volume < sound.Volume)
                     volume = DXMath.Max(0, volume, sound.Volume - DefaultMaxDeltaVolume);
             }
-
-            // Scaled by InitialVolume, so 0.5 from distance with an InitialVolume of 0.6 gives
-            // 0.3.
-            return volume * sound.InitialVolume;
+            return volume;
         }
 
         private static float GetPanFor3DSound(DXSound sound)

@@ -17,7 +17,7 @@ namespace CyvaNex
 	{
 		ZipVideo _ZipVideo;
 		Task _Task;
-		Bitmap[] _Frames;
+		DXImage[] _Frames; // one image a frame: an image that is collected disposes its bitmap
 		int _FrameCount;
 		double _FPS = 30;
 		double _FrameTime = (1000.0 / 30.0);
@@ -37,7 +37,7 @@ namespace CyvaNex
 		}
 		public Bitmap FirstFrame
 		{
-			get { return _Frames[0]; }
+			get { return _Frames[0].GetBitmap(); }
 		}
 
 		public TVideoState VideoState
@@ -57,12 +57,12 @@ namespace CyvaNex
 		{
             _ZipVideo = new ZipVideo(fileName);
 			_FrameCount = _ZipVideo.GetFrameCount();
-			_Frames = new Bitmap[_FrameCount];
+			_Frames = new DXImage[_FrameCount];
 
 			// Only frame 0 is loaded up front. The task's cleanup starts at index 1 and its loader
 			// skips index 0.
 			_Frames[0] = _ZipVideo.GetFrame(0);
-			Image = _FirstImage = FirstFrame;
+			Image = _FirstImage = _Frames[0];
 			Image.GPULife = DXImage.TGPULife.OnlyDiscardIfNeeded;
 			Size = FirstFrame.Size;
 
@@ -122,7 +122,7 @@ namespace CyvaNex
 
 				if (_NewVideoState == TVideoState.Playing && _VideoState == TVideoState.Paused)// continue
 				{
-					_Time = Scene.VirtualTime - _CurrentFrame * _FrameTime;
+					_Time = Scene.VirtualTime - (_CurrentFrame + 0.5) * _FrameTime; // mid-frame: truncating never gives the previous one
 					if (_SoundName != null)
 						DXSoundSystem.ContinueSound(_IDSound);
 				}
@@ -151,7 +151,7 @@ namespace CyvaNex
 			{
 				int indexFrame = (frame + _FrameCount) % _FrameCount;				
 				if (_Frames[indexFrame] != null)
-					DXImageBitmap.From(_Frames[indexFrame]).LoadBitmap(false);
+					_Frames[indexFrame].LoadBitmap(false);
 				return;
 			}
 
@@ -167,7 +167,7 @@ namespace CyvaNex
 			}
 
 			_CurrentFrame = (frame + _FrameCount) % _FrameCount;
-			Bitmap bitmap = null;
+			DXImage bitmap = null;
 			// Pairs with the loader task's locked writes to _Frames.
 			lock (this)
 				bitmap = _Frames[_CurrentFrame];
@@ -203,7 +203,7 @@ namespace CyvaNex
 					{
 						bitmap = _ZipVideo.GetFrame(indexFrame);
 						lock (this)
-							_Frames[indexFrame] = bitmap;
+							_Frames[indexFrame] = new DXImageBitmap(bitmap);
 					}
 
 				}
@@ -216,7 +216,7 @@ namespace CyvaNex
 				{
 					if (_Loop == false || i != current - 1 || current != 0)
 					{
-						if (_Frames[i] != Image.GetBitmap())//verificar se esta sendo utilizado
+						if (_Frames[i] != Image)//verificar se esta sendo utilizado
 						{
 							var remove = false;
 							if (i > current + NFramesAhead)

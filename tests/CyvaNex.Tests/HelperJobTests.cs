@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using CyvaNex;
 using Xunit;
@@ -13,7 +12,7 @@ namespace CyvaNex.Tests
 {
     /// <summary>
     /// Tests of the jobs that run in pure code (jobs.md 23, 24, 27, 29, 30): procedural maps, paths
-    /// and masks, designer grids, task helpers, text/number/table helpers.
+    /// and masks, designer grids, task helpers (delayed actions in a running game), text/number/table helpers.
     /// </summary>
     public class HelperJobTests
     {
@@ -154,6 +153,14 @@ namespace CyvaNex.Tests
             diagonal.SetCell(0, 0, true);
             diagonal.SetCell(1, 1, true);
             Assert.Equal(new Rectangle(2, 2, 2, 2), g.FindBlockWithSubRegion(diagonal, 5));
+            // Areas reach the grid's last row and column, and a block fits at the last position.
+            var whole = new DXGridInt(10);
+            whole.SetArea(new Rectangle(0, 0, 10, 10), 3);
+            Assert.All(Cells(10), c => Assert.Equal(3, whole[c.X, c.Y]));
+            whole[9, 9] = 0;
+            Assert.False(whole.IsAllAreaWithValue(new Rectangle(0, 0, 10, 10), 3));
+            whole.SetArea(new Rectangle(8, 8, 2, 2), 5);
+            Assert.Equal(new Rectangle(8, 8, 2, 2), whole.FindBlockWithSubRegion(diagonal, 5));
 
             var open = new DXGridBool(9, true);
             open[4, 1] = false;
@@ -353,9 +360,6 @@ namespace CyvaNex.Tests
             }
         }
 
-        static void SetField(Type type, object target, string name, object value) =>
-            type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(target, value);
-
         // Job 29
         [Fact]
         public void TaskHelpers_SumInParallel_WithEveryOverloadCoreLimitAndThreshold()
@@ -395,53 +399,49 @@ namespace CyvaNex.Tests
         }
 
         [Fact]
-        public void DelayedActions_RunOnceTheirDelayHasPassed_AnIdRestartsTheDelay_AndThrottledOnesWait()
+        public void DelayedActions_InARunningGame_RunOnceTheirDelayHasPassed_ALaterCallWithTheSameIdReplacesTheEarlier_ThrottledOnesWait()
         {
-            var game = DXGame.Current;
-            var scene = DXScene.Current;
-            try
+            var ran = new Dictionary<string, int>(); // the scene time each action ran at; a second run would throw
+            Action<string> run = name => ran.Add(name, DXScene.Current.VirtualTimeInt);
+            int start = 0, restart = 0;
+            var tries = new List<Tuple<int, bool>>();
+            int runs = 0;
+            Action throttled = () => runs++;
+            var script = Enumerable.Range(0, 40).Select(n => (Action<DXPlatform_Desktop>)(p =>
             {
-                var frames = new IdleGame();
-                var current = new DXScene();
-                var log = new List<string>();
-                // One frame as DXGame.OnRender and DXScene.RenderScene run it.
-                Action<int> frame = ms =>
-                {
-                    frames.PostMethods_OnStartFrame.ExecuteAll();
-                    foreach (var script in current.Scripts.ToList())
-                        script.Advance(ms);
-                    current.Scripts.RemoveAll(script => script.Finished);
-                };
-                DXHelper_Task.ExecuteWithDelay(100, () => log.Add("a"));
-                DXHelper_TaskNew.ExecuteWithDelay(150, () => log.Add("b"));
-                DXHelper_TaskReuse.ExecuteWithDelay("c", 30, () => log.Add("c"));
-                DXHelper_Task.ExecuteWithDelay("hint", 100, () => log.Add("hint1"));
-                frame(60);
-                Assert.Equal(new[] { "c" }, log);
-                DXHelper_Task.ExecuteWithDelay("hint", 100, () => log.Add("hint2"));
-                frame(60);
-                Assert.Equal(new[] { "c", "a" }, log);
-                frame(60);
-                frame(60);
-                Assert.Equal(new[] { "c", "a", "b", "hint2" }, log);
-                Assert.Empty(current.Scripts);
+                int before = runs;
+                DXHelper_Task.ExecuteOnlyAfterTime(throttled, 100);
+                tries.Add(Tuple.Create(DXScene.Current.VirtualTimeInt, runs > before));
+            })).ToArray();
+            script[2] += p =>
+            {
+                start = DXScene.Current.VirtualTimeInt;
+                DXHelper_Task.ExecuteWithDelay(100, () => run("a"));
+                DXHelper_TaskNew.ExecuteWithDelay(150, () => run("b"));
+                DXHelper_TaskReuse.ExecuteWithDelay("c", 30, () => run("c"));
+                DXHelper_Task.ExecuteWithDelay("once", 50, () => run("once1"));
+                DXHelper_Task.ExecuteWithDelay("once", 50, () => run("once2")); // in the same frame
+                DXHelper_Task.ExecuteWithDelay("hint", 200, () => run("hint1"));
+            };
+            script[3] += p =>
+            {
+                restart = DXScene.Current.VirtualTimeInt;
+                DXHelper_Task.ExecuteWithDelay("hint", 200, () => run("hint2")); // the delay starts again
+            };
+            GuiJobTests.Run(g => { }, script);
 
-                int runs = 0;
-                Action throttled = () => runs++;
-                DXHelper_Task.ExecuteOnlyAfterTime(throttled, 100);
-                DXHelper_Task.ExecuteOnlyAfterTime(throttled, 100);
-                Assert.Equal(1, runs);
-                SetField(typeof(DXScene), current, "_VirtualTimeInt", 101);
-                DXHelper_Task.ExecuteOnlyAfterTime(throttled, 100);
-                SetField(typeof(DXScene), current, "_VirtualTimeInt", 200);
-                DXHelper_Task.ExecuteOnlyAfterTime(throttled, 100);
-                Assert.Equal(2, runs);
-            }
-            finally
+            Assert.Equal(new[] { "a", "b", "c", "hint2", "once2" }, ran.Keys.OrderBy(k => k));
+            Assert.All(new[] { Tuple.Create("a", 100), Tuple.Create("b", 150), Tuple.Create("c", 30), Tuple.Create("once2", 50) }, d => Assert.True(ran[d.Item1] - start >= d.Item2, d.Item1));
+            Assert.True(ran["hint2"] - restart >= 200);
+            Assert.True(tries[0].Item2);
+            int last = tries[0].Item1;
+            foreach (var t in tries.Skip(1))
             {
-                DXGame.Current = game;
-                SetField(typeof(DXScene), null, "_Current", scene);
+                Assert.Equal(t.Item1 > last + 100, t.Item2);
+                if (t.Item2)
+                    last = t.Item1;
             }
+            Assert.True(runs >= 2);
         }
 
         // Job 30
@@ -516,6 +516,7 @@ namespace CyvaNex.Tests
             Assert.Equal(new[] { true, false, false }, new[] { 64, 0, 6 }.Select(DXHelper_Number.IsPower2));
             Assert.Equal(8, DXHelper_Number.PositiveMod(-2, 10));
             Assert.Equal(new[] { 10, 5 }, new[] { 8, 7 }.Select(n => DXHelper_Number.RoundToMultipleOf(n, 5)));
+            Assert.Equal(new[] { 10f, 5f }, new[] { 8.1f, 7.3f }.Select(n => DXHelper_Number.RoundToMultipleOf(n, 5)));
             Assert.Equal(new[] { 3.25f, -3.25f, -0.5f, 12f }, new[] { "3,25", "-3,25", "-0.5", "12" }.Select(DXHelper_Number.ParseFloat));
             Assert.Equal(1234.5f, DXHelper_Number.ParseSpanishFloat("1.234,5"));
         }

@@ -5,6 +5,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CyvaNex;
 using Xunit;
@@ -196,165 +198,175 @@ namespace CyvaNex.Tests
 
 		#region Job 20: sound
 
-		/// <summary>
-		/// The sound system's thread ends for good at its first Dispose (Initialize leaves its stop flag
-		/// set), so tests stop it, re-initialize the system on a silent player and run its Update as that
-		/// thread would, every SoundUpdatePeriod (100) ms.
-		/// </summary>
-		static DXSoundPlayer_Silent RestartSoundSystem(DXSoundPlayer_Silent player)
-		{
-			DXSoundSystem.Initialize(player); // starts the thread if nothing did yet
-			DXSoundSystem.Dispose();
-			DXSoundSystem.Initialized = false;
-			DXSoundSystem.Initialize(player);
-			return player;
-		}
-
-		/// <summary>A game and a scene made, not run: the sound system reads the scene's clock.</summary>
-		static DXSoundPlayer_Silent QuietGame()
-		{
-			new LoopGame();
-			new DXScene();
-			return RestartSoundSystem(new DXSoundPlayer_Silent());
-		}
-
-		string SoundFile(string name)
+		/// <summary>A silent WAV file (1000 bytes a second) of the given length, read by the silent player.</summary>
+		string SoundFile(string name, double seconds = 10)
 		{
 			var file = Path.Combine(_Dir, name);
-			File.WriteAllBytes(file, new byte[1]);
+			int n = (int)(seconds * 1000);
+			using (var w = new BinaryWriter(File.Create(file)))
+			{
+				w.Write(Encoding.ASCII.GetBytes("RIFF"));
+				w.Write(36 + n);
+				w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+				foreach (var v in new[] { 16, 1 | 1 << 16, 1000, 1000, 1 | 8 << 16 }) // PCM, mono, 1000 Hz, 1000 B/s, 8 bits
+					w.Write(v);
+				w.Write(Encoding.ASCII.GetBytes("data"));
+				w.Write(n);
+				w.Write(new byte[n]);
+			}
 			return file;
 		}
 
-		static void Updates(int n)
-		{
-			for (int i = 0; i < n; i++)
-				DXSoundSystem.Update(100);
-		}
+		/// <summary>Waits (up to 3 s) for the sound system's own thread, which updates every 100 ms.</summary>
+		static bool Until(Func<bool> condition) => SpinWait.SpinUntil(condition, 3000);
+
+		static DXSoundPlayer_Silent Player(LoopGame g) => ((DXPlatform_Desktop)g.Platform).SoundPlayer;
 
 		[Fact]
-		public void Sound_PlaysAndStopsWithItsEvents_3DVolumeAndPanFollowPositions()
+		public void Sound_PlaysFadesAndStopsOnTheSoundThread_WithItsEvents_3DVolumeAndPanFollowTheSoundAndItsObject()
 		{
-			var player = QuietGame();
+			string shotFile = SoundFile("shot.wav", 0.2), windFile = SoundFile("wind.wav"), farFile = SoundFile("far.wav"), birdFile = SoundFile("bird.wav");
+			DXSoundPlayer_Silent player = null;
+			DXObject birdObject = null;
 			var events = new List<string>();
+			int shot = 0, wind = 0, far = 0, bird = 0;
+			float windAtStart = -1, farVolume = -1, birdVolume = -1, birdPan = -1, birdPanAway = -1;
+			bool shotPlaying = false, shotEnded = false, windFadedIn = false, windFadingOut = false, windStopped = false, birdAway = false;
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
 			DXSoundSystem.SoundPlayed += played;
-			DXSoundSystem.SoundStopped += (id, name) => events.Add("stopped " + Path.GetFileName(name));
 			try
 			{
-				var shot = DXSoundSystem.PlaySound(SoundFile("shot.wav"));
-				Assert.True(player.Sounds[shot].Playing);
-				Assert.True(DXSoundSystem.IsSoundPlaying(shot));
-				DXSoundSystem.StopSound(shot);
-				Assert.False(player.Sounds[shot].Playing);
-				Assert.False(DXSoundSystem.IsSoundPlaying(shot));
-				Assert.Equal(new[] { "played shot.wav", "stopped shot.wav" }, events);
-
-				DXSoundSystem.ActorPosition = PointF.Empty;
-				var step = DXSoundSystem.PlaySound3D(SoundFile("step.wav"), new PointF(2150, 0));
-				Assert.Equal(0.5f, player.Sounds[step].Volume, 3);
-				Assert.Equal(1f, player.Sounds[step].Pan);
-				DXSoundSystem.ActorPosition = new PointF(2300, 0); // the sound now 150 to the left, within full volume
-				Updates(1);
-				Assert.Equal(0.6f, player.Sounds[step].Volume, 3); // at most 0.1 per update
-				Assert.Equal(-0.5f, player.Sounds[step].Pan, 3);
-				Updates(4);
-				Assert.Equal(1f, player.Sounds[step].Volume, 3);
+				Run(4, g =>
+				{
+					PlainRoot(g);
+					player = Player(g);
+					DXSoundSystem.SoundStopped += (id, name) => events.Add("stopped " + Path.GetFileName(name));
+				}, (g, n) =>
+				{
+					if (n == 1) // the listener is at the camera's centre, (160, 120)
+					{
+						shot = DXSoundSystem.PlaySound(shotFile);
+						shotPlaying = DXSoundSystem.IsSoundPlaying(shot);
+						wind = DXSoundSystem.PlaySound(windFile, true, 300);
+						windAtStart = DXSoundSystem.GetSoundVolume(wind);
+						far = DXSoundSystem.PlaySound3D(farFile, new PointF(160 + 2400, 120), true, initialVolume: 0.5f);
+						g.Scene.AddObject(birdObject = new DXObject("BIRD", Color.White) { Area = new RectangleF(150, 110, 20, 20), Sound = birdFile, Sound3D = true, SoundLoop = true });
+					}
+					if (n == 2)
+					{
+						shotEnded = Until(() => !DXSoundSystem.IsSoundPlaying(shot)); // a 0.2 s one-shot ends by itself
+						windFadedIn = Until(() => DXSoundSystem.GetSoundVolume(wind) == 1); // three updates
+						DXSoundSystem.StopSound(wind, 300);
+						windFadingOut = DXSoundSystem.IsSoundPlaying(wind);
+						farVolume = DXSoundSystem.GetSoundVolume(far);
+						bird = DXSoundSystem.GetIDSoundFromFile(birdFile);
+						birdVolume = DXSoundSystem.GetSoundVolume(bird);
+						birdPan = player.Sounds[bird].Pan;
+						birdObject.X = 4050; // its sound follows it at the next render
+					}
+					if (n == 3)
+					{
+						windStopped = Until(() => !DXSoundSystem.IsSoundPlaying(wind));
+						birdAway = Until(() => DXSoundSystem.GetSoundVolume(bird) <= 0.5f);
+						birdPanAway = player.Sounds[bird].Pan;
+					}
+				});
 			}
 			finally
 			{
 				DXSoundSystem.SoundPlayed -= played;
-				DXSoundSystem.Dispose();
 			}
+
+			Assert.True(shotPlaying);
+			Assert.True(shotEnded);
+			Assert.Equal(0, windAtStart);
+			Assert.True(windFadedIn);
+			Assert.True(windFadingOut);
+			Assert.True(windStopped);
+			Assert.Equal(new[] { "played shot.wav", "played wind.wav", "played far.wav", "played bird.wav", "stopped shot.wav", "stopped wind.wav" }, events);
+			Assert.Equal(0.5f * (1 - 2100 / 3700f), farVolume, 3); // 2400 away: the formula's volume, scaled by the initial 0.5
+			Assert.Equal(new[] { 1f, 0f }, new[] { birdVolume, birdPan }); // at the listener
+			Assert.True(birdAway); // 3900 away to the right: the volume sinks 0.1 an update, the pan is full right
+			Assert.Equal(1f, birdPanAway);
 		}
 
 		[Fact]
-		public void Music_FadesInOverUpdates_ANewTrackCrossfades_AStopDuringAFadeInTurnsItBack_PausedMusicResumes()
+		public void Music_FadesInOnTheSoundThread_ANewTrackCrossfades_AStopDuringAFadeInTurnsItBack_PausedMusicResumes()
 		{
-			var player = QuietGame();
+			string a = SoundFile("a.ogg"), b = SoundFile("b.ogg");
+			DXSoundPlayer_Silent player = null;
 			var stopped = new List<int>();
-			DXSoundSystem.SoundStopped += (id, name) => stopped.Add(id);
-			try
+			int ida = 0, idb = 0;
+			float atStart = -1, bStopping = -1;
+			bool loop = false, half = false, paused = false, resumed = false, crossed = false, aStopped = false, bStopped = false;
+			Run(3, g =>
 			{
-				string a = SoundFile("a.ogg"), b = SoundFile("b.ogg");
-				var ida = DXSoundSystem.PlayMusic(a, 400);
-				Assert.True(player.Sounds[ida].Loop);
-				Assert.Equal(0f, player.Sounds[ida].Volume);
-				Updates(2);
-				Assert.Equal(0.5f, player.Sounds[ida].Volume, 3);
+				PlainRoot(g);
+				player = Player(g);
+				DXSoundSystem.SoundStopped += (id, name) => stopped.Add(id);
+			}, (g, n) =>
+			{
+				if (n != 1)
+					return;
+				ida = DXSoundSystem.PlayMusic(a, 400);
+				loop = player.Sounds[ida].Loop;
+				atStart = DXSoundSystem.GetSoundVolume(ida);
+				half = Until(() => DXSoundSystem.GetSoundVolume(ida) == 0.5f); // each update fades by its 100 ms
 
 				DXSoundSystem.PauseMusic();
-				Assert.True(DXSoundSystem.IsMusicPaused);
-				Assert.Equal(ida, DXSoundSystem.PlayMusic(a));
-				Assert.False(player.Sounds[ida].Paused);
+				paused = DXSoundSystem.IsMusicPaused;
+				resumed = DXSoundSystem.PlayMusic(a) == ida && !player.Sounds[ida].Paused;
 
-				var idb = DXSoundSystem.PlayMusic(b, 400); // a turns back from 0.5 at the same pace
-				Updates(1);
-				Assert.Equal(0.25f, player.Sounds[ida].Volume, 3);
-				Assert.Equal(0.25f, player.Sounds[idb].Volume, 3);
-				Updates(1);
-				Assert.Equal(new[] { ida }, stopped);
-				Assert.False(player.Sounds[ida].Playing);
-				Assert.Equal(b, DXSoundSystem.MusicFile);
+				idb = DXSoundSystem.PlayMusic(b, 400); // a turns back from 0.5 at the same pace
+				crossed = Until(() => DXSoundSystem.GetSoundVolume(idb) == 0.25f) && DXSoundSystem.GetSoundVolume(ida) == 0.25f;
+				aStopped = Until(() => stopped.Contains(ida)) && DXSoundSystem.GetSoundVolume(idb) == 0.5f && DXSoundSystem.MusicFile == b;
 
 				DXSoundSystem.StopMusic(1000); // b, half faded in, fades out from 0.5 in 200 ms, not 1000
-				Updates(2);
-				Assert.Equal(new[] { ida, idb }, stopped);
-				Assert.Empty(DXSoundSystem.CurrentSounds);
-			}
-			finally
-			{
-				DXSoundSystem.Dispose();
-			}
+				Until(() => DXSoundSystem.GetSoundVolume(idb) != 0.5f);
+				bStopping = DXSoundSystem.GetSoundVolume(idb);
+				bStopped = Until(() => stopped.Contains(idb)) && DXSoundSystem.CurrentSounds.Count == 0;
+			});
+
+			Assert.True(loop);
+			Assert.Equal(0f, atStart);
+			Assert.True(half);
+			Assert.True(paused);
+			Assert.True(resumed);
+			Assert.True(crossed);
+			Assert.True(aStopped);
+			Assert.Equal(0.25f, bStopping);
+			Assert.True(bStopped);
+			Assert.Equal(new[] { ida, idb }, stopped);
 		}
 
 		[Fact]
-		public void ASoundIsRefused_WhenMissing_OutOfRange_OrRepeatedAtOnce_ALoopMayRepeat_AndOneThatEndsOnThePlayerIsDropped()
+		public void ASoundIsRefused_WhenMissing_OutOfRange_OrPlayedAgainWithin250msOfSceneTime_ALoopMayRepeat_AndTheListenerIsTheCamera()
 		{
-			var player = QuietGame();
-			var stopped = new List<string>();
-			DXSoundSystem.SoundStopped += (id, name) => stopped.Add(Path.GetFileName(name));
-			try
-			{
-				Assert.Equal(0, DXSoundSystem.PlaySound(Path.Combine(_Dir, "none.wav")));
-				DXSoundSystem.ActorPosition = PointF.Empty;
-				Assert.Equal(0, DXSoundSystem.PlaySound3D(SoundFile("far.wav"), new PointF(4001, 0)));
-				Assert.Empty(player.Sounds);
-
-				var wind = SoundFile("wind.wav");
-				Assert.NotEqual(0, DXSoundSystem.PlaySound(wind, true));
-				Assert.NotEqual(0, DXSoundSystem.PlaySound(wind, true));
-				var shot = SoundFile("shot.wav");
-				var id = DXSoundSystem.PlaySound(shot);
-				Assert.Equal(0, DXSoundSystem.PlaySound(shot)); // a one-shot again at once
-
-				player.Sounds[id].Playing = false; // the one-shot ends on the device
-				Updates(1);
-				Assert.Equal(new[] { "shot.wav" }, stopped);
-				Assert.False(DXSoundSystem.IsSoundPlaying(id));
-				Assert.Equal(2, DXSoundSystem.CurrentSounds.Count);
-			}
-			finally
-			{
-				DXSoundSystem.Dispose();
-			}
-		}
-
-		[Fact]
-		public void OnTheLoop_TheSameSoundPlaysAgainOnlyAfter250msOfSceneTime_AndTheListenerIsTheCamera()
-		{
-			var shot = SoundFile("shot.wav");
+			string shot = SoundFile("shot.wav"), wind = SoundFile("wind.wav"), far = SoundFile("far.wav");
+			DXSoundPlayer_Silent player = null;
+			int missing = -1, outOfRange = -1, loaded = -1;
+			bool loops = false;
 			var tries = new List<Tuple<int, bool>>();
-			var game = Run(40, g => { PlainRoot(g); RestartSoundSystem(((DXPlatform_Desktop)g.Platform).SoundPlayer); }, (g, n) =>
+			var game = Run(40, g => { PlainRoot(g); player = Player(g); }, (g, n) =>
 			{
-				DXSoundSystem.Update(16);
+				if (n == 1)
+				{
+					var before = player.Sounds.Count;
+					missing = DXSoundSystem.PlaySound(Path.Combine(_Dir, "none.wav"));
+					outOfRange = DXSoundSystem.PlaySound3D(far, new PointF(160 + 4001, 120));
+					loaded = player.Sounds.Count - before; // nothing is loaded for them
+					loops = DXSoundSystem.PlaySound(wind, true) != 0 && DXSoundSystem.PlaySound(wind, true) != 0;
+				}
 				tries.Add(Tuple.Create(g.Scene.VirtualTimeInt, DXSoundSystem.PlaySound(shot) != 0));
 			});
 
+			Assert.Equal(new[] { 0, 0, 0 }, new[] { missing, outOfRange, loaded });
+			Assert.True(loops);
 			Assert.True(tries.Count(t => t.Item2) >= 2, "plays again within 40 frames");
 			int last = int.MinValue / 2;
-			foreach (var t in tries)
+			foreach (var t in tries) // the sound thread frees the name at its first update after the 250 ms
 			{
-				Assert.Equal(t.Item1 - last > DXSoundSystem.MinTimeBetweenPlayingTheSameSound, t.Item2);
+				Assert.InRange(t.Item1 - last, t.Item2 ? DXSoundSystem.MinTimeBetweenPlayingTheSameSound + 1 : 0, t.Item2 ? int.MaxValue : DXSoundSystem.MinTimeBetweenPlayingTheSameSound + 200);
 				if (t.Item2)
 					last = t.Item1;
 			}
@@ -477,45 +489,60 @@ namespace CyvaNex.Tests
 			Assert.Single(Changes(afterStop));
 		}
 
-		[Fact]
-		public void ZipVideo_PausedHoldsItsFrameAndSound_ResumesWhereItWas_ItsMp3PlaysAlong_AndTheEndShowsTheFirstFrameAgain()
+		/// <summary>The frame of a video made by Steps shown on an object, or -1.</summary>
+		static int ShownStep(DXObject o)
 		{
-			var file = VideoFile("clip.zip", Frames);
-			var mp3 = SoundFile("clip.mp3");
-			DXVideoZipObject zip = null;
+			var c = Shown(o);
+			return c.B == 255 ? c.R / 10 : -1;
+		}
+
+		/// <summary>Fifteen frames (half a second), frame k in red 10k, so that each differs from the one before.</summary>
+		static readonly Color[] Steps = Enumerable.Range(0, 15).Select(k => Color.FromArgb(10 * k, 0, 255)).ToArray();
+
+		[Fact]
+		public void ZipVideo_PausedHoldsItsFrameAndSound_ResumesOnTheFrameShown_ItsMp3PlaysAlong_ALoopShowsEveryFrameEachRound()
+		{
+			var file = VideoFile("clip.zip", Steps);
+			SoundFile("clip.mp3");
+			DXVideoZipObject zip = null, loop = null;
 			DXSoundPlayer_Silent player = null;
-			var shown = new List<Color>();
+			var shown = new List<int>();
+			var shownLoop = new List<int>();
 			var events = new List<string>();
-			int pausedAt = -1;
 			bool soundPaused = false;
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
 			DXSoundSystem.SoundPlayed += played;
 			try
 			{
-				Run(70, g =>
+				Run(80, g =>
 				{
 					PlainRoot(g);
-					player = RestartSoundSystem(((DXPlatform_Desktop)g.Platform).SoundPlayer);
+					player = Player(g);
 					DXSoundSystem.SoundStopped += (id, name) => events.Add("stopped " + Path.GetFileName(name));
 					g.Scene.AddObject(zip = new DXVideoZipObject(file));
+					g.Scene.AddObject(loop = new DXVideoZipObject(VideoFile("loop.zip", Steps.Take(6).ToArray())) { X = 100 });
 				}, (g, n) =>
 				{
+					GC.Collect(); // an image no longer referenced must not take a frame still in use with it
+					GC.WaitForPendingFinalizers();
+					shown.Add(ShownStep(zip));
+					shownLoop.Add(ShownStep(loop));
 					if (n == 2)
-						zip.Play();
-					var c = Shown(zip);
-					shown.Add(c);
-					if (pausedAt < 0 && c == G)
 					{
-						zip.Pause();
-						pausedAt = n;
-						GC.Collect(); // images no longer referenced must not take frames still in use with them
-						GC.WaitForPendingFinalizers();
+						zip.Play();
+						loop.Play(true);
 					}
-					if (n == pausedAt + 10)
+					if (n == 10)
+						zip.Pause();
+					if (n == 20)
 					{
 						soundPaused = player.Sounds.Values.Single().Paused;
 						zip.Play();
 					}
+					if (n >= 24 && n % 6 == 0) // the loop paused for two frames, then played four
+						loop.Pause();
+					if (n >= 24 && n % 6 == 2)
+						loop.Play(true);
 				});
 			}
 			finally
@@ -523,10 +550,13 @@ namespace CyvaNex.Tests
 				DXSoundSystem.SoundPlayed -= played;
 			}
 
-			Assert.True(shown.Skip(pausedAt).Take(10).All(c => c == G));
+			Assert.All(shown.Skip(11).Take(11), f => Assert.Equal(shown[10], f)); // held in the pause, and on resuming
 			Assert.True(soundPaused);
-			Assert.Equal(new[] { R, G, B, R }, Changes(shown));
 			Assert.Equal(new[] { "played clip.mp3", "stopped clip.mp3" }, events);
+			Assert.DoesNotContain(-1, shownLoop); // each frame's image kept: none lost to a collected one
+			Assert.True(shownLoop.Zip(shownLoop.Skip(1), (a, b) => b < a).Count(wrap => wrap) >= 2, "two rounds");
+			for (int n = 25; n < 78; n += 6)
+				Assert.Equal(new[] { shownLoop[n], shownLoop[n] }, new[] { shownLoop[n + 1], shownLoop[n + 2] });
 		}
 
 		#endregion
