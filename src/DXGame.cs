@@ -447,10 +447,10 @@ namespace CyvaNex
         }
         public void SetGameTime(double gameTime)
         {
-            bool p = Paused;
+            double s = GameSpeed;
             Paused = true;
             GameTime = gameTime;
-            Paused = p;
+            GameSpeed = s;
         }
 
         public double PhysicsThreadUsage
@@ -934,7 +934,7 @@ namespace CyvaNex
         }
         public bool ViewPhysics { get; set; }
         public bool ViewAccesibility { get; set; }
-        public TViewObjects ViewObjects { get; set; } = TViewObjects.Semi;
+        public TViewObjects ViewObjects { get; set; } = TViewObjects.Full;
 
         private void ProcessStartFrameForViewHelpers()
         {

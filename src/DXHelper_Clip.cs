@@ -143,7 +143,7 @@ namespace CyvaNex
           PointF pD = DXHelper_Rectangle.GetCenter(tr.RangeArea.Last.Value);
           v = DXHelper_Point.Inclination(pS, pD);
       }
-      else if (tr.RangeCenter!=null&& tr.RangeCenter.HasValue)
+      else if (tr.RangeCenter!=null&& tr.RangeCenter.HasValue && tr.RangeCenter.First.HasValue)
       {
         v = DXHelper_Point.Inclination(tr.RangeCenter.First.Value, tr.RangeCenter.Last.Value);
         }

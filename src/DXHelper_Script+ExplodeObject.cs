@@ -65,10 +65,10 @@ public static partial class DXHelper_Script
         // every piece fall to about that line.
         float downy = objectToExplode.Height - o.CenterY;
 
-        // The spread grows with the distance from the centre. When midx is negative the bounds
-        // come out reversed, and Random.Next throws if the lower bound exceeds the upper.
-        float wx = DXScene.GlobalRandom.Next((int)midx / 2, (int)midx * 2);
-        float wy = DXScene.GlobalRandom.Next((int)midy / 2, (int)midy * 2);
+        // The spread grows with the distance from the centre; for pieces left of or above the
+        // centre the bounds are negative, so they are given in order.
+        float wx = DXScene.GlobalRandom.Next(System.Math.Min((int)midx / 2, (int)midx * 2), System.Math.Max((int)midx / 2, (int)midx * 2));
+        float wy = DXScene.GlobalRandom.Next(System.Math.Min((int)midy / 2, (int)midy * 2), System.Math.Max((int)midy / 2, (int)midy * 2));
         wx *= parameters.Power.Width;
         wy *= parameters.Power.Height;
 

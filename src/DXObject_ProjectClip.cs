@@ -616,7 +616,7 @@ namespace CyvaNex
 
                 foreach (DXObject o in Children)
                 {
-                    o.Area = o.Area.Scale(fwidth, fheight, false);
+                    o.Area = DXHelper_Rectangle.Scale(o.Area, fwidth, fheight, false);
 
                     if (_ResizeTileParameters)
                     {
@@ -636,7 +636,7 @@ namespace CyvaNex
             {
                 float fwidth = this.Width / _Clip.Size.Width;
                 float fheight = this.Height / _Clip.Size.Height;
-                o.Area = o.Area.Scale(fwidth, fheight, false);
+                o.Area = DXHelper_Rectangle.Scale(o.Area, fwidth, fheight, false);
                 if (_ResizeTileParameters)
                 {
                     o.TileOffsetX *= fwidth;

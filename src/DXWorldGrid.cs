@@ -947,8 +947,8 @@ namespace CyvaNex
                 if (cacheRequest != null)
                 {
                     // maybe we are not in the same world origin cell as requester requested
-                    // so.. just ensure we can get to that path using a trivial free path query
-                    if (pr.UseCache || DXPhysicWorld.IsFreePath(pr.Origin, cacheRequest.Path[0], 0f, pr.Mask))
+                    // so.. just ensure we can see that path's first waypoint from our origin
+                    if (IsCellVisibleFrom(pr.Origin, cacheRequest.Path[0], pr.Mask))
                     {
                         // The cached list object is shared, not copied, so callers must not modify
                         // a path they receive.
@@ -1046,6 +1046,7 @@ namespace CyvaNex
             NCellsDiv2F = nCells / 2f;
             // VisibleCells is replaced here, so callers holding the old array stop seeing updates.
             VisibleCells = new bool[nCells, nCells];            
+            _LastCameraForVisibleCells = RectangleF.Empty;
             PathFinders.Clear();            
             Grids.Clear();
             RecentPaths.Clear();

@@ -282,6 +282,34 @@ namespace CyvaNex.Tests
             Assert.Equal(new[] { "a started", "a animated", "b started", "b animated", "b finished" }, log);
         }
 
+        [Fact]
+        public void ReadyMadeEffects_AnExplodeInARunningGameFinishesAndRemovesItsObject_MotionBlurSkipsSingleValueSteps()
+        {
+            var rock = new DXObject("rock", DXImage.FromColor(Color.Red)) { Area = new RectangleF(60, 60, 200, 100) };
+            DXScript boom = null;
+            int pieces = 0;
+            GuiJobTests.Run(g =>
+            {
+                g.Root.AddObject(rock);
+                // A mask of its own: the default is one bitmap for the whole process, and the GDI
+                // stand-in's upload (new Bitmap under libgdiplus) premultiplies it in place.
+                boom = DXHelper_Script.ExplodeObject(rock, new DXHelper_Script.DXExplodeParameters { Duration = 100, RemoveObject = true, PieceMask = new Bitmap(16, 16) });
+                pieces = boom.Animations.Count;
+                g.Scene.StartScript(boom);
+            }, new Action<DXPlatform_Desktop>[20]);
+            Assert.Equal(5 * 3, pieces);
+            Assert.True(boom.Finished);
+            Assert.Null(rock.Parent);
+            Assert.Empty(rock.Children);
+
+            // Each vibration step back to the centre is a single-value range: no blur there.
+            var shake = DXHelper_Clip.VibrationHorizontal(new RectangleF(0, 0, 10, 10), 4, 1, 100, false);
+            DXHelper_Clip.ApplyMotionBlur(shake);
+            Assert.Equal(5, shake.Transitions.Count);
+            Assert.Equal(new SizeF(-10, 0), shake.Transitions[1].RangeBlurOffset.Last);
+            Assert.Null(shake.Transitions[3].RangeBlur);
+        }
+
         // Job 19
         [Fact]
         public void Clip_ClonesDeeply_SkipsExcludedProperties_AndRoundTripsThroughZipAndXml()

@@ -291,6 +291,50 @@ namespace CyvaNex.Tests
 			Assert.True(timing.IsFinished(1000));
 		}
 
+		[Fact]
+		public void InARunningGame_EntitiesAreOpaqueFromTheFirstFrame_AndAClipEntityOfTheNextLevelIsDrawnInsideItsArea()
+		{
+			var project = new DXProject { Name = "Game" };
+			DXProject.LoadedProjects.Add(project.ID, project);
+			var pic = AddImage(project, "Pic", 8, 8);
+			var clip = new DXProjectClip { Project = project, Name = "Wave", TypeOfClip = DXProjectClip.TTypeOfClip.Scene, Size = new Size(400, 200) };
+			project.Clips.Add(clip.ID, clip);
+			var po = new DXProjectObject_Image { Project = project, IDImage = pic.ID, Name = "Pic" };
+			clip.Objects.Add(po.ID, po);
+			clip.Frames[0].ObjectInstances.Add(po.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(100, 50, 200, 100) } });
+			DXEntity rock = null, wave = null;
+			DXObject first = null;
+			float opacity = 0;
+			RectangleF area = default, child = default;
+			try
+			{
+				GuiJobTests.Run(g =>
+				{
+					var level = new DXLevel { NCells = 16 };
+					rock = level.CreateEntity(new DXEntityTemplate("Rock"), new Point(8, 8));
+					g.Root.AddObject(first = level.CreateSceneObject());
+				}, GuiJobTests.Wait, p =>
+				{
+					opacity = rock.SceneObject.Opacity;
+					// The next level, under the same camera.
+					var next = new DXLevel { NCells = 16 };
+					wave = next.CreateEntity(DXEntityTemplate.CreateFromProjectElement(clip), new Point(3, 4));
+					var root = first.Parent;
+					first.RemoveFromParent();
+					root.AddObject(next.CreateSceneObject());
+				}, GuiJobTests.Wait, GuiJobTests.Wait, p => { area = wave.SceneObject.PixelArea; child = wave.SceneObject.Children.Single().PixelArea; });
+			}
+			finally
+			{
+				DXLevel.Current = null;
+				DXIsometricGridObject.Current = null;
+			}
+			Assert.Equal(1f, opacity);
+			// The clip's image covers the middle half of the clip, as designed.
+			AssertNear(new PointF(area.X + area.Width / 2, area.Y + area.Height / 2), new PointF(child.X + child.Width / 2, child.Y + child.Height / 2));
+			Assert.Equal(area.Width / 2, child.Width, 3);
+		}
+
 		#endregion
 
 		#region Job 14: behaviour trees
@@ -419,12 +463,12 @@ namespace CyvaNex.Tests
 		#region Job 15: world grid and path finding
 
 		/// <summary>
-		/// A 16-cell world with a wall at x = 5 (mask 1) open only at y = 12.
+		/// A world (16 cells by default) with a wall at x = 5 (mask 1) open only at y = 12.
 		/// </summary>
-		static void WallWithGap()
+		static void WallWithGap(int size = 16)
 		{
-			DXWorldGrid.Create(16);
-			for (int y = 0; y < 16; y++)
+			DXWorldGrid.Create(size);
+			for (int y = 0; y < size; y++)
 				if (y != 12)
 					DXWorldGrid.SetCell(5, y, 1, false);
 		}
@@ -451,7 +495,7 @@ namespace CyvaNex.Tests
 		}
 
 		[Fact]
-		public void Path_GoesRoundAWallThroughItsGap_OtherMasksIgnoreTheWall_AndTheConcurrentRequestCallsBack()
+		public void Path_GoesRoundAWallThroughItsGap_OtherMasksIgnoreTheWall_AndTheConcurrentRequestCallsBack_CachedOnlyForOriginsThatSeeIt()
 		{
 			WallWithGap();
 			Point start = new Point(2, 2), end = new Point(10, 2);
@@ -461,20 +505,32 @@ namespace CyvaNex.Tests
 			Assert.Contains(new Point(5, 12), Walk(start, path, 1));
 			Assert.Equal(new[] { end }, DXWorldGrid.FindPath(1, start, end, 2));
 
-			List<Point> found = null;
 			int thread = 0;
-			using (var done = new ManualResetEventSlim())
+			Func<Point, Point, List<Point>> concurrent = (from, to) =>
 			{
-				DXWorldGrid.FindPathConcurrent(1, start, end, 1, false, (o, d, p) =>
+				List<Point> found = null;
+				using (var done = new ManualResetEventSlim())
 				{
-					found = p;
-					thread = Thread.CurrentThread.ManagedThreadId;
-					done.Set();
-				}, this);
-				Assert.True(done.Wait(10000));
-			}
-			Assert.Equal(path, found);
+					DXWorldGrid.FindPathConcurrent(1, from, to, 1, false, (o, d, p) =>
+					{
+						found = p;
+						thread = Thread.CurrentThread.ManagedThreadId;
+						done.Set();
+					}, this);
+					Assert.True(done.Wait(10000));
+				}
+				return found;
+			};
+			Assert.Equal(path, concurrent(start, end));
 			Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, thread);
+
+			// A long request accepts a cached path from an origin up to 3 cells away, only if that
+			// origin sees the path's first waypoint; across the wall it gets its own straight path.
+			WallWithGap(64);
+			Point far = new Point(40, 2);
+			var cached = concurrent(new Point(4, 2), far);
+			Assert.Same(cached, concurrent(new Point(3, 2), far));
+			Assert.Equal(new[] { far }, concurrent(new Point(6, 2), far));
 		}
 
 		[Fact]

@@ -160,9 +160,9 @@ namespace CyvaNex.Tests
 		}
 
 		[Fact]
-		public void Pausing_StopsGameTimeAndLogic_SpeedNeverNegative_ResumingGoesOn()
+		public void Pausing_StopsGameTimeAndLogic_SpeedNeverNegative_ResumingGoesOn_SetGameTimeKeepsTheSpeed()
 		{
-			double atPause = 0, inPause = 0;
+			double atPause = 0, inPause = 0, speed = 0;
 			long updatesAtPause = 0, updatesInPause = 0;
 			bool paused = false;
 			var game = Run(40, IsometricRoot, (g, n) =>
@@ -182,14 +182,21 @@ namespace CyvaNex.Tests
 					updatesInPause = g.IAIteration;
 					g.Paused = false;
 				}
+				if (n == 30)
+				{
+					g.GameSpeed = 3;
+					g.SetGameTime(10000);
+					speed = g.GameSpeed;
+				}
 			});
 
 			Assert.True(paused);
 			Assert.True(atPause > 0);
 			Assert.Equal(atPause, inPause);
 			Assert.Equal(updatesAtPause, updatesInPause);
-			Assert.True(game.GameTime > inPause);
+			Assert.True(game.GameTime > 10000);
 			Assert.True(game.IAIteration > updatesInPause);
+			Assert.Equal(3, speed);
 		}
 
 		#endregion
