@@ -108,7 +108,8 @@ namespace CyvaNex.Tests
                 free.Add(DXPhysicWorld.IsFreePath(new PointF(5, 1), new PointF(12, 1), 1.2f, 7)); // a thick ray beside the wall
                 a.Push = new PointF(-6, 0);
             }),
-            () => Ball.Log.Count == 4);
+            () => Ball.Log.Count == 4,
+            () => b.Body.InterpolatedPosition.X > 4.1f); // a drawn (visible) entity trails its body by a step
 
             Assert.Equal(new[] { "a hits b", "b hits a" }, Ball.Log.Take(2).OrderBy(s => s));
             Assert.Equal(new[] { "a leaves b", "b leaves a" }, Ball.Log.Skip(2).OrderBy(s => s));
@@ -130,7 +131,7 @@ namespace CyvaNex.Tests
                 Add(level, "wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(9, 2, 1, 6));
             },
             () => a.Body != null && Do(() => a.Push = new PointF(6, 0)),
-            () => a.Position.X > 8.4f && Math.Abs(a.Body.PhysicVelocity.X) < 0.001f);
+            () => a.Body.InterpolatedPosition.X > 8.4f && Math.Abs(a.Body.PhysicVelocity.X) < 0.001f);
 
             Assert.Equal(new[] { "a hits b", "a leaves b", "b leaves a" }, Ball.Log);
             Assert.Equal(new PointF(4, 5), b.Position);
