@@ -285,6 +285,15 @@ namespace CyvaNex.Tests
             Assert.True(o.Animation.Finished);
             o.Animation.Advance(o, o.State, 100);
             Assert.Equal(1, finished);
+
+            // On a curve, an auto-rotating object faces along its path (down the screen: 90).
+            var fall = o.Animation.NewClip();
+            foreach (var y in new[] { 50, 100, 150 })
+                fall.NewTransition(100).RangeCenter = new PointF(55, y);
+            fall.Trajectory = DXClip.TypeOfTrayectory.Curve;
+            fall.AutoRotateWithTrayectory = true;
+            o.Animation.Advance(o, o.State, 150);
+            Assert.Equal(90f, o.Angle, 2);
         }
 
         [Fact]
