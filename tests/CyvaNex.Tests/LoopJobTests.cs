@@ -79,7 +79,7 @@ namespace CyvaNex.Tests
 		}
 
 		/// <summary>Runs a game for some frames; load makes the scene's root. Stops its threads after.</summary>
-		static LoopGame Run(int frames, Action<LoopGame> load, Action<LoopGame, int> beforeFrame = null)
+		internal static LoopGame Run(int frames, Action<LoopGame> load, Action<LoopGame, int> beforeFrame = null)
 		{
 			var platform = new DXPlatform_Desktop { StopAfterFrames = frames };
 			var game = new LoopGame { Loaded = load };

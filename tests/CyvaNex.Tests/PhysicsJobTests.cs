@@ -44,31 +44,25 @@ namespace CyvaNex.Tests
         {
             var cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyvanex-physics-tests")).FullName;
-            var platform = new DXPlatform_Desktop { StopAfterFrames = 600 };
-            var game = new LoopJobTests.LoopGame { Loaded = g =>
-            {
-                new DXProject();
-                var level = new DXProjectLevel { NCells = 16 };
-                load(level);
-                g.Scene.AddObject(level.CreateSceneObject());
-            } };
             int step = 0;
-            platform.BeforeFrame = n =>
-            {
-                if (step < steps.Length && steps[step]())
-                    step++;
-                if (step == steps.Length)
-                    platform.StopAfterFrames = n + 1;
-            };
             try
             {
-                game.Run(platform, new DXScreenParameters_Window(new Rectangle(0, 0, 320, 240)));
+                LoopJobTests.Run(600, g =>
+                {
+                    new DXProject();
+                    var level = new DXProjectLevel { NCells = 16 };
+                    load(level);
+                    g.Scene.AddObject(level.CreateSceneObject());
+                }, (g, n) =>
+                {
+                    if (step < steps.Length && steps[step]())
+                        step++;
+                    if (step == steps.Length)
+                        ((DXPlatform_Desktop)g.Platform).StopAfterFrames = n + 1;
+                });
             }
             finally
             {
-                game.UnloadPhysics();
-                DXSoundSystem.Dispose();
-                DXImage.ClearGPU();
                 Environment.CurrentDirectory = cwd;
             }
             Assert.Equal(steps.Length, step);
