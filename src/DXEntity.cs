@@ -1766,16 +1766,15 @@ namespace CyvaNex {
 
         public bool IsNearTo(DXEntity entity, float range) {
             if (PhysicalShape == DXPhysicalShape.Circle && entity.PhysicalShape == DXPhysicalShape.Circle) {
-                // The range is reduced by half the size difference between the two entities, not
-                // by the sum of their radii.
-                float nRange = range - (_Size.Width - entity._Size.Width) * 0.5f; // se ajusta el rango de acuerdo a tama os
+                // The range is widened by both radii, so it measures the gap between the edges.
+                float nRange = range + (_Size.Width + entity._Size.Width) * 0.5f; // se ajusta el rango de acuerdo a tama os
                 return DXHelper_Point.Distance2(Position, entity.Position) <= nRange * nRange;
             } else return DistanceExternalTo(entity) <= range;
         }
 
         public bool IsNearTo(PointF point, float range) {
             if (PhysicalShape == DXPhysicalShape.Circle) {
-                float nRange = range - (_Size.Width * 0.5f); // se ajusta el rango de acuerdo a tama os
+                float nRange = range + (_Size.Width * 0.5f); // se ajusta el rango de acuerdo a tama os
                 return DXHelper_Point.Distance2(Position, point) <= nRange * nRange;
             } else return DXHelper_Point.Distance(NearestPointTo(point), point) <= range;
         }

@@ -1010,8 +1010,8 @@ namespace CyvaNex
                 {
                     foreach (DXEntity e in Entities)
                     {
-                        float o = 1;
-                        Opacities.TryGetValue(e, out o);
+                        float o;
+                        if (!Opacities.TryGetValue(e, out o)) o = 1;
                         e.SceneObject.Opacity = o;
                     }
                 }

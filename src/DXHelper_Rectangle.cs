@@ -16,10 +16,10 @@ namespace CyvaNex
         /// lienzo especificado</param>
         public static void ProcessCells(Rectangle rect, int nCells, Action<int, int> action)
         {
-            // The exclusive right and bottom edges are clamped to nCells, so the loops stop at the
-            // last row or column (index nCells-1).
-            int left = DXMath.Limit(0, rect.X, nCells - 1);
-            int top = DXMath.Limit(0, rect.Y, nCells - 1);
+            // All edges are clamped to nCells, so the loops stop at the last row or column (index
+            // nCells-1) and a rectangle wholly outside the grid touches no cell.
+            int left = DXMath.Limit(0, rect.X, nCells);
+            int top = DXMath.Limit(0, rect.Y, nCells);
             int right = DXMath.Limit(0, rect.Right, nCells);
             int bottom = DXMath.Limit(0, rect.Bottom, nCells);
             // The outer loop walks X values and passes them as the first argument named row;
@@ -36,8 +36,8 @@ namespace CyvaNex
         public static void ProcessCells(Rectangle rect, int nCells, Func<int, int, bool> action)
         {
             // Same clamping as the Action overload.
-            int left = DXMath.Limit(0, rect.X, nCells - 1);
-            int top = DXMath.Limit(0, rect.Y, nCells - 1);
+            int left = DXMath.Limit(0, rect.X, nCells);
+            int top = DXMath.Limit(0, rect.Y, nCells);
             int right = DXMath.Limit(0, rect.Right, nCells);
             int bottom = DXMath.Limit(0, rect.Bottom, nCells);
             for (int row = left; row < right; row++)
@@ -525,13 +525,10 @@ namespace CyvaNex
             deltaY = Math.Min(deltaY, Math.Abs(r1.Y - r2.Bottom));
             deltaY = Math.Min(deltaY, Math.Abs(r1.Bottom - r2.Y));
 
-            // Only r1's edges are tested for lying inside r2's span, so an r2 that sits wholly
-            // within r1's span on one axis falls through to the corner formula.
-            if (r1.Top >= r2.Top && r1.Top <= r2.Bottom) return deltaX;
-            if (r1.Bottom >= r2.Top && r1.Bottom <= r2.Bottom) return deltaX;
+            // Spans overlapping on one axis, whichever rectangle is wider, leave the gap on the other.
+            if (r1.Top <= r2.Bottom && r2.Top <= r1.Bottom) return deltaX;
 
-            if (r1.Left >= r2.Left && r1.Left <= r2.Right) return deltaY;
-            if (r1.Right >= r2.Left && r1.Right <= r2.Right) return deltaY;
+            if (r1.Left <= r2.Right && r2.Left <= r1.Right) return deltaY;
 
 
             return (float)Math.Sqrt(deltaX * deltaX + deltaY * deltaY);

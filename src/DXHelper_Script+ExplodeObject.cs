@@ -20,6 +20,10 @@ public static partial class DXHelper_Script
     if (objectToExplode.ImageArea.HasValue) rImgSize = objectToExplode.ImageArea.Value;
     PointF ptCenter = objectToExplode.InnerCenter;
 
+    // One copy of the mask per explode: the pieces' image wrapper disposes it once they are
+    // collected, so the shared cached mask is never disposed.
+    DXImage pieceMask = (Bitmap)parameters.PieceMask?.Clone();
+
     //Agregamos las piezas 
     RectangleF rInt;
     for (int y = 0; y <= numPiecesY; y++)
@@ -31,7 +35,7 @@ public static partial class DXHelper_Script
         o.Y = y * dLC;
         o.Width = dLC;
         o.Height = dLC;
-        o.MaskImage = parameters.PieceMask;
+        o.MaskImage = pieceMask;
         // Enlarging each piece by FactorMargin lets neighbouring pieces overlap, so the soft-edged
         // mask leaves no gaps between them.
         o.Area = DXHelper_Rectangle.Scale(o.Area, parameters.FactorMargin);

@@ -147,7 +147,7 @@ namespace CyvaNex
 			// 7. When looping, the value keeps growing past _FrameCount and is wrapped below.
 			var frame = (int)((Scene.VirtualTime - _Time) / _FrameTime);
 
-			if (_CurrentFrame == frame)
+			if (_CurrentFrame == (_Loop ? (frame + _FrameCount) % _FrameCount : frame))
 			{
 				int indexFrame = (frame + _FrameCount) % _FrameCount;				
 				if (_Frames[indexFrame] != null)

@@ -169,6 +169,7 @@ namespace CyvaNex
 			if (Form == null || sp == _Applied)
 				return;
 			_Applied = sp;
+			sp.Check(); // fills full-screen parameters made before the platform was there
 			if (sp is DXScreenParameters_Window w)
 			{
 				Form.FormBorderStyle = FormBorderStyle.Sizable;

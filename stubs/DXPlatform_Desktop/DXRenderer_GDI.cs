@@ -28,6 +28,7 @@ namespace CyvaNex
 		Bitmap _Frame;
 		Graphics _Graphics;
 		Point _ScissorOffset;
+		Rectangle _ViewArea;
 
 		public Size MaxTextureSize => new Size(16384, 16384);
 
@@ -50,7 +51,8 @@ namespace CyvaNex
 
 		/// <summary>
 		/// The scene is drawn in render-area pixels: on the screen they start at the render area's
-		/// offset; a target texture gets the render area scaled to its size.
+		/// offset; a target texture gets the render area scaled to its size. Nothing is drawn
+		/// outside the render area.
 		/// </summary>
 		public void StartScene(DXScene scene, Color backColor, DXImageNativeTexture target)
 		{
@@ -72,6 +74,8 @@ namespace CyvaNex
 			else if (!renderArea.IsEmpty)
 				_Graphics.ScaleTransform(size.Width / (float)renderArea.Width, size.Height / (float)renderArea.Height);
 			_ScissorOffset = renderArea.Location;
+			_ViewArea = new Rectangle(Point.Empty, renderArea.IsEmpty ? size : renderArea.Size);
+			SetScissorRect(null);
 		}
 
 		public void FinishScene()
@@ -141,19 +145,28 @@ namespace CyvaNex
 				if (opacity < 1)
 					attributes.SetColorMatrix(new ColorMatrix { Matrix33 = Math.Max(0, opacity) });
 				_Graphics.InterpolationMode = o.ImageFilter == DXObject.TImageFilter.Point ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear;
+				// libgdiplus draws a bitmap at these points without the world transform: they are
+				// mapped here and drawn untransformed; the clip stays where it was set.
+				using (var m = _Graphics.Transform)
+					m.TransformPoints(points);
+				var state = _Graphics.Save();
+				_Graphics.ResetTransform();
 				_Graphics.DrawImage(bitmap, points, source, GraphicsUnit.Pixel, attributes);
+				_Graphics.Restore(state);
 			}
 		}
 
-		/// <summary>The scissor rectangle arrives in window pixels (render area offset added).</summary>
+		/// <summary>
+		/// The scissor rectangle arrives in window pixels (render area offset added); it is cut to
+		/// the render area, which is the clip when there is none.
+		/// </summary>
 		public void SetScissorRect(Rectangle? rect)
 		{
 			if (_Graphics == null)
 				return;
-			if (rect == null)
-				_Graphics.ResetClip();
-			else
-				_Graphics.SetClip(new Rectangle(rect.Value.X - _ScissorOffset.X, rect.Value.Y - _ScissorOffset.Y, rect.Value.Width, rect.Value.Height));
+			_Graphics.SetClip(_ViewArea);
+			if (rect != null)
+				_Graphics.IntersectClip(new Rectangle(rect.Value.X - _ScissorOffset.X, rect.Value.Y - _ScissorOffset.Y, rect.Value.Width, rect.Value.Height));
 		}
 
 		/// <summary>The returned texture is a copy: the image may drop its bitmap after upload.</summary>

@@ -335,21 +335,33 @@ namespace CyvaNex.Tests
         public void ReadyMadeEffects_AnExplodeInARunningGameFinishesAndRemovesItsObject_MotionBlurSkipsSingleValueSteps()
         {
             var rock = new DXObject("rock", DXImage.FromColor(Color.Red)) { Area = new RectangleF(60, 60, 200, 100) };
+            var stone = new DXObject("stone", DXImage.FromColor(Color.Gray)) { Area = new RectangleF(60, 60, 200, 100) };
+            DXObject root = null;
             DXScript boom = null;
             int pieces = 0;
+            var mask = Size.Empty;
+            var frames = new Action<DXPlatform_Desktop>[24];
+            // The mask image of the first pieces is disposed, as its finalizer does once they are
+            // collected; a second explode's pieces still get the default mask.
+            frames[1] = p => rock.Children.First().MaskImage.Dispose();
+            frames[20] = p =>
+            {
+                root.AddObject(stone);
+                root.Scene.StartScript(DXHelper_Script.ExplodeObject(stone, new DXHelper_Script.DXExplodeParameters()));
+            };
+            frames[22] = p => mask = stone.Children.First().MaskImage.Size;
             GuiJobTests.Run(g =>
             {
-                g.Root.AddObject(rock);
-                // A mask of its own: the default is DXHelper_Mask's one cached bitmap, which the
-                // pieces' image disposes once the pieces are collected.
-                boom = DXHelper_Script.ExplodeObject(rock, new DXHelper_Script.DXExplodeParameters { Duration = 100, RemoveObject = true, PieceMask = new Bitmap(16, 16) });
+                (root = g.Root).AddObject(rock);
+                boom = DXHelper_Script.ExplodeObject(rock, new DXHelper_Script.DXExplodeParameters { Duration = 100, RemoveObject = true });
                 pieces = boom.Animations.Count;
                 g.Scene.StartScript(boom);
-            }, new Action<DXPlatform_Desktop>[20]);
+            }, frames);
             Assert.Equal(5 * 3, pieces);
             Assert.True(boom.Finished);
             Assert.Null(rock.Parent);
             Assert.Empty(rock.Children);
+            Assert.Equal(DXHelper_Mask.BMPCircleSoft.Size, mask);
 
             // Each vibration step back to the centre is a single-value range: no blur there.
             var shake = DXHelper_Clip.VibrationHorizontal(new RectangleF(0, 0, 10, 10), 4, 1, 100, false);

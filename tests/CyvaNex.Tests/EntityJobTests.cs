@@ -301,9 +301,10 @@ namespace CyvaNex.Tests
 			var po = new DXProjectObject_Image { Project = project, IDImage = pic.ID, Name = "Pic" };
 			clip.Objects.Add(po.ID, po);
 			clip.Frames[0].ObjectInstances.Add(po.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(100, 50, 200, 100) } });
-			DXEntity rock = null, wave = null;
+			DXEntity rock = null, wave = null, late = null;
+			DXLevel next = null;
 			DXObject first = null;
-			float opacity = 0;
+			float opacity = 0, lateOpacity = 0;
 			RectangleF area = default, child = default;
 			try
 			{
@@ -316,12 +317,15 @@ namespace CyvaNex.Tests
 				{
 					opacity = rock.SceneObject.Opacity;
 					// The next level, under the same camera.
-					var next = new DXLevel { NCells = 16 };
+					next = new DXLevel { NCells = 16 };
 					wave = next.CreateEntity(DXEntityTemplate.CreateFromProjectElement(clip), new Point(3, 4));
 					var root = first.Parent;
 					first.RemoveFromParent();
 					root.AddObject(next.CreateSceneObject());
-				}, GuiJobTests.Wait, GuiJobTests.Wait, p => { area = wave.SceneObject.PixelArea; child = wave.SceneObject.Children.Single().PixelArea; });
+				}, GuiJobTests.Wait, GuiJobTests.Wait, p => { area = wave.SceneObject.PixelArea; child = wave.SceneObject.Children.Single().PixelArea; },
+				// An entity added while the others are semi-transparent is opaque again with them.
+				p => DXGame.Current.ViewObjects = DXGame.TViewObjects.Semi, GuiJobTests.Wait, p => late = next.CreateEntity(new DXEntityTemplate("Rock"), new Point(5, 5)),
+				p => DXGame.Current.ViewObjects = DXGame.TViewObjects.Full, GuiJobTests.Wait, p => lateOpacity = late.SceneObject.Opacity);
 			}
 			finally
 			{
@@ -329,6 +333,7 @@ namespace CyvaNex.Tests
 				DXIsometricGridObject.Current = null;
 			}
 			Assert.Equal(1f, opacity);
+			Assert.Equal(1f, lateOpacity);
 			// The clip's image covers the middle half of the clip, as designed.
 			AssertNear(new PointF(area.X + area.Width / 2, area.Y + area.Height / 2), new PointF(child.X + child.Width / 2, child.Y + child.Height / 2));
 			Assert.Equal(area.Width / 2, child.Width, 3);

@@ -161,6 +161,13 @@ namespace CyvaNex.Tests
             Assert.False(whole.IsAllAreaWithValue(new Rectangle(0, 0, 10, 10), 3));
             whole.SetArea(new Rectangle(8, 8, 2, 2), 5);
             Assert.Equal(new Rectangle(8, 8, 2, 2), whole.FindBlockWithSubRegion(diagonal, 5));
+            // Areas wholly right of or below the grid touch no cell.
+            var outside = new DXGridInt(10);
+            outside.SetArea(new Rectangle(12, 2, 3, 3), 1);
+            outside.SetArea(new Rectangle(2, 10, 3, 3), 1);
+            Assert.All(Cells(10), c => Assert.Equal(0, outside[c.X, c.Y]));
+            outside[9, 3] = 1;
+            Assert.True(outside.IsAllAreaWithValue(new Rectangle(12, 2, 3, 3), 0));
 
             var open = new DXGridBool(9, true);
             open[4, 1] = false;
@@ -193,7 +200,8 @@ namespace CyvaNex.Tests
             Assert.Equal(RectangleF.FromLTRB(opaque.Min(c => c.X), opaque.Min(c => c.Y), opaque.Max(c => c.X) + 1, opaque.Max(c => c.Y) + 1), traced.GetBounds());
             Assert.True(traced.IsVisible(9, 9));
 
-            var mask = new DXObject { MaskImage = DXHelper_Mask.BMPCircleSoft };
+            // A copy: the image made from a bitmap disposes it when collected, and the cached mask is shared.
+            var mask = new DXObject { MaskImage = (Bitmap)DXHelper_Mask.BMPCircleSoft.Clone() };
             Assert.Equal(DXGPUOptimizationType.To8BitsAlpha, mask.MaskImage.GPUOptimization);
             Assert.True(mask.MaskImage.IsOpaque(64, 64));
             Assert.False(mask.MaskImage.IsOpaque(1, 1));

@@ -511,12 +511,16 @@ namespace CyvaNex.Tests
 		{
 			var file = VideoFile("clip.zip", Steps);
 			SoundFile("clip.mp3");
-			DXVideoZipObject zip = null, loop = null;
+			SoundFile("echo.mp3", 0.3);
+			DXVideoZipObject zip = null, loop = null, echo = null;
+			int echoStep = 0, echoRounds = 0;
+			bool echoPaused = false, echoSoundPaused = false;
 			DXSoundPlayer_Silent player = null;
 			var shown = new List<int>();
 			var shownLoop = new List<int>();
 			var events = new List<string>();
 			bool soundPaused = false;
+			Func<string, DXSoundPlayer_Silent.Sound[]> sounds = name => player.Sounds.Values.Where(s => Path.GetFileName(s.FileName) == name).ToArray();
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
 			DXSoundSystem.SoundPlayed += played;
 			try
@@ -528,6 +532,7 @@ namespace CyvaNex.Tests
 					DXSoundSystem.SoundStopped += (id, name) => events.Add("stopped " + Path.GetFileName(name));
 					g.Scene.AddObject(zip = new DXVideoZipObject(file));
 					g.Scene.AddObject(loop = new DXVideoZipObject(VideoFile("loop.zip", Steps.Take(6).ToArray())) { X = 100 });
+					g.Scene.AddObject(echo = new DXVideoZipObject(VideoFile("echo.zip", Steps)) { X = 200 });
 				}, (g, n) =>
 				{
 					GC.Collect(); // an image no longer referenced must not take a frame still in use with it
@@ -538,12 +543,23 @@ namespace CyvaNex.Tests
 					{
 						zip.Play();
 						loop.Play(true);
+						echo.Play(true);
 					}
+					// The looping video with a sound is paused in its second round, after its sound started again.
+					echoRounds += ShownStep(echo) < echoStep ? 1 : 0;
+					echoStep = ShownStep(echo);
+					if (echoRounds == 1 && echoStep >= 4 && !echoPaused)
+					{
+						echo.Pause();
+						echoPaused = true;
+					}
+					if (n == 75)
+						echoSoundPaused = sounds("echo.mp3").Any(s => s.Paused);
 					if (n == 10)
 						zip.Pause();
 					if (n == 20)
 					{
-						soundPaused = player.Sounds.Values.Single().Paused;
+						soundPaused = sounds("clip.mp3").Single().Paused;
 						zip.Play();
 					}
 					if (n >= 24 && n % 6 == 0) // the loop paused for two frames, then played four
@@ -559,7 +575,9 @@ namespace CyvaNex.Tests
 
 			Assert.All(shown.Skip(11).Take(11), f => Assert.Equal(shown[10], f)); // held in the pause, and on resuming
 			Assert.True(soundPaused);
-			Assert.Equal(new[] { "played clip.mp3", "stopped clip.mp3" }, events);
+			Assert.Equal(new[] { "played clip.mp3", "stopped clip.mp3" }, events.Where(e => e.EndsWith("clip.mp3")));
+			Assert.True(echoPaused);
+			Assert.True(echoSoundPaused);
 			Assert.DoesNotContain(-1, shownLoop); // each frame's image kept: none lost to a collected one
 			Assert.True(shownLoop.Zip(shownLoop.Skip(1), (a, b) => b < a).Count(wrap => wrap) >= 2, "two rounds");
 			for (int n = 25; n < 78; n += 6)

@@ -162,15 +162,16 @@ namespace CyvaNex.Tests
         [Fact]
         public void Queries_FindBodiesByAreaRadiusAndNearest_RaysSkipTheCallersOwnBody_CollisionQueriesAnswerForCirclesAndRectangles()
         {
-            Ball p = null, q = null, wall = null, crate = null;
+            Ball p = null, q = null, wall = null, crate = null, box = null;
             Run(level =>
             {
                 p = Add(level, "p", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(2, 2));
                 q = Add(level, "q", DXBodyType.Dynamic, DXPhysicalShape.Circle, Circle(5, 2));
                 wall = Add(level, "wall", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(8, 0, 1, 4));
                 crate = Add(level, "crate", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(12, 10, 2, 2));
+                box = Add(level, "box", DXBodyType.Static, DXPhysicalShape.Rectangle, new RectangleF(10.5f, 1, 1, 1));
             },
-            () => new[] { p, q, wall, crate }.All(e => e.Body != null));
+            () => new[] { p, q, wall, crate, box }.All(e => e.Body != null));
 
             Assert.Equal(new[] { p }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(1, 1, 1.2f, 1.2f), 7, null));
             Assert.Equal(new[] { "p", "q", "wall" }, DXPhysicWorld.EntitiesAt<Ball>(new RectangleF(0, 0, 10, 10), 7, null).Select(e => e.Name).OrderBy(s => s));
@@ -189,6 +190,12 @@ namespace CyvaNex.Tests
             Assert.False(DXWorldGrid.IsAnyObjectCollidingWith(crate));
             Assert.True(q.IsNearTo(wall, 2.6f));
             Assert.True(wall.IsNearTo(new PointF(10, 2), 1.1f));
+            // Near is the gap between the edges, whichever asks: 1.5 from the tall wall to the box beside it, 2 between the balls.
+            Assert.True(wall.IsNearTo(box, 1.6f));
+            Assert.True(box.IsNearTo(wall, 1.6f));
+            Assert.True(p.IsNearTo(q, 2.1f));
+            Assert.False(q.IsNearTo(p, 1.9f));
+            Assert.True(p.IsNearTo(new PointF(3, 2), 0.6f));
         }
     }
 }

@@ -66,6 +66,14 @@ namespace CyvaNex.Tests
 
         static Color Pixel(Bitmap b, int x, int y) => Color.FromArgb(b.GetPixel(x, y).ToArgb());
 
+        static Bitmap Filled(Color color, int side)
+        {
+            var bitmap = new Bitmap(side, side);
+            using (var g = Graphics.FromImage(bitmap))
+                g.Clear(color);
+            return bitmap;
+        }
+
         [Fact]
         public void Run_ShowsOnceThenRendersEachFrameInTheWindow()
         {
@@ -157,7 +165,12 @@ namespace CyvaNex.Tests
             Point offset = Point.Empty, mouse = Point.Empty;
             Bitmap frame = null;
             var xs = new[] { 100, 30, 100, 380, 100 }; // window x: in the view, left of it, in, right of it, in
-            var game = Run(8, g => g.Red.Area = new RectangleF(0, 0, 10, 10), (p, g, n) =>
+            var game = Run(8, g =>
+            {
+                g.Red.Area = new RectangleF(0, 0, 10, 10);
+                g.Blue.Area = new RectangleF(100, 50, 300, 100); // past the render area's right edge
+                g.Scene.AddObject(new DXObject("LIME", Filled(Color.Lime, 20)) { Area = new RectangleF(200, 150, 20, 20), Z = 6 });
+            }, (p, g, n) =>
             {
                 p.MousePosition = new Point(xs[Math.Min(n, 4)], 100);
                 if (n != 5) return;
@@ -174,8 +187,16 @@ namespace CyvaNex.Tests
             Assert.Equal(new[] { "load", "show", "leave", "enter", "leave", "enter" }, game.Log);
             Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 66, 5).ToArgb()); // drawn at the offset the mouse is mapped by
             Assert.Equal(Color.Black.ToArgb(), Pixel(frame, 76, 5).ToArgb());
+            Assert.Equal(Color.Lime.ToArgb(), Pixel(frame, 276, 160).ToArgb()); // a bitmap at the same offset
+            Assert.Equal(Color.Blue.ToArgb(), Pixel(frame, 320, 100).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), Pixel(frame, 340, 100).ToArgb()); // the bar stays the back colour
             Assert.Equal(new Size(300, 300), game.Platform.GetWindowClientArea().Size);
             Assert.Equal(new Size(300, 300), game.CaptureScreen().Size);
+
+            game = Run(3, beforeFrame: (p, g, n) => { if (n == 2) frame = g.CaptureScreen(); }, sp: fullScreen);
+            Assert.Equal(new Rectangle(0, 152, 1280, 720), game.ScreenParameters.RenderArea);
+            Assert.Equal(new Size(1280, 1024), frame.Size);
+            Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 50, 182).ToArgb());
         }
 
         [Fact]
@@ -244,6 +265,7 @@ namespace CyvaNex.Tests
                 if (n != 1) return;
                 var o = new DXObject("O", DXImage.FromColor(Color.Red)) { Area = new RectangleF(300, 500, 200, 100) }; // not at the origin
                 o.AddObject(new DXObject("RIGHT", DXImage.FromColor(Color.Blue)) { Area = new RectangleF(100, 0, 100, 100) });
+                o.AddObject(new DXObject("LIME", Filled(Color.Lime, 40)) { Area = new RectangleF(0, 0, 40, 40) });
                 rendered = DXScene.RenderObjectToBitmap(o, 256);
                 image = p.Renderer.BitmapFromTexture(DXScene.RenderObjectToImage(o, 256));
                 current = DXScene.Current;
@@ -255,6 +277,7 @@ namespace CyvaNex.Tests
             Assert.Equal(new Size(256, 128), rendered.Size);
             Assert.Equal(Color.Red.ToArgb(), Pixel(rendered, 60, 64).ToArgb());
             Assert.Equal(Color.Blue.ToArgb(), Pixel(rendered, 200, 64).ToArgb());
+            Assert.Equal(Color.Lime.ToArgb(), Pixel(rendered, 46, 46).ToArgb()); // a bitmap at the target's scale, 1.28
             var half = game.CaptureScreen(new Size(160, 120));
             Assert.Equal(new Size(160, 120), half.Size);
             Assert.Equal(Color.Red.ToArgb(), Pixel(half, 20, 10).ToArgb());
