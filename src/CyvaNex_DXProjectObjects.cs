@@ -441,6 +441,7 @@ namespace CyvaNex
                     // The mirrored half reuses the forward durations in reverse, so acceleration
                     // is mirrored too.
                     DXTransition trans = new DXTransition(nclip.Transitions[Sprite.NFrames - i - 1].Duration);
+                    trans.Interpolate = false;
                     trans.ImageArea = (System.Drawing.RectangleF?)sframes[sframes.Count - i - 1].ImageArea;
                     trans.ImageAreaFactor = (System.Drawing.RectangleF?)sframes[sframes.Count - i - 1].ImageAreaFactor;
 
@@ -462,12 +463,12 @@ namespace CyvaNex
             if (DelayOnInverse > 0 && InverseLoop)
             {
                 DXTransition trans = new DXTransition(DelayOnInverse);
-                // Count/2 is the middle only because the delay was already inserted; the frame
-                // index shown is Count/2-1 of sframes.
+                // Count/2-1 is the last frame of sframes with or without the leading delay; the
+                // insert position counts that delay transition, if present.
                 trans.ImageArea = (System.Drawing.RectangleF?)sframes[nclip.Transitions.Count / 2 - 1].ImageArea;
                 trans.ImageAreaFactor = (System.Drawing.RectangleF?)sframes[nclip.Transitions.Count / 2 - 1].ImageAreaFactor;
 
-                nclip.Transitions.Insert(nclip.Transitions.Count / 2, trans);
+                nclip.Transitions.Insert(Sprite.NFrames + (Delay > 0 ? 1 : 0), trans);
             }
 
             // A starting time rotates the sequence by whole steps, e.g. 95 with FrameTime 30
