@@ -422,12 +422,25 @@ namespace CyvaNex
 			{
 				advance = 0.0;
 			}
-			// Once elapsed time reaches MaxDuration the clip list is emptied without returning
-			// clips to the pool, so Finished becomes true and the animation stops on this or any
+			// Once elapsed time reaches MaxDuration the remaining clips are returned to the pool
+			// and OnFinished fires, so Finished becomes true and the animation stops on this or any
 			// later call.
-			if (this._MaxDuration.HasValue && (double)this._MaxDuration.Value <= this._CurrentTime)
+			if (this._MaxDuration.HasValue && (double)this._MaxDuration.Value <= this._CurrentTime && !this.Finished)
 			{
+				foreach (DXClip current in this._Clips)
+				{
+					if (current.RemoveObjectWhenFinished)
+					{
+						this.RemoveObject = true;
+					}
+					DXPool.Free(current);
+				}
 				this.Clips.Clear();
+				if (this.OnFinished != null)
+				{
+					this.OnFinished(this);
+				}
+				return eOriginal;
 			}
 			if (this.Finished)
 			{
