@@ -95,9 +95,9 @@ namespace CyvaNex
 				foreach (var nodeId in serializableData.RunningNodes) RunningNodes.Add(nodeId);
 				// Every saved id must still be in DicNodeByID, otherwise the lookup throws.
 				FixedNodes = serializableData.FixedNodes.Select(n => DXNode.DicNodeByID[n]).ToList();
-				// Zero means no node was saved; the current value is then kept as it is.
-				if (serializableData.CurrentFixedNode != 0) CurrentFixedNode = DXNode.DicNodeByID[serializableData.CurrentFixedNode];
-				if (serializableData.CurrentNode != 0) CurrentNode = DXNode.DicNodeByID[serializableData.CurrentNode];
+				// Zero means no node was saved; the current value is then cleared.
+				CurrentFixedNode = serializableData.CurrentFixedNode != 0 ? DXNode.DicNodeByID[serializableData.CurrentFixedNode] : null;
+				CurrentNode = serializableData.CurrentNode != 0 ? DXNode.DicNodeByID[serializableData.CurrentNode] : null;
 				NodeStates = serializableData.NodeStates.ToDictionary(n => DXNode.DicNodeByID[n.Key], n => n.Value);
 				MemCompositorCurrentChild = serializableData.MemCompositorCurrentChild.ToDictionary(n => DXNode.DicNodeByID[n.Key], n => n.Value);
 				StartingTimeNodes = serializableData.StartingTimeNodes.ToDictionary(n => DXNode.DicNodeByID[n.Key], n => n.Value);
