@@ -526,6 +526,7 @@ namespace CyvaNex
                     throw new Exception("INCOHERENCIA! Clip no finalizado con todas las transiciones finalizadas y no en bucle.");
                 i = 0;
                 ResetTransitionsTiming();
+                currentTime = 0;
             }
 
             var t = TimeTransitionBegining(i);
