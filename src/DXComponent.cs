@@ -203,10 +203,14 @@ namespace CyvaNex
                     if (_Entity.InScene)
                     {
                         EntityDetached();   
+                        DXEntity detached = _Entity;
                         DXGame.Current.InvokeOnStartFrame(() =>
                         {
                             SceneChanged(null);
-                            _Entity = null;
+                            if (_Entity == detached)
+                            {
+                                _Entity = null;
+                            }
                         });
                     }
                     else
