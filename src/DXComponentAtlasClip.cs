@@ -111,9 +111,9 @@ namespace CyvaNex
             if (Entity.Disposed)
                 return;
 
-            // Finishing is always checked against game time, even when the frames follow virtual
-            // time.
-            if(_TemplateConfiguration.IsFinished(DXGame.Current.GameTimeInt - TimeAnimationStart))
+            // Finishing is checked against the same clock that the frames follow.
+            int now = FollowGameSpeed ? DXGame.Current.GameTimeInt : DXScene.Current.VirtualTimeInt;
+            if(_TemplateConfiguration.IsFinished(now - TimeAnimationStart))
             {
                 Finish();
             }
@@ -311,7 +311,7 @@ namespace CyvaNex
 
                 if(loop==false && (time >= Duration))
                 {
-                    return Reverse ? 0 : 1;
+                    return (Reverse || BackToBeginning) ? 0 : 1;
                 }
 
                 time %= Duration;
@@ -340,7 +340,7 @@ namespace CyvaNex
                     return false;
                 //
                 if (BackToBeginning)
-                    return time >= Duration * 2;
+                    return time >= Duration;
                 //
                 return time >= Duration;
             }
