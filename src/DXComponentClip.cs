@@ -58,6 +58,7 @@ namespace CyvaNex
         protected override void OnEntityAttached()
         {
             base.OnEntityAttached();
+            Entity.EventOnUpdateSceneObject += Entity_EventOnUpdateSceneObject;
         }
        
         /// <summary>
@@ -68,7 +69,8 @@ namespace CyvaNex
         {
             if (_StartScript)
             {
-                StartScript();
+                if (OClip?.CurrentScript != null)
+                    StartScript();
                 _StartScript = false;
             }
         }
@@ -176,7 +178,7 @@ namespace CyvaNex
         }        
         public override DXImage GetGalleryImage()
         {
-            return TemplateConfiguration.ProjectClip.GalleryImage;
+            return TemplateConfiguration.ProjectClip?.GalleryImage;
         }
         /// <summary>
         /// Finishes any running script and starts it again with the current settings. Each instance
