@@ -49,6 +49,7 @@ namespace CyvaNex
             o.Opacity = conf.Opacity;
             o.ImageStyle = conf.ImageStyle;
             o.TileSize = conf.TileSize;
+            o.TileOffset = conf.TileOffset;
             o.ShaderEffect = conf.ShaderEffect;
             //
 
