@@ -44,7 +44,7 @@ namespace CyvaNex
             {
                 // Picks gallery images in the template's category whose names start with
                 // ImageName.
-                return DXProject.Current.ImageGallery.Values.Where(i => i.Category == Entity.Template.Category && i.Name.StartsWith(TemplateConfiguration.ImageName));
+                return DXProject.Current.ImageGallery.Values.Where(i => i.Category == Entity.Template.Category && TemplateConfiguration.ImageName != null && i.Name.StartsWith(TemplateConfiguration.ImageName));
             }
         }
 
