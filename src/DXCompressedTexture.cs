@@ -23,7 +23,9 @@ namespace CyvaNex
             if (string.IsNullOrEmpty(fileName))
                 return null;
 
-            if (!DicFileImage.ContainsKey(fileName))
+            WeakReference weak;
+            DXCompressedTexture cached = DicFileImage.TryGetValue(fileName, out weak) ? weak.Target as DXCompressedTexture : null;
+            if (cached == null)
             {
                 var img = new DXCompressedTexture(fileName);
                 DicFileImage[fileName] = new WeakReference(img);
@@ -33,11 +35,11 @@ namespace CyvaNex
                 // Size cannot be read from a bitmap here, so it is taken from the transparency
                 // data.
                 img.Size = img.TransparencyData.OriginalSize;
+                cached = img;
             }
 
-            // May return null if the image was collected; the stale entry is not replaced, so
-            // later calls for the same name also get null.
-            return DicFileImage[fileName].Target as DXCompressedTexture;
+            // If the image was collected, the stale entry is replaced with a newly loaded one.
+            return cached;
         }
 
         public string FileName
