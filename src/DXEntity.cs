@@ -1294,6 +1294,7 @@ namespace CyvaNex {
             DXPhysicWorld.Invoke(delegate () {
                 // Clear previous body
                 Body?.Dispose();
+                Body = null;
 
                 // Not any kind of physical body
                 if (this.PhysicalType == DXBodyType.None) return;
