@@ -43,10 +43,11 @@ namespace CyvaNex
             // ends.
             get
             {
+                double ratio = _Duration == 0 ? 1 : _CurrentTime / _Duration;
                 if (_FadeIn)
-                    return Math.Min(_MaxVolume, _MaxVolume * (float)(_CurrentTime / _Duration));
+                    return Math.Min(_MaxVolume, _MaxVolume * (float)ratio);
                 else
-                    return Math.Max(0, _MaxVolume - _MaxVolume * (float)(_CurrentTime / _Duration));
+                    return Math.Max(0, _MaxVolume - _MaxVolume * (float)ratio);
             }
         }
 
@@ -65,8 +66,8 @@ namespace CyvaNex
         #endregion
         #region Constructors
         /// <summary>
-        /// A duration of 0 makes the ratio infinite or NaN. A fade in then clamps to max, and a
-        /// fade out to 0.
+        /// A duration of 0 counts as a completed fade. A fade in then gives max, and a
+        /// fade out gives 0.
         /// </summary>
         public DXFadeParameters(bool fadeIn, double duration, float maxVolume = 1)
         {
@@ -83,7 +84,7 @@ namespace CyvaNex
             // jumping. Example: fade in at 50 of 200, which is 0.25, becomes fade out at 150,
             // still 0.25.
             _FadeIn = !_FadeIn;
-            _CurrentTime = _Duration - _CurrentTime;
+            _CurrentTime = _Duration - Math.Min(_CurrentTime, _Duration);
         }
         #endregion
     }
