@@ -219,7 +219,7 @@ namespace CyvaNex
     {
       DXClip cFade = o.Animation.ClipByID(IDCLIP_FADE);
       if (cFade == null) o.Animation.NewClip(IDCLIP_FADE).NewTransition(duration).RangeOpacity = 1;
-      else cFade.Transitions[0].RangeOpacity.Last = 1;
+      else { cFade.RemoveObjectWhenFinished = false; cFade.Transitions[0].RangeOpacity.Last = 1; }
     }
   }
   public static void FadeOut(DXObject o, int duration, bool removeFromScene = false)
@@ -236,7 +236,7 @@ namespace CyvaNex
       // The flag passed to NewClip is tied to removeFromScene, so the object can be removed when
       // the fade ends.
       if (cFade == null) o.Animation.NewClip(IDCLIP_FADE, removeFromScene).NewTransition(duration).RangeOpacity = 0;
-      else cFade.Transitions[0].RangeOpacity.Last = 0;
+      else { cFade.RemoveObjectWhenFinished = removeFromScene; cFade.Transitions[0].RangeOpacity.Last = 0; }
     }
   }
 
