@@ -371,6 +371,7 @@ namespace CyvaNex
                 }
                 else
                 {
+                    _CurrentProcess.Refresh();
                     return _CurrentProcess.WorkingSet64;
                 }
             }
