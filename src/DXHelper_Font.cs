@@ -3,11 +3,22 @@ using System.Drawing;
 using System.Drawing.Text;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace CyvaNex
 {
     public static class DXHelper_Font
     {
+        private sealed class FontMemory
+        {
+            private readonly List<IntPtr> _blocks = new List<IntPtr>();
+            public void Add(IntPtr block) { lock (_blocks) { _blocks.Add(block); } }
+            ~FontMemory() { foreach (IntPtr block in _blocks) { Marshal.FreeCoTaskMem(block); } }
+        }
+
+        private static readonly ConditionalWeakTable<PrivateFontCollection, FontMemory> _fontMemory =
+            new ConditionalWeakTable<PrivateFontCollection, FontMemory>();
         /// <summary>
         /// Create a new font based on the values of the original font, but with a scale factor.
         /// </summary>
@@ -35,9 +46,8 @@ namespace CyvaNex
             fontCollection.AddMemoryFont(_NumberFont, (int)oStream.Length);
             oStream.Close();
 
-            // Freed right after AddMemoryFont, so the collection must not depend on this buffer
-            // afterwards.
-            Marshal.FreeCoTaskMem(_NumberFont);
+            // Kept alive as long as the collection is, since the collection depends on this buffer.
+            _fontMemory.GetValue(fontCollection, c => new FontMemory()).Add(_NumberFont);
         }
     }
 }
