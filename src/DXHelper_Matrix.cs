@@ -356,10 +356,10 @@ namespace CyvaNex
         /// <returns>El nuevo vector generado al aplicar la matriz de sombreado <paramref name="_ColorMatrix"/></returns>
         internal static float[] TransformPoint(float[][] _ColorMatrix, float[] p)
         {
-            // The output has p's length, but res[3] is always written, so p needs at least four
-            // entries even though only three are read.
+            // The output has p's length, or four entries when p is shorter, so res[3] can always
+            // be written. Only three entries of p are read.
             int size = p.Length;
-            float[] res = new float[size];
+            float[] res = new float[Math.Max(size, 4)];
             // Row-vector times matrix with an implicit w=1, so row 3 is added as translation. The
             // fourth column is ignored, so there is no perspective divide.
             res[0] = p[0] * _ColorMatrix[0][0] + p[1] * _ColorMatrix[1][0] + p[2] * _ColorMatrix[2][0] + _ColorMatrix[3][0];
