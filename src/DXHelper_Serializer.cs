@@ -54,9 +54,9 @@ namespace CyvaNex {
             // width, height and payload at indexes 0, 1 and 2. Base64 never contains '|', so the
             // payload is never split.
             var sub = s.Split(new char[] { Separator }, StringSplitOptions.RemoveEmptyEntries);
-            // Fewer than three parts throw IndexOutOfRangeException; a bad number throws
-            // FormatException from int.Parse.
-            var bytes = Convert.FromBase64String(sub[2]);
+            // A missing payload reads as empty; fewer than two parts throw IndexOutOfRangeException;
+            // a bad number throws FormatException from int.Parse.
+            var bytes = Convert.FromBase64String(sub.Length > 2 ? sub[2] : string.Empty);
             return ConvertToTwoDimensionalByteArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), bytes);
         }
         //========================
@@ -91,7 +91,7 @@ namespace CyvaNex {
         //case: bool[]
         public static bool[,] ConvertToTwoDimensionalBoolArray(string s) {
             var sub = s.Split(new char[] { Separator }, StringSplitOptions.RemoveEmptyEntries);
-            return ConvertToTwoDimensionalBoolArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub[2]));
+            return ConvertToTwoDimensionalBoolArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub.Length > 2 ? sub[2] : string.Empty));
         }
         //========================
         //case: bool[]
@@ -203,7 +203,7 @@ namespace CyvaNex {
         }
         public static int[,] ConvertToTwoDimensionalIntArray(string s) {
             var sub = s.Split(new char[] { Separator }, StringSplitOptions.RemoveEmptyEntries);
-            return ConvertToTwoDimensionalIntArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub[2]));
+            return ConvertToTwoDimensionalIntArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub.Length > 2 ? sub[2] : string.Empty));
         }
         /// <summary>
         /// The payload must hold at least 4*width*height bytes, or reading throws
@@ -284,7 +284,7 @@ namespace CyvaNex {
         }
         public static uint[,] ConvertToTwoDimensionaluintArray(string s) {
             var sub = s.Split(new char[] { Separator }, StringSplitOptions.RemoveEmptyEntries);
-            return ConvertToTwoDimensionaluintArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub[2]));
+            return ConvertToTwoDimensionaluintArray(new Size(int.Parse(sub[0]), int.Parse(sub[1])), Convert.FromBase64String(sub.Length > 2 ? sub[2] : string.Empty));
         }
         public static uint[,] ConvertToTwoDimensionaluintArray(Size size, byte[] m) {
             const int unitSize = 4;
