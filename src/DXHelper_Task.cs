@@ -9,8 +9,8 @@ namespace CyvaNex
     {
         /// <summary>
         /// This is a public static field, so changing it at run time changes the split for every
-        /// later call. The task array, though, is sized once per thread from its value at that
-        /// moment.
+        /// later call. The task array, though, is sized per thread from its value at that
+        /// moment, and made anew when the value has changed since.
         /// </summary>
         public static int NCores = Environment.ProcessorCount;
 
@@ -31,7 +31,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null) _TaskList = new Task[NCores];
+            if (_TaskList == null || _TaskList.Length != NCores) _TaskList = new Task[NCores];
             // When the range is shorter than the threshold, the work runs in order on the calling
             // thread.
             if ((endExlusive - startInclusive) < minIterationsForConcurrency)
@@ -91,7 +91,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int, int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null) _TaskList = new Task[NCores];
+            if (_TaskList == null || _TaskList.Length != NCores) _TaskList = new Task[NCores];
             if ((endExlusive - startInclusive) < minIterationsForConcurrency)
             {
                 // When the range is below the threshold, the whole range is handed to the action
@@ -145,7 +145,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int, int, int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null) _TaskList = new Task[NCores];
+            if (_TaskList == null || _TaskList.Length != NCores) _TaskList = new Task[NCores];
             if ((endExlusive - startInclusive) < minIterationsForConcurrency)
             {
                 // The single call on the calling thread is given slot index 0.
@@ -247,14 +247,15 @@ namespace CyvaNex
             else
             {
                 // The action runs again only once more than time virtual-time units have passed
-                // since its last recorded run. Here it is invoked while the lock is still held.
+                // since its last recorded run. The lock is released before it is invoked.
                 if (DXScene.Current.VirtualTimeInt > (lastTimeExecution + time))
                 {
                     //Execute action
                     _ActionsExecuted[action] = DXScene.Current.VirtualTimeInt;
+                    _LockActionsExecuted.Exit();
                     action.Invoke();
                 }
-                _LockActionsExecuted.Exit();
+                else _LockActionsExecuted.Exit();
             }
         }
     }
