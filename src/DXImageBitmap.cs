@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 namespace CyvaNex
 {
@@ -19,6 +20,8 @@ namespace CyvaNex
             DXImageBitmap img = null;
             if (!DicBitmapImage.ContainsKey(bitmap))
             {
+                foreach (var pair in DicBitmapImage.Where(p => !p.Value.IsAlive).ToList())
+                    DicBitmapImage.Remove(pair.Key);
                 img = new DXImageBitmap(bitmap);
                 DicBitmapImage[bitmap] = new WeakReference(img);
             }
@@ -61,11 +64,10 @@ namespace CyvaNex
         {
             base.OnDispose();
 
-            if (_OriginalBitmap != null)
-            {
-                DicBitmapImage.Remove(_OriginalBitmap);
-                _OriginalBitmap = null;
-            }
+            // Unloading has already cleared _OriginalBitmap, so the entry is found by its image.
+            foreach (var pair in DicBitmapImage.Where(p => p.Value.Target == this).ToList())
+                DicBitmapImage.Remove(pair.Key);
+            _OriginalBitmap = null;
         }
 
         public override bool CanRegenerateBitmap => false;
