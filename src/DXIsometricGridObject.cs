@@ -73,17 +73,19 @@ namespace CyvaNex
         {
             get
             {
-                return _OCameraArea.Parent != null;
+                return _OCameraArea.Parent != null && _OCameraArea.Visible;
             }
             set
             {
                 // Attached only once so repeated assignments never add a second child. Z
                 // int.MaxValue keeps it above every other child.
-                if (_OCameraArea.Parent == null)
+                if (value && _OCameraArea.Parent == null)
                 {
                     _OCameraArea.Z = int.MaxValue;
                     AddObject(_OCameraArea);
                 }
+
+                _OCameraArea.Visible = value;
 
                 _OCameraArea.Area = DXLevel.Current.PlayableArea;
             }
