@@ -114,6 +114,9 @@ namespace CyvaNex
 		/// </summary>
 		public static void M3_MultiplPrepend(float[] m, float[] n, float[] res)
 		{
+			// res is written while m and n are still read, so an aliased input is copied first.
+			if (m == res) m = M3_Clone(m);
+			if (n == res) n = M3_Clone(n);
 			res[C2] = (n[c1] * m[a2]) + (n[c2] * m[b2]) + m[c2];
 			res[C1] = (n[c1] * m[a1]) + (n[c2] * m[b1]) + m[c1];
 			res[A1] = (n[a1] * m[a1]) + (n[a2] * m[B1]);
@@ -209,18 +212,19 @@ namespace CyvaNex
 		/// </summary>
 		public static void M3_Shear(float[] m, float dx, float dy, MatrixOrder order)
 		{
+			float m0 = m[0], m1 = m[1], m2 = m[2];
 			if (order == MatrixOrder.Append)
 			{
 				m[0] += (m[1] * dx);
-				m[1] += (m[0] * dy);
+				m[1] += (m0 * dy);
 				m[2] += (m[3] * dx);
-				m[3] += (m[2] * dy);
+				m[3] += (m2 * dy);
 				return;
 			}
-			m[0] += (m[1] * dx);
-			m[1] += (m[0] * dy);
-			m[2] += (m[3] * dx);
-			m[3] += (m[2] * dy);
+			m[0] += (m[2] * dy);
+			m[1] += (m[3] * dy);
+			m[2] += (m0 * dx);
+			m[3] += (m1 * dx);
 		}
 
 		public static void M3_RotateAt(float[] m, float angle, PointF point)
@@ -261,8 +265,8 @@ namespace CyvaNex
 				return;
 			}
 			m[A1] *= dx;
-			m[A2] *= dy;
-			m[B1] *= dx;
+			m[A2] *= dx;
+			m[B1] *= dy;
 			m[B2] *= dy;
 		}
 
