@@ -146,6 +146,7 @@ namespace CyvaNex
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static void M3_MultiplPrepend(DXMatrix3 m, DXMatrix3 n, DXMatrix3 res)
 		{
+			if (m == res) m = M3_Clone(m);
 			res.C2 = (n.C1 * m.A2) + (n.C2 * m.B2) + m.C2;
 			res.C1 = (n.C1 * m.A1) + (n.C2 * m.B1) + m.C1;
 			res.A1 = (n.A1 * m.A1) + (n.A2 * m.B1);
@@ -244,18 +245,19 @@ namespace CyvaNex
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static void M3_Shear(DXMatrix3 m, float dx, float dy, MatrixOrder order)
 		{
+			float a1 = m.A1, a2 = m.A2, b1 = m.B1;
 			if (order == MatrixOrder.Append)
 			{
 				m.A1 += (m.A2 * dx);
-				m.A2 += (m.A1 * dy);
+				m.A2 += (a1 * dy);
 				m.B1 += (m.B2 * dx);
-				m.B2 += (m.B1 * dy);
+				m.B2 += (b1 * dy);
 				return;
 			}
-			m.A1 += (m.A2 * dx);
-			m.A2 += (m.A1 * dy);
-			m.B1 += (m.B2 * dx);
-			m.B2 += (m.B1 * dy);
+			m.A1 += (m.B1 * dy);
+			m.A2 += (m.B2 * dy);
+			m.B1 += (a1 * dx);
+			m.B2 += (a2 * dx);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -336,8 +338,8 @@ namespace CyvaNex
 				return;
 			}
 			m.A1 *= dx;
-			m.A2 *= dy;
-			m.B1 *= dx;
+			m.A2 *= dx;
+			m.B1 *= dy;
 			m.B2 *= dy;
 		}
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
