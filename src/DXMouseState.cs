@@ -418,7 +418,20 @@ namespace CyvaNex
 		/// <returns></returns>
 		public bool IsKeyPressed(DXKeys key, bool remove = false)
 		{
-			return DXHelper_Keyboard.IsKeyPressed(key, remove);
+			if (key == DXKeys.LButton)
+				return Mouse.LeftButtonPressed;
+			if (key == DXKeys.RButton)
+				return Mouse.RightButtonPressed;
+			bool pressed = Keys.Contains(key);
+			if (remove)
+				Keys.Remove(key);
+			if (key == DXKeys.Control)
+				pressed |= Keys.Contains(DXKeys.ControlKey) || Keys.Contains(DXKeys.LControlKey) || Keys.Contains(DXKeys.RControlKey);
+			else if (key == DXKeys.Shift)
+				pressed |= Keys.Contains(DXKeys.ShiftKey) || Keys.Contains(DXKeys.LShiftKey) || Keys.Contains(DXKeys.RShiftKey);
+			else if (key == DXKeys.Menu)
+				pressed |= Keys.Contains(DXKeys.LMenu) || Keys.Contains(DXKeys.RMenu);
+			return pressed;
 		}
 
 		public bool AreKeysPressed(params DXKeys[] keys)
