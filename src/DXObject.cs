@@ -44,7 +44,7 @@ namespace CyvaNex
         private static int ObjectCounter = 0;
         /// <summary>
         /// IDs wrap from int.MaxValue to int.MinValue instead of overflowing. The counter is read
-        /// after the lock is released, so two threads can both return the later value.
+        /// while the lock is held, so each call returns its own value.
         /// </summary>
         private static int GetNewID()
         {
@@ -53,8 +53,9 @@ namespace CyvaNex
                 ObjectCounter = int.MinValue;
             else
                 ObjectCounter++;
+            int newID = ObjectCounter;
             _LockGetNewID.Exit();
-            return ObjectCounter;
+            return newID;
         }
         public enum TOptimization : byte
         {
@@ -2452,9 +2453,9 @@ namespace CyvaNex
             if (MouseRightUp != null)
                 MouseRightUp(this);
 
-            // The right-button release returns false, so in OnMouseUp the entity handler is never
-            // reached for the right button unless this is overridden.
-            return false;
+            // The right-button release returns true, so in OnMouseUp the entity handler is also
+            // reached for the right button.
+            return true;
 
         }
         protected internal virtual void OnMouseDrag(Point pMouseOrigin, Point pMouseDestiny)
@@ -3293,6 +3294,9 @@ namespace CyvaNex
             InputCharPressed = null;
             GamepadButtonDown = null;
             GamepadButtonUp = null;
+            SceneAdded = null;
+            SceneRemoved = null;
+            Rendered = null;
 
             OnReset();
         }
@@ -3332,7 +3336,7 @@ namespace CyvaNex
             result._InvertedWorldMatrix = DXMatrix3.M3_Clone(_InvertedWorldMatrix);
 
             if (_ColorMatrix != null)
-                result._ColorMatrix = (float[][])_ColorMatrix.Clone();
+                result._ColorMatrix = _ColorMatrix.Select(row => (float[])row.Clone()).ToArray();
 
             // Assigned through the Tag property, so a TagNeeded result is stored as a plain tag.
             result.Tag = Tag;
