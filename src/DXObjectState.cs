@@ -2004,9 +2004,10 @@ namespace CyvaNex
 			// Visibility is not blended and stays at the origin's value until factor reaches 1.
 			clone.Visible = origen.Visible;
 			// Image fields were written directly, bypassing the setters, so the colour matrix is
-			// flagged for rebuild here. Geometry fields were also written directly, and
-			// ModifiedGeometry keeps the origin's value.
+			// flagged for rebuild here. Geometry fields were also written directly, so the
+			// geometry matrix is flagged for rebuild too.
 			clone.ImageAttributesModified = true;
+			clone.ModifiedGeometry = true;
 			return clone;
 		}
 
