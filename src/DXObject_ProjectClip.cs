@@ -412,7 +412,7 @@ namespace CyvaNex
                         {
                             (o as DXObject_ProjectClip).TileParametersScaling *= TileParametersScaling;
                             int newStartingTime = _Clip.GetStartingTimeForObject(po);
-                            int cDelay = (int)Math.Round((po as DXProjectObject_Clip).ComputeDelay() * (po as DXProjectObject_Clip).Speed);
+                            int cDelay = (po as DXProjectObject_Clip).ComputeDelay();
                             // Outside script mode the delay is pre-multiplied by the child's
                             // speed, because ChangeSpeed below divides times by that speed. For
                             // example, start 100, delay 0, cDelay 20 at speed 2 gives 240, which
@@ -538,7 +538,7 @@ namespace CyvaNex
         {            
             // Preference order: an object whose ID contains "IMAGE", then the largest visible
             // normal-blend image, then the largest visible image of any kind.
-            DXObject firstFullImg = DescendantsZAscending.FirstOrDefault(o => o.ID.ToUpper().Contains("IMAGE"));
+            DXObject firstFullImg = DescendantsZAscending.FirstOrDefault(o => o.ID != null && o.Image != null && o.ID.ToUpper().Contains("IMAGE"));
             if (firstFullImg == null)
             {
                 firstFullImg = DescendantsZAscending.Where(o => o.BlendMode == TBlendMode.Normal && o.Visible && o.Image != null).OrderByDescending(o => o.Width * o.Height).FirstOrDefault();
@@ -739,7 +739,7 @@ namespace CyvaNex
         public DXObject GetObjectFromID(string idObject, bool throwException = true)
         {            
             // Lookups are cached by the exact string passed in, but the search itself ignores
-            // case. A cached object that was later swapped out stays in the cache.
+            // case. A cached object swapped out by ChangeObjectBy is replaced in the cache.
             if (_ObjectsIDs.ContainsKey(idObject))
             {
                 return _ObjectsIDs[idObject];
@@ -804,6 +804,8 @@ namespace CyvaNex
             DXObject parent = o.Parent;
             parent.RemoveObject(o);
             parent.AddObject(newObject);
+            foreach (string key in _ObjectsIDs.Where(kv => kv.Value == o).Select(kv => kv.Key).ToList())
+                _ObjectsIDs[key] = newObject;
 
             // Area, anchors, flips, angle, style and Z are copied after the swap, so the
             // replacement takes the original's place exactly.
