@@ -204,7 +204,9 @@ namespace CyvaNex
                 if (this.Handle == IntPtr.Zero) { return; }
                 if (value == null)
                 {
+                    IntPtr old = DXPhysicsNative.Body_GetUserData(this.Handle);
                     DXPhysicsNative.Body_SetUserData(this.Handle, IntPtr.Zero);
+                    if (old != IntPtr.Zero) { System.Runtime.InteropServices.GCHandle.FromIntPtr(old).Free(); }
                 }
                 else
                 {
