@@ -438,10 +438,8 @@ namespace CyvaNex
                     csContent.AppendLine("\t\t{");
                     csContent.AppendLine("\t\t\t\tget");
                     csContent.AppendLine("\t\t\t\t{");
-                    // Levels are read through DXProject.Current, while the other asset classes
-                    // resolve through their own Project property using FromID. With several
-                    // projects loaded, these can refer to different projects.
-                    csContent.AppendLine("\t\t\t\t\treturn DXProject.Current.Levels[" + level.ID.ToString() + "L];");
+                    // Levels resolve through DXProject.FromID like the other asset classes.
+                    csContent.AppendLine("\t\t\t\t\treturn DXProject.FromID(" + this.ID.ToString() + "L).Levels[" + level.ID.ToString() + "L];");
                     csContent.AppendLine("\t\t\t\t}");
                     csContent.AppendLine("\t\t");
                     csContent.AppendLine("\t\t}");
@@ -483,7 +481,7 @@ namespace CyvaNex
                         csContent.AppendLine("\t\t\t{");
                         csContent.AppendLine("\t\t\t\tget");
                         csContent.AppendLine("\t\t\t\t{");
-                        csContent.AppendLine("\t\t\t\t\treturn DXProject.Current.ImageFromID(" + entry.ID.ToString() + "L);");
+                        csContent.AppendLine("\t\t\t\t\treturn Images.Project.ImageFromID(" + entry.ID.ToString() + "L);");
                         csContent.AppendLine("\t\t\t\t}");
                         csContent.AppendLine("\t\t\t}");
                         csContent.AppendLine("\t\t\tpublic static ulong ID" + atlasIdentifier);
@@ -497,7 +495,7 @@ namespace CyvaNex
                         csContent.AppendLine("\t\t\t{");
                         csContent.AppendLine("\t\t\t\tget");
                         csContent.AppendLine("\t\t\t\t{");
-                        csContent.AppendLine("\t\t\t\t\treturn DXProject.Current.ImageGalleryFromID(" + entry.ID.ToString() + "L);");
+                        csContent.AppendLine("\t\t\t\t\treturn Images.Project.ImageGalleryFromID(" + entry.ID.ToString() + "L);");
                         csContent.AppendLine("\t\t\t\t}");
                         csContent.AppendLine("\t\t\t}");
                     }
@@ -850,7 +848,7 @@ namespace CyvaNex
             // An already loaded non-dynamic assembly whose CodeBase contains the exe name is
             // reused, compared without regard to case. This avoids loading the same assembly a
             // second time. Otherwise the raw bytes are loaded into the current domain.
-            GameAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(asm => !asm.IsDynamic && asm.CodeBase.ToUpper().Contains(gameFileName.ToUpper()));
+            GameAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(asm => !asm.IsDynamic && asm.CodeBase.ToUpper().Contains(gameFileName.Replace('\\', '/').ToUpper()));
             if (GameAssembly == null)
             {
                 GameAssembly = AppDomain.CurrentDomain.Load(File.ReadAllBytes(gameFileName));
