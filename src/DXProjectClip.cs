@@ -125,11 +125,10 @@ namespace CyvaNex
             // An object with no key frame yields an empty instance with no State rather than null.
             if (keysWithIt.Count() == 0)
                 return ret;
-            // Before the object's first key frame, use its state at time 0; this recursion ends
-            // because time 0 hits the same branch only when no key frame is at or before 0, which
-            // then returns the first instance through this same path.
+            // Before the object's first key frame, use its state at that first key frame; this
+            // recursion ends because that time is itself a key frame holding the object.
             if (keysWithIt.Select(f => f.Key).Where(t => t <= time).Count() == 0)
-                return GetObjectInstance(po, 0);
+                return GetObjectInstance(po, keysWithIt.Select(f => f.Key).Min());
 
             int keyBeging                       = keysWithIt.Select(f => f.Key).Where(t => t <= time).Max();
             int keyNext                         = keyBeging;
@@ -334,7 +333,7 @@ namespace CyvaNex
                 // Picks the gallery image in order of preference: a name containing "IMAGE", then
                 // a Normal blend image, any image, a GIF's first frame, a nested clip's gallery
                 // image, and finally an empty image.
-                var it = Objects.Values.OfType<DXProjectObject_Image>().FirstOrDefault(o => o.Name.Contains("IMAGE"));
+                var it = Objects.Values.OfType<DXProjectObject_Image>().FirstOrDefault(o => o.Name != null && o.Name.Contains("IMAGE"));
                 if (it != null)
                     return it.Image;
                 it = Objects.Values.OfType<DXProjectObject_Image>().FirstOrDefault(o => o.BlendMode == DXObject.TBlendMode.Normal);
