@@ -162,6 +162,7 @@ namespace CyvaNex
                     _Frames[i]              = newImage;
                     old.Dispose();
                 }
+                _ImageSize                  = size;
                 SaveFramesToAnimFile(_Frames, _FileName);
             }
         }
