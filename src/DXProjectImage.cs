@@ -170,14 +170,15 @@ namespace CyvaNex
 				{
                     // Fallback when loading fails: looks for the file under any category folder
                     // and retries once its category is corrected.
-                    string fileFromAnywhere = Directory.GetFiles(Project.ImagesFolderName, "*.png", SearchOption.AllDirectories).FirstOrDefault(f => f == Name);
+                    string fileFromAnywhere = Directory.GetFiles(Project.ImagesFolderName, "*.png", SearchOption.AllDirectories).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == Name);
 					if (fileFromAnywhere != null)
 					{
-						string catName = Path.GetDirectoryName(fileFromAnywhere);
+						string catName = Path.GetFileName(Path.GetDirectoryName(fileFromAnywhere));
 						if (catName == "Default")
 						{
 							if (Category != null)
 							{
+								this._Image.FileName = fileFromAnywhere;
 								Category = null;
 								// Recursion stops because the retry only happens when the category
 								// actually changes.
@@ -189,6 +190,7 @@ namespace CyvaNex
 							var cat = Project.Categories.FirstOrDefault(c => c.Name == catName);
 							if (cat != null && cat != Category)
 							{
+								this._Image.FileName = fileFromAnywhere;
 								Category = cat;
 								return Bitmap;
 							}
