@@ -20,6 +20,8 @@ namespace CyvaNex
             set
             {
                 _AtlasFileName = value;
+                _Atlas = null;
+                _Frames = null;
             }
         }
         [Category("Sprite")]
@@ -31,6 +33,7 @@ namespace CyvaNex
             set
             {
                 _SpriteName = value;
+                _Frames = null;
             }
         }
         /// <summary>
