@@ -275,7 +275,7 @@ namespace CyvaNex
                         currentWord = rt.Text.Substring(iStartWord, currentWordLenght);
                         size = ComputeTextSize(rt, currentWord);
                         currentMaxWidth = size.Width;
-                        if (currentMaxWidth < maxWidthAvailablePerLine - currentOffsetX)
+                        if (currentMaxWidth < maxWidthAvailablePerLine - currentOffsetX || (lastWordLength == 0 && currentOffsetX == 0))
                         {
                             AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, size);
 
@@ -311,6 +311,15 @@ namespace CyvaNex
                         currentMaxWidth = size.Width;
                         AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, size);
                         currentOffsetX = currentMaxWidth;
+                        if (NewLineSeparators.Contains(currentLetter))
+                        {
+                            currentLine++;
+                            if (iText < _Texts.Count - 1)
+                            {
+                                currentOffsetY += (rt.LineHeight == null ? _LineHeight : rt.LineHeight.Value);
+                            }
+                            currentOffsetX = 0;
+                        }
                        
                         break;
                     }
@@ -337,6 +346,12 @@ namespace CyvaNex
                             }
                         }
 
+                        // A word too wide for an empty line is placed alone on that line.
+                        if (lastWordLength == 0 && currentOffsetX == 0)
+                        {
+                            lastWordLength = currentWordLenght;
+                        }
+
                         // The words that fit are emitted as one text object; the word that
                         // overflowed starts the next line.
                         if (lastWordLength > 0)
@@ -352,6 +367,25 @@ namespace CyvaNex
                         currentOffsetX = 0;
                         currentLine++;
                         currentOffsetY += (rt.LineHeight == null ? _LineHeight : rt.LineHeight.Value);
+
+                        // The moved word is placed now when it ends a line or is too wide for a line.
+                        if (currentWordLenght > 0)
+                        {
+                            currentWord = rt.Text.Substring(iStartWord, currentWordLenght);
+                            size = ComputeTextSize(rt, currentWord);
+                            if (NewLineSeparators.Contains(currentLetter) || size.Width >= maxWidthAvailablePerLine)
+                            {
+                                AddTextObject(rt, currentWord, currentOffsetX, currentOffsetY, size);
+                                iStartWord += currentWordLenght;
+                                currentWordLenght = 0;
+                                currentLine++;
+                                currentOffsetY += (rt.LineHeight == null ? _LineHeight : rt.LineHeight.Value);
+                            }
+                            else
+                            {
+                                lastWordLength = currentWordLenght;
+                            }
+                        }
                     }
                 }
             }
