@@ -51,14 +51,14 @@ namespace CyvaNex
 			}
 
 			SleepRequest request = null;
+			_Lock.Enter();
 			if (_Requests.TryGetValue(Thread.CurrentThread.ManagedThreadId, out request)==false)
 			{
-				_Lock.Enter();
 				request = new SleepRequest();
 				request.ThreadID = Thread.CurrentThread.ManagedThreadId;
 				_Requests.Add(request.ThreadID, request);
-				_Lock.Exit();
 			}
+			_Lock.Exit();
 
 			// Wake-up time is in the same units as Ticks plus the requested milliseconds, e.g.
 			// Ticks 1000 and ms 5 give 1005.
@@ -66,7 +66,13 @@ namespace CyvaNex
 
 			// The wait is also capped at ms, so the thread resumes even if no tick sets the
 			// handle.
-			request.Handle.WaitOne((int)ms);
+			if (request.Handle.WaitOne((int)ms) == false)
+			{
+				_Lock.Enter();
+				request.AwakeTime = 0;
+				request.Handle.Reset();
+				_Lock.Exit();
+			}
 			}
 		//######################################################################
 		private static void _Timer_Tick(object sender, EventArgs e)
