@@ -169,7 +169,7 @@ namespace CyvaNex
             // texture is only stretched or cropped.
             if(AdjustMode == DXTextAdjustMode.Image)
             {
-                if(Image == null)
+                if(Image == null || _ModifiedText || _TextRenderer.Modified)
                 {
                     Create();
                     UpdateIDMaterial();
@@ -250,7 +250,7 @@ namespace CyvaNex
                     // runs.
                     DXGame.Current.InvokeOnStartFrame(() =>
                     {
-                        if(_OGlow.Parent != this)
+                        if(_OGlow != null && _OGlow.Parent != this)
                         {
                             AddObject(_OGlow);
                         }
@@ -275,7 +275,7 @@ namespace CyvaNex
                         {
                             if(oGlow.Parent != null)
                             {
-                                _OGlow.RemoveFromParent();
+                                oGlow.RemoveFromParent();
                             }
                         }
                     });
