@@ -982,8 +982,8 @@ namespace CyvaNex {
                 }
                 if (TextDrawing == TTypeOfTextDrawing.Texture) {
                     if (_Texture != null) {
-                        // The texture is tiled and mirrored, using only its top-left 64x64 region.
-                        return new TextureBrush(_Texture, WrapMode.TileFlipXY, new RectangleF(0, 0, 64, 64));
+                        // The texture is tiled and mirrored, using only its top-left region of at most 64x64.
+                        return new TextureBrush(_Texture, WrapMode.TileFlipXY, new RectangleF(0, 0, Math.Min(64, _Texture.Width), Math.Min(64, _Texture.Height)));
                     }
                     return new SolidBrush(_ColorText);
                 }
@@ -1104,7 +1104,7 @@ namespace CyvaNex {
                 if (DrawWithPath) {
                     // 1.1 - Convert the text into a Path
 
-                    RectangleF area_with_padding = new RectangleF(this._Padding.Left, this._Padding.Top, area.Width - this._Padding.Left - this._Padding.Width, area.Height - this._Padding.Top - this._Padding.Height);
+                    RectangleF area_with_padding = new RectangleF(area.Left + this._Padding.Left, area.Top + this._Padding.Top, area.Width - this._Padding.Left - this._Padding.Width, area.Height - this._Padding.Top - this._Padding.Height);
 
                     var path = new GraphicsPath();
                     // The font size is passed in the font's own unit, which is pixels for fonts
@@ -1133,11 +1133,11 @@ namespace CyvaNex {
 
                         if (_TextAlign == ContentAlignment.TopCenter || _TextAlign == ContentAlignment.TopLeft || _TextAlign == ContentAlignment.TopRight) {
                             for (int a = 0; a < pts.Length; a++) {
-                                // For top alignment the line index comes straight from the
-                                // absolute Y, so line 0 does not move, line 1 moves down by one
+                                // For top alignment the line index comes from the Y below the
+                                // area's top, so line 0 does not move, line 1 moves down by one
                                 // ModLineSpacing, and so on. Text that starts lower in the area
                                 // counts as a later line.
-                                float c = (int)(pts[a].Y / LineSpacing) * _ModLineSpacing;
+                                float c = (int)((pts[a].Y - area.Top) / LineSpacing) * _ModLineSpacing;
                                 pts[a].Y += c;
                             }
                         } else if (_TextAlign == ContentAlignment.MiddleCenter || _TextAlign == ContentAlignment.MiddleLeft || _TextAlign == ContentAlignment.MiddleRight) {
