@@ -436,9 +436,10 @@ namespace CyvaNex
             #endregion
 
             // Time and factor are updated only after the state is built, so the next call measures
-            // its delta from this one.
+            // its delta from the last step that applied one.
             _CurrentTime += advance;
-            _LastFactor = factor;
+            if (Interpolate || bLastFrame)
+                _LastFactor = factor;
             return eState;
         }
 
