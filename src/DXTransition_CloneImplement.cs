@@ -50,6 +50,10 @@ namespace CyvaNex
                 _Result._RangeHue = (DXRange<Color?>)_RangeHue.Clone();            
             if (_RangeHueRotation != null)            
                 _Result._RangeHueRotation = (DXRange<float?>)_RangeHueRotation.Clone();            
+            if (_RangeBlur != null)
+                _Result._RangeBlur = (DXRange<float?>)_RangeBlur.Clone();
+            if (_RangeBlurOffset != null)
+                _Result._RangeBlurOffset = (DXRange<SizeF?>)_RangeBlurOffset.Clone();
             _Result._DeltaCenter = _DeltaCenter;
             _Result._DeltaAngle = _DeltaAngle;
             _Result.Visible = _Visible;
