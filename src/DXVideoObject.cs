@@ -216,6 +216,10 @@ namespace CyvaNex
             _VirtualTimeBeginning = null;
             _CurrentTimePlaying = timeInitial;
             // The virtual clock is cleared so timing restarts from timeInitial.
+            if (_Handle == null)
+            {
+                Open(VideoFile);
+            }
             _VideoInterface.Play(_Handle, loop);
         }
 
@@ -251,6 +255,12 @@ namespace CyvaNex
             base.OnSceneRemoved();
             // Playback state is reset when the object leaves the scene.
             this.Stop();
+            Close();
+        }
+
+        protected override void OnDispose()
+        {
+            Close();
         }
 
 
