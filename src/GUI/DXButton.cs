@@ -47,7 +47,7 @@ namespace CyvaNex.GUI
 				Contrast = 1;
 			if (Pressed)
 			{
-				HueRotation = 0;
+				HueRotation = 180;
 			}
 			else
 			{
