@@ -52,8 +52,8 @@ namespace CyvaNex.GUI
 		}
 
 		/// <summary>
-		/// The first page added becomes selected. Pages without a button get no handler, although
-		/// SelectedIndex and OnRender still dereference Button.
+		/// The first page added becomes selected. Pages without a button get no handler, and
+		/// SelectedIndex and OnRender skip their Button.
 		/// </summary>
 		public void AddPage(DXTabPage<TButton, TPanel> page)
 		{
@@ -90,7 +90,8 @@ namespace CyvaNex.GUI
 					return;
 				_SelectedIndex = value;
 				for (int nIndex = 0; nIndex < _Pages.Count; nIndex++)
-					_Pages[nIndex].Button.Pressed = (nIndex == _SelectedIndex);
+					if (_Pages[nIndex].Button != null)
+						_Pages[nIndex].Button.Pressed = (nIndex == _SelectedIndex);
 				if (PageSelectedChanged != null)
 					PageSelectedChanged();
 			}
@@ -102,6 +103,8 @@ namespace CyvaNex.GUI
 			{
 				_Pages[nIndex].Panel.Area = InnerArea;
 				_Pages[nIndex].Panel.Visible = (nIndex == _SelectedIndex);
+				if (_Pages[nIndex].Button == null)
+					continue;
 				_Pages[nIndex].Button.Enabled = Enabled;
 				if (nIndex == _SelectedIndex)
 					_Pages[nIndex].Button.Pressed = true;
