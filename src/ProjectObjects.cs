@@ -213,10 +213,10 @@ namespace CyvaNex {
 
             if (DelayOnInverse > 0 && InverseLoop) {
                 DXTransition t = new DXTransition(DelayOnInverse);
-                t.Image = clip.Transitions[(clip.Transitions.Count / 2) - 1].Image;
-                // Count/2 is taken after the Delay transition may have been inserted, so the
-                // insert position depends on that step.
-                clip.Transitions.Insert((clip.Transitions.Count / 2), t);
+                int k = GIF.NFrames + (Delay > 0 ? 1 : 0);
+                t.Image = clip.Transitions[k - 1].Image;
+                // The leading Delay transition, if present, is counted in the insert position.
+                clip.Transitions.Insert(k, t);
             }
 
             // FrameTime must be nonzero here, because GetClip does not apply the 33 fallback. The
@@ -319,7 +319,7 @@ namespace CyvaNex {
                 frame = (int)Math.Round((float)(time) / (float)ft);
                 if (frame >= o.NFrames) {
                     if (!Loop) frame = o.NFrames - 1;
-                    else frame = (frame % o.NFrames) - 1;
+                    else frame = frame % o.NFrames;
                 }
             }
 
