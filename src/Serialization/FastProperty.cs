@@ -72,13 +72,13 @@ namespace CyvaNex.Serialization
 
 	public static class DXFastProperty
 	{
-		static System.Collections.Concurrent.ConcurrentDictionary<int, PropertyInfo> _DicProperties = new System.Collections.Concurrent.ConcurrentDictionary<int, PropertyInfo>();
+		static System.Collections.Concurrent.ConcurrentDictionary<Tuple<Type, string>, PropertyInfo> _DicProperties = new System.Collections.Concurrent.ConcurrentDictionary<Tuple<Type, string>, PropertyInfo>();
 
 		public static PropertyInfo From(Type type, string name)
 		{
 			PropertyInfo pi = null;
-			// The key is the sum of the type's hash and the name's hash.
-			var key = type.GetHashCode() + DXHelper_HashCode.From(name);
+			// The key is the pair of the type and the property name.
+			var key = Tuple.Create(type, name);
 			if (!_DicProperties.TryGetValue(key, out pi))
 			{
 				// A null result for a missing property is cached as well.
