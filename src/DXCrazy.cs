@@ -172,8 +172,8 @@ namespace CyvaNex
             else
             {
                 a1 *= dx;
-                a2 *= dy;
-                b1 *= dx;
+                a2 *= dx;
+                b1 *= dy;
                 b2 *= dy;
             }
         }
@@ -185,19 +185,20 @@ namespace CyvaNex
 
         public void Shear(float dx, float dy, MatrixOrder order)
         {
+            float oa1 = a1, oa2 = a2, ob1 = b1;
             if (order == MatrixOrder.Append)
             {
                 a1 = a1 + a2 * dx;
-                a2 = a2 + a1 * dy;
+                a2 = a2 + oa1 * dy;
                 b1 = b1 + b2 * dx;
-                b2 = b2 + b1 * dy;
+                b2 = b2 + ob1 * dy;
             }
             else
             {
-                a1 = a1 + a2 * dx;
-                a2 = a2 + a1 * dy;
-                b1 = b1 + b2 * dx;
-                b2 = b2 + b1 * dy;
+                a1 = a1 + b1 * dy;
+                a2 = a2 + b2 * dy;
+                b1 = b1 + oa1 * dx;
+                b2 = b2 + oa2 * dx;
             }
         }
         
