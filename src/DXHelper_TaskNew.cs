@@ -26,7 +26,7 @@ namespace CyvaNex
         /// </summary>
         static void InitThreads(int maxCores, int MaxIterations)
         {
-            if (_TaskList == null)
+            if (_TaskList == null || _TaskList.Length != NCores)
             {
                 _TaskList = new MyTask[NCores];
                 for (int i = 0; i < NCores; i++)
