@@ -74,7 +74,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null)
+            if (_TaskList == null || _TaskList.Length != NCores)
             {
                 _TaskList = new Task[NCores];
             }
@@ -143,7 +143,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int, int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null || !(_TaskList[0]?.AsyncState is TaskStateTwo))
+            if (_TaskList == null || _TaskList.Length != NCores || !(_TaskList[0]?.AsyncState is TaskStateTwo))
             {
                 _TaskList = new Task[NCores];
                 for (int i = 0; i < NCores; i++)
@@ -212,7 +212,7 @@ namespace CyvaNex
 
         public static void For(int startInclusive, int endExlusive, Action<int, int, int> action, int minIterationsForConcurrency = 0, int maxCores = 0)
         {
-            if (_TaskList == null)
+            if (_TaskList == null || _TaskList.Length != NCores)
             {
                 _TaskList = new Task[NCores];
             }
