@@ -129,6 +129,10 @@ namespace CyvaNex.Tests
             // A sprite names its atlas without the quality: the game's (HQ here) picks the variant's
             // files, the dotted folder kept as it is, else the name as given.
             Assert.Equal(InDir("Atlas1_HQ.dat"), ((DXCompressedTexture)Load(InDir("Atlas1")).FullImage).FileName);
+            // A sheet unloaded and its texture collected is loaded again.
+            DXAtlas.UnLoadAll();
+            DXCompressedTexture.DicFileImage[InDir("Atlas1_HQ.dat")].Target = null;
+            Assert.NotNull(Load(InDir("Atlas1")).FullImage);
             DXAtlas.Quality = DXAtlasQualityType.MQ;
             Assert.Equal(InDir("Atlas1_MQ.dxatlas"), DXAtlas.GetFileNameWithQuality(InDir("Atlas1.dxatlas")));
             Assert.Equal(InDir("Atlas2.dxatlas"), DXAtlas.GetFileNameWithQuality(InDir("Atlas2.dxatlas")));

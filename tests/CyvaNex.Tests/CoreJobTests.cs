@@ -62,6 +62,12 @@ namespace CyvaNex.Tests
             var p = child.ObjectPointToPixelPoint(PointF.Empty);
             Assert.Equal(240, p.X, 3);
             Assert.Equal(60, p.Y, 3);
+            // An unequal scaling of the turned parent keeps its centre in place.
+            parent.Scaling = new SizeF(2, 1);
+            p = parent.ObjectPointToPixelPoint(new PointF(100, 50));
+            Assert.Equal(200, p.X, 3);
+            Assert.Equal(150, p.Y, 3);
+            parent.Scaling = new SizeF(1, 1);
 
             foreach (var z in new[] { 5, 1, 3 })
                 parent.AddObject(new DXObject("z" + z) { Z = z });
@@ -262,6 +268,26 @@ namespace CyvaNex.Tests
             var pieces = rich.Children.Cast<DXTextObject>().ToList();
             Assert.Equal(new[] { 30f, 30f, 60f, 90f, 90f, 120f }, pieces.Select(t => t.Bottom).OrderBy(b => b));
             Assert.All(pieces, t => Assert.Equal(t.TextRenderer.ComputeSize(t.Text).Width + 1, t.Width, 2));
+
+            // Lines that hold one word: a line break that doesn't fit still ends its line, and each
+            // moved word leaves room for the next only if both fit.
+            Func<string, string> lines = words =>
+            {
+                var narrow = new DXRichTextObject("NARROW", null, small.ComputeSize("aaa bbb").Width - small.Font.Size * 0.30769232f - 1) { LineHeight = 30 };
+                narrow.AddText(small, words);
+                GuiJobTests.Run(g => g.Root.AddObject(narrow), GuiJobTests.Wait);
+                return string.Join("|", narrow.Children.Cast<DXTextObject>().OrderBy(t => t.Bottom).Select(t => t.Bottom + ":" + t.Text));
+            };
+            Assert.Equal("30:aaa |60:bbb|90:ccc", lines("aaa bbb\nccc"));
+            Assert.Equal("30:aaa |60:bbb |90:ccc |120:ddd", lines("aaa bbb ccc ddd"));
+
+            // A texture smaller than 64x64 fills the letters.
+            var texture = new Bitmap(16, 16);
+            using (var g = Graphics.FromImage(texture))
+                g.Clear(Color.Red);
+            text = new DXTextObject { Text = "Hello", TextRenderer = new DXTextRenderer { TextDrawing = DXTextRenderer.TTypeOfTextDrawing.Texture, Texture = texture }, Width = 200, Height = 60 };
+            text.Create(new Size(200, 60));
+            Assert.True(Count(text.Image.GetBitmap(), c => c.A > 0 && c.R > 200 && c.G < 60) > 20);
         }
 
         // Job 11
@@ -294,6 +320,33 @@ namespace CyvaNex.Tests
             fall.AutoRotateWithTrayectory = true;
             o.Animation.Advance(o, o.State, 150);
             Assert.Equal(90f, o.Angle, 2);
+
+            // A maximum duration ends the animation once, as its last clip's end does.
+            var capped = new DXObject();
+            capped.Animation.NewClip().NewTransition(1000).RangeOpacity = new DXRange<float?>(0f, 1f);
+            capped.Animation.MaxDuration = 100;
+            capped.Animation.OnFinished += a => finished++;
+            for (int i = 0; i < 3; i++)
+                capped.Animation.Advance(capped, capped.State, 100);
+            Assert.Equal(2, finished);
+
+            // A loop whose last step takes no time starts over from its first step.
+            var pulse = new DXObject();
+            var loop = pulse.Animation.NewClip(true);
+            loop.NewTransition(100).RangeOpacity = new DXRange<float?>(0f, 1f);
+            loop.NewTransition(0);
+            pulse.Animation.Advance(pulse, pulse.State, 100);
+            pulse.Animation.Advance(pulse, pulse.State, 50);
+            Assert.Equal(0.5f, pulse.Opacity, 3);
+
+            // Without interpolation a turn is applied whole at the end.
+            var turn = new DXObject();
+            var step = turn.Animation.NewClip().NewTransition(100);
+            step.Interpolate = false;
+            step.DeltaAngle = 90;
+            for (int i = 0; i < 4; i++)
+                turn.Animation.Advance(turn, turn.State, 25);
+            Assert.Equal(90f, turn.Angle, 3);
         }
 
         [Fact]
@@ -362,6 +415,20 @@ namespace CyvaNex.Tests
             Assert.Null(rock.Parent);
             Assert.Empty(rock.Children);
             Assert.Equal(DXHelper_Mask.BMPCircleSoft.Size, mask);
+
+            // A fade in during a removing fade out keeps the object, and the reverse removes it.
+            var faded = new DXObject();
+            DXHelper_Clip.FadeOut(faded, 100, true);
+            faded.Animation.Advance(faded, faded.State, 50);
+            DXHelper_Clip.FadeIn(faded, 100);
+            faded.Animation.Advance(faded, faded.State, 200);
+            Assert.False(faded.Animation.RemoveObject);
+            var shown = new DXObject { Opacity = 0 };
+            DXHelper_Clip.FadeIn(shown, 100);
+            shown.Animation.Advance(shown, shown.State, 50);
+            DXHelper_Clip.FadeOut(shown, 100, true);
+            shown.Animation.Advance(shown, shown.State, 200);
+            Assert.True(shown.Animation.RemoveObject);
 
             // Each vibration step back to the centre is a single-value range: no blur there.
             var shake = DXHelper_Clip.VibrationHorizontal(new RectangleF(0, 0, 10, 10), 4, 1, 100, false);

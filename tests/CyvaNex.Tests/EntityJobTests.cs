@@ -261,6 +261,9 @@ namespace CyvaNex.Tests
 			Assert.Same(images[1], imageAt(2, 4));
 			Assert.Same(images[0], imageAt(1, 0));
 			Assert.Same(images[2], imageAt(4, 0));
+			// With no name set yet, no image matches.
+			random.TemplateConfiguration.ImageName = null;
+			Assert.Null(imageAt(0, 0));
 
 			// Default visual state: configured values plus a random spread seeded by the entity ID,
 			// so restyling does not drift.
@@ -301,9 +304,12 @@ namespace CyvaNex.Tests
 			var po = new DXProjectObject_Image { Project = project, IDImage = pic.ID, Name = "Pic" };
 			clip.Objects.Add(po.ID, po);
 			clip.Frames[0].ObjectInstances.Add(po.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(100, 50, 200, 100) } });
-			DXEntity rock = null, wave = null, late = null;
+			DXEntity rock = null, wave = null, late = null, still = null;
 			DXLevel next = null;
 			DXObject first = null;
+			DXScript started = null, restarted = null, stillScript = null;
+			var quiet = DXEntityTemplate.CreateFromProjectElement(clip);
+			((DXComponentClip.TTemplateConfiguration)quiet.GetComponentTemplateConfiguration<DXComponentClip>()).AutoStart = false;
 			float opacity = 0, lateOpacity = 0;
 			RectangleF area = default, child = default;
 			try
@@ -319,10 +325,18 @@ namespace CyvaNex.Tests
 					// The next level, under the same camera.
 					next = new DXLevel { NCells = 16 };
 					wave = next.CreateEntity(DXEntityTemplate.CreateFromProjectElement(clip), new Point(3, 4));
+					still = next.CreateEntity(quiet, new Point(8, 8));
 					var root = first.Parent;
 					first.RemoveFromParent();
 					root.AddObject(next.CreateSceneObject());
 				}, GuiJobTests.Wait, GuiJobTests.Wait, p => { area = wave.SceneObject.PixelArea; child = wave.SceneObject.Children.Single().PixelArea; },
+				// A new setting restarts a started clip; one that doesn't start by itself stays still.
+				p =>
+				{
+					started = ((DXObject_ProjectClip)wave.SceneObject).CurrentScript;
+					wave.GetComponent<DXComponentClip>().ClipSpeed = 2;
+					wave.NotifyConfigurationChanged();
+				}, GuiJobTests.Wait, p => { restarted = ((DXObject_ProjectClip)wave.SceneObject).CurrentScript; stillScript = ((DXObject_ProjectClip)still.SceneObject).CurrentScript; },
 				// An entity added while the others are semi-transparent is opaque again with them.
 				p => DXGame.Current.ViewObjects = DXGame.TViewObjects.Semi, GuiJobTests.Wait, p => late = next.CreateEntity(new DXEntityTemplate("Rock"), new Point(5, 5)),
 				p => DXGame.Current.ViewObjects = DXGame.TViewObjects.Full, GuiJobTests.Wait, p => lateOpacity = late.SceneObject.Opacity);
@@ -334,9 +348,37 @@ namespace CyvaNex.Tests
 			}
 			Assert.Equal(1f, opacity);
 			Assert.Equal(1f, lateOpacity);
+			Assert.NotNull(started);
+			Assert.NotNull(restarted);
+			Assert.NotSame(started, restarted);
+			Assert.Null(stillScript);
 			// The clip's image covers the middle half of the clip, as designed.
 			AssertNear(new PointF(area.X + area.Width / 2, area.Y + area.Height / 2), new PointF(child.X + child.Width / 2, child.Y + child.Height / 2));
 			Assert.Equal(area.Width / 2, child.Width, 3);
+		}
+
+		[Fact]
+		public void AComponentMovedToAnotherEntityInOneFrame_StaysThere()
+		{
+			DXEntity a = null, b = null, after = null;
+			var ear = new Ear();
+			try
+			{
+				GuiJobTests.Run(g =>
+				{
+					var level = new DXLevel { NCells = 16 };
+					a = level.CreateEntity(new DXEntityTemplate("A"), new Point(3, 4));
+					b = level.CreateEntity(new DXEntityTemplate("B"), new Point(6, 4));
+					a.AddComponent(ear);
+					g.Root.AddObject(level.CreateSceneObject());
+				}, GuiJobTests.Wait, p => { a.RemoveComponent(ear); b.AddComponent(ear); }, GuiJobTests.Wait, GuiJobTests.Wait, p => after = ear.Entity);
+			}
+			finally
+			{
+				DXLevel.Current = null;
+				DXIsometricGridObject.Current = null;
+			}
+			Assert.Same(b, after);
 		}
 
 		#endregion

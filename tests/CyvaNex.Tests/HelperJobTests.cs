@@ -383,6 +383,24 @@ namespace CyvaNex.Tests
                         Assert.Equal(0, otherThreads);
                 }
 
+            // The core count changed at run time, up and then down, on a thread that has its tasks.
+            try
+            {
+                foreach (var run in runs)
+                {
+                    long total = 0;
+                    DXHelper_Task.NCores = DXHelper_TaskNew.NCores = DXHelper_TaskReuse.NCores = cores + 2;
+                    run(0, 0, i => Interlocked.Add(ref total, i), n => { });
+                    DXHelper_Task.NCores = DXHelper_TaskNew.NCores = DXHelper_TaskReuse.NCores = 1;
+                    run(0, 0, i => Interlocked.Add(ref total, i), n => { });
+                    Assert.Equal(2 * 499500, total);
+                }
+            }
+            finally
+            {
+                DXHelper_Task.NCores = DXHelper_TaskNew.NCores = DXHelper_TaskReuse.NCores = cores;
+            }
+
             var error = Assert.Throws<AggregateException>(() => DXHelper_Task.For(0, 10, i => { if (i == 7) throw new InvalidOperationException(); }));
             Assert.IsType<InvalidOperationException>(error.InnerExceptions.Single());
         }

@@ -178,6 +178,10 @@ namespace CyvaNex.Tests
 			var clip2 = q.ClipFromName("Intro");
 			Assert.Equal(new[] { 0, 1000 }, clip2.Frames.Keys);
 			Assert.Equal(100f, clip2.GetObjectInstance(clip2.ObjectByName("Pic"), 500).State.X);
+			// The step between keys is drawn there too, also once a key's own matrix was computed.
+			var key = clip2.Frames[0].ObjectInstances[clip2.ObjectByName("Pic").ID].State;
+			Assert.Equal(0f, key.Matrix.C1);
+			Assert.Equal(100f, clip2.GetObjectInstance(clip2.ObjectByName("Pic"), 500).State.Matrix.C1);
 			var img2 = q.ImageGallery[img.ID];
 			Assert.Equal("Fruit", img2.Category.Name);
 			Assert.Equal(Path.Combine("Tiny_Data", "Images", "Fruit", "Red.png"), img2.FileName);
@@ -201,6 +205,18 @@ namespace CyvaNex.Tests
 			script.Advance(0, true); // the first advance binds the script's animation to the object
 			script.Advance(500, true);
 			Assert.Equal(100f, child.X);
+
+			// A replaced object is the one found by its ID, also for a second swap.
+			var swapped = new DXObject();
+			o.ChangeObjectBy("Pic", new DXObject());
+			o.ChangeObjectBy("Pic", swapped);
+			Assert.Same(swapped, o.GetObjectFromID("Pic"));
+
+			// Before its first key an object is as at that key.
+			var late = new DXProjectObject_Image { Project = q, IDImage = img.ID, Name = "Late" };
+			clip2.Objects.Add(late.ID, late);
+			clip2.Frames[1000].ObjectInstances.Add(late.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(40, 0, 100, 100) } });
+			Assert.Equal(40f, clip2.GetObjectInstance(late, 500).State.X);
 		}
 
 		[Fact]
