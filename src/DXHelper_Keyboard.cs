@@ -20,38 +20,7 @@ namespace CyvaNex
         /// </summary>
         public static bool IsKeyPressed(DXKeys key, bool remove = false)
         {
-            if (key == DXKeys.LButton)
-            {
-                return DXInputState.Current.Mouse.LeftButtonPressed;
-            }
-            else if (key == DXKeys.RButton)
-            {
-                return DXInputState.Current.Mouse.RightButtonPressed;
-            }
-            else
-            {
-                if (DXInputState.Current.Keys.Contains(key))
-                {
-                    if (remove) DXInputState.Current.Keys.Remove(key);
-                    return true;
-                }
-                else if (key == DXKeys.Control)
-                {
-                    if (remove) DXInputState.Current.Keys.Remove(key);
-                    return IsAnyKeyPressed(DXKeys.ControlKey, DXKeys.LControlKey, DXKeys.RControlKey);
-                }
-                else if (key == DXKeys.Shift)
-                {
-                    if (remove) DXInputState.Current.Keys.Remove(key);
-                    return IsAnyKeyPressed(DXKeys.ShiftKey, DXKeys.LShiftKey, DXKeys.RShiftKey);
-                }
-                else if (key == DXKeys.Menu)
-                {
-                    if (remove) DXInputState.Current.Keys.Remove(key);
-                    return IsAnyKeyPressed(DXKeys.LMenu, DXKeys.RMenu);
-                }
-                return false;
-            }
+            return DXInputState.Current.IsKeyPressed(key, remove);
         }
 
         public static bool IsCapsLockON
