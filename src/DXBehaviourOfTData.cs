@@ -787,9 +787,9 @@ namespace CyvaNex
                 lock (Sync)
                 {
                     // The id is added on open and removed when the count drops to zero, so a
-                    // missing id here means the node is not open. maxAtSameTime is not read
-                    // anywhere in this method.
-                    if (!DXBehaviourData.ConcurrentNodesUse.ContainsKey(id))
+                    // missing id here means the node is not open. An agent that opened it beyond
+                    // maxAtSameTime fails, and its close gives the count back.
+                    if (!DXBehaviourData.ConcurrentNodesUse.ContainsKey(id) || DXBehaviourData.ConcurrentNodesUse[id] > maxAtSameTime)
                     {
                         return IARes.Fail;
                     }

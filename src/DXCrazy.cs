@@ -168,6 +168,8 @@ namespace CyvaNex
                 a2 *= dy;
                 b1 *= dx;
                 b2 *= dy;
+                c1 *= dx;
+                c2 *= dy;
             }
             else
             {
@@ -185,13 +187,15 @@ namespace CyvaNex
 
         public void Shear(float dx, float dy, MatrixOrder order)
         {
-            float oa1 = a1, oa2 = a2, ob1 = b1;
+            float oa1 = a1, oa2 = a2, ob1 = b1, oc1 = c1;
             if (order == MatrixOrder.Append)
             {
                 a1 = a1 + a2 * dx;
                 a2 = a2 + oa1 * dy;
                 b1 = b1 + b2 * dx;
                 b2 = b2 + ob1 * dy;
+                c1 = c1 + c2 * dx;
+                c2 = c2 + oc1 * dy;
             }
             else
             {
@@ -242,15 +246,16 @@ namespace CyvaNex
             rotation.b2 = rotation.a1;
             if (order == MatrixOrder.Append)
             {
+                Translate(-point.X, -point.Y, MatrixOrder.Append);
                 MultiplyAppend(rotation);
+                Translate(point.X, point.Y, MatrixOrder.Append);
                 return;
             }
-            // The three steps must stay in this order. The rotation is framed by a move to the
-            // pivot and back, then combined with the current matrix, so the given point is the
-            // fixed point. Reordering them rotates about a different point.
+            // The rotation is framed by a move to the pivot and back, and only then combined
+            // with the current matrix, so the given point is the fixed point of the rotation.
             rotation.Translate(-point.X, -point.Y, MatrixOrder.Prepend);
-            rotation.MultiplyAppend(this);
             rotation.Translate(point.X, point.Y, MatrixOrder.Append);
+            rotation.MultiplyAppend(this);
             this = rotation;
         }
 

@@ -17,10 +17,10 @@ namespace CyvaNex
             This.X = DXMath.Limit(0, This.X, n -1);
             This.Y = DXMath.Limit(0, This.Y, n -1);
 
-            // The size is capped so that Right is at most n - 1, not n. This means the last row
-            // and column are never covered. A Width that is already negative stays negative.
-            This.Width = System.Math.Min(This.Width, n - 1 - This.X);
-            This.Height = System.Math.Min(This.Height, n - 1 - This.Y);
+            // The size is capped so that Right, which is exclusive, is at most n. A Width that is
+            // already negative stays negative.
+            This.Width = System.Math.Min(This.Width, n - This.X);
+            This.Height = System.Math.Min(This.Height, n - This.Y);
             return This;
         }
 
@@ -28,13 +28,12 @@ namespace CyvaNex
         public static Rectangle FitTo(this Rectangle This, Rectangle r) 
         {
             // The position is clamped into r with Right and Bottom treated as exclusive, and the
-            // size is then cut so that the result ends at least one cell before r.Right and
-            // r.Bottom.
+            // size is then cut so that the result ends at r.Right and r.Bottom at most.
             This.X = DXMath.Limit(r.Left, This.X, r.Right - 1);
             This.Y = DXMath.Limit(r.Top, This.Y, r.Bottom -1);
 
-            This.Width = System.Math.Min(This.Width, r.Right - 1 - This.X);
-            This.Height = System.Math.Min(This.Height, r.Bottom - 1 - This.Y);
+            This.Width = System.Math.Min(This.Width, r.Right - This.X);
+            This.Height = System.Math.Min(This.Height, r.Bottom - This.Y);
             return This;
         }        
         

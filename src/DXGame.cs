@@ -603,7 +603,7 @@ namespace CyvaNex
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsFrameIAModule(int iteration)
         {
-            iteration >>= 1;
+            iteration = Math.Max(1, iteration >> 1);
             return this.IAIterationInt % iteration == 0;
         }
 

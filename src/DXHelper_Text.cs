@@ -271,8 +271,8 @@ namespace CyvaNex
 				return null;
 
 			DXRange<int> res = new DXRange<int>();
-			// A semicolon and parentheses both act as separators, so "Name(1;5)" and "1;5" do not
-			// parse the same way: with the name present, split[0] is the name.
+			// With a name, only the part in parentheses is read, so "Name(1;5)" parses as "1;5".
+			if (text.Contains("(")) text = text.Split('(', ')')[1];
 			string[] split = text.Split(new char[] { '(', ')', ';' }, StringSplitOptions.RemoveEmptyEntries);
 			if(split.Length==1)
             {
@@ -330,9 +330,8 @@ namespace CyvaNex
 		public static string NormalizeWord(string word)
 		{
 			word = word.ToUpper().Replace("Á", "A").Replace("É", "E").Replace("Í", "I").Replace("Ó", "O").Replace("Ú", "U");
-			// TakeWhile stops at the first character that is not A-Z or 0-9, so "ÑAME" becomes
-			// empty and "NO-ONE" becomes "NO".
-			word = new string(word.TakeWhile(c => (c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z')).ToArray());
+			// Every character that is not A-Z or 0-9 is dropped, so "NO-ONE" becomes "NOONE".
+			word = new string(word.Where(c => (c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z')).ToArray());
 			return word;
 		}
 

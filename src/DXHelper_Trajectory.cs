@@ -140,9 +140,8 @@ namespace CyvaNex
             {
                 // K is the linear step, reaching distance at the last point.
                 float K = ((float)(i + 1) / (float)(nPoints))* distance;
-                // K2 uses i*i+1 over nPoints, not a squared fraction, so it grows far past
-                // distance; example: nPoints 10, i 9 gives 8.2*distance.
-                float K2 = ((float)(((i * i) + 1)) / (float)(nPoints)) * distance;
+                // K2 is the squared step fraction, also reaching distance at the last point.
+                float K2 = ((float)((i + 1) * (i + 1)) / (float)(nPoints * nPoints)) * distance;
                 tmpPoint.X = origin.X+ K;
                 tmpPoint.Y = origin.Y + K * factorX + K2 * factorX2;
                 Trajectory[i] = tmpPoint;

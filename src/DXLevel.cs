@@ -146,7 +146,7 @@ namespace CyvaNex
         [DisplayName("Cell Size")]
         [DefaultValue(TMapSize.C64)]
         [ExcludeFromSerialization]
-        public TMapSize MapSizeType { get { if (_NCells == 0) _NCells = 64; return (TMapSize)_NCells; } set { NCells = (int)value; } }
+        public TMapSize MapSizeType { get { if (_NCells == 0) NCells = 64; return (TMapSize)_NCells; } set { NCells = (int)value; } }
 
         [Category("Map")]
         public RectangleF PlayableArea { get; private set; }
@@ -651,7 +651,7 @@ namespace CyvaNex
         {
             var result = (DXLevel)SharpSerializer.Clone(this);
             result.ID = DXGuid.New();
-            result._Data = (DXLevelData)SharpSerializer.Clone(Data);
+            result.Data = (DXLevelData)SharpSerializer.Clone(Data);
             result.Name = result.ID.ToString();
             return result;
         }

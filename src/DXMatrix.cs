@@ -212,13 +212,15 @@ namespace CyvaNex
 		/// </summary>
 		public static void M3_Shear(float[] m, float dx, float dy, MatrixOrder order)
 		{
-			float m0 = m[0], m1 = m[1], m2 = m[2];
+			float m0 = m[0], m1 = m[1], m2 = m[2], m4 = m[4];
 			if (order == MatrixOrder.Append)
 			{
 				m[0] += (m[1] * dx);
 				m[1] += (m0 * dy);
 				m[2] += (m[3] * dx);
 				m[3] += (m2 * dy);
+				m[4] += (m[5] * dx);
+				m[5] += (m4 * dy);
 				return;
 			}
 			m[0] += (m[2] * dy);
@@ -240,8 +242,8 @@ namespace CyvaNex
 			n[A2] = (float)Math.Sin(a);
 			n[B1] = -n[A2];
 			n[B2] = n[A1];
-			// Append rotates about the origin after m; point is not used on this path.
-			if (order == MatrixOrder.Append) { M3_MultiplyAppend(m, n, m); return; }
+			// Append rotates about point after m.
+			if (order == MatrixOrder.Append) { M3_Translate(m, -point.X, -point.Y, MatrixOrder.Append); M3_MultiplyAppend(m, n, m); M3_Translate(m, point.X, point.Y, MatrixOrder.Append); return; }
 			// The result maps a point through the shift by -point, the rotation, m, and then the
 			// shift by +point.
 			M3_Translate(n, -point.X, -point.Y, MatrixOrder.Prepend);
@@ -262,6 +264,8 @@ namespace CyvaNex
 				m[A2] *= dy;
 				m[B1] *= dx;
 				m[B2] *= dy;
+				m[C1] *= dx;
+				m[C2] *= dy;
 				return;
 			}
 			m[A1] *= dx;

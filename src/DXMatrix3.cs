@@ -245,13 +245,15 @@ namespace CyvaNex
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static void M3_Shear(DXMatrix3 m, float dx, float dy, MatrixOrder order)
 		{
-			float a1 = m.A1, a2 = m.A2, b1 = m.B1;
+			float a1 = m.A1, a2 = m.A2, b1 = m.B1, c1 = m.C1;
 			if (order == MatrixOrder.Append)
 			{
 				m.A1 += (m.A2 * dx);
 				m.A2 += (a1 * dy);
 				m.B1 += (m.B2 * dx);
 				m.B2 += (b1 * dy);
+				m.C1 += (m.C2 * dx);
+				m.C2 += (c1 * dy);
 				return;
 			}
 			m.A1 += (m.B1 * dy);
@@ -300,8 +302,8 @@ namespace CyvaNex
 			n.A2 = (float)Math.Sin(a);
 			n.B1 = -n.A2;
 			n.B2 = n.A1;
-			// Append rotates about the origin after m; point is not used on this path.
-			if (order == MatrixOrder.Append) { M3_MultiplyAppend(m, n, m); return; }
+			// Append rotates about point after m.
+			if (order == MatrixOrder.Append) { M3_Translate(m, -point.X, -point.Y, MatrixOrder.Append); M3_MultiplyAppend(m, n, m); M3_Translate(m, point.X, point.Y, MatrixOrder.Append); return; }
 			// The result maps a point through the shift by -point, the rotation, m, and then the
 			// shift by +point.
 			M3_Translate(n, -point.X, -point.Y, MatrixOrder.Prepend);
@@ -335,6 +337,8 @@ namespace CyvaNex
 				m.A2 *= dy;
 				m.B1 *= dx;
 				m.B2 *= dy;
+				m.C1 *= dx;
+				m.C2 *= dy;
 				return;
 			}
 			m.A1 *= dx;

@@ -280,7 +280,7 @@ namespace CyvaNex
             	for(int y = 0; y < NCells; y++)
             	{
 		            if (src[x, y] >= value) continue;
-		            var maxvalue = src.GetMaxValueOnArea(Math.Max(0, x - radius), Math.Max(0, y - radius), Math.Min(radius * 2 + 1, NCells - x), Math.Min(radius * 2 + 1, NCells - y));
+		            var maxvalue = src.GetMaxValueOnArea(Math.Max(0, x - radius), Math.Max(0, y - radius), Math.Min(x + radius + 1, NCells) - Math.Max(0, x - radius), Math.Min(y + radius + 1, NCells) - Math.Max(0, y - radius));
 		            if (maxvalue >= value)
 			            this[x, y] = value;
             	}

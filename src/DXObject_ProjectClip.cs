@@ -77,8 +77,8 @@ namespace CyvaNex
             Sound3D = _Clip.Sound3D;
             SoundLoop = _Clip.SoundLoop;
             // This is the size the children are laid out for, and OnRender compares against it to
-            // detect a resize.
-            _LastSizeChildren = Size;
+            // detect a resize: a scene clip's children still have the designed size.
+            _LastSizeChildren = clip.TypeOfClip == DXProjectClip.TTypeOfClip.Scene ? clip.Size : Size;
         }
 
         private void UpdateSize(SizeF size)

@@ -82,7 +82,7 @@ namespace CyvaNex
 		{
 			if (button == DXGamepadState.TButton.A)
 			{
-				return "△";
+				return "×";
 			}
 
 			if (button == DXGamepadState.TButton.B)
@@ -92,12 +92,12 @@ namespace CyvaNex
 
 			if (button == DXGamepadState.TButton.Y)
 			{
-				return "□";
+				return "△";
 			}
 
 			if (button == DXGamepadState.TButton.X)
 			{
-				return "×";
+				return "□";
 			}
 
 			return button.ToString();

@@ -1505,10 +1505,13 @@ namespace CyvaNex
 			// Collects objects for sending Kyboard events.
 			if (o.KeyboardInteractionEnabled && o.Visible)
 			{
-				if (o.DrawBeforeParent && o._Parent != null)
-					DXGame.Current._ObjectsKeyboardInteractive.Insert(DXGame.Current._ObjectsKeyboardInteractive.IndexOf(o._Parent) + 1, o);
-				else
-					DXGame.Current._ObjectsKeyboardInteractive.Insert(0, o);
+				lock (DXGame.Current._ObjectsKeyboardInteractive)
+				{
+					if (o.DrawBeforeParent && o._Parent != null)
+						DXGame.Current._ObjectsKeyboardInteractive.Insert(DXGame.Current._ObjectsKeyboardInteractive.IndexOf(o._Parent) + 1, o);
+					else
+						DXGame.Current._ObjectsKeyboardInteractive.Insert(0, o);
+				}
 			}
 
 			_RenderingObjects = true;

@@ -227,14 +227,13 @@ namespace CyvaNex
 		}
 
 		/// <summary>
-		/// SetDefault runs before NScreen is assigned, so the defaults are read for the monitor
-		/// index already set, usually 0.
+		/// NScreen is assigned before SetDefault, so the defaults are read for that monitor.
 		/// </summary>
 		public DXScreenParameters_FullScreen(int nScreen, float? fixedAspectRatio = null)
 		{
 			FixedAspectRatio = fixedAspectRatio;
-			SetDefault();
 			NScreen = nScreen;
+			SetDefault();
 		}
 
 		public Rectangle ScreenBounds

@@ -601,7 +601,7 @@ namespace CyvaNex
 
             //If it has uses a camera object and it is now the camera object that the scene is using, then remove the relationship from the scene. 
             //The scene will have null camera object again.
-            if (CameraObject != null && CameraObject.Scene.CameraObject == CameraObject)
+            if (CameraObject != null && CameraObject.Scene != null && CameraObject.Scene.CameraObject == CameraObject)
                 CameraObject.Scene.CameraObject = null;
             
             //Si hay un sonido id, lo paramos (depende del flag _StopSoundOnFinish que el cliente del motor pone o no en el script)

@@ -512,7 +512,7 @@ namespace CyvaNex
                         var ask = SoundInitialVolumeAsked.Invoke(soundInfo.Name);
 
                         if (ask != null)
-                            initialVolume = ask.Value;
+                            soundInfo.InitialVolume = initialVolume = ask.Value;
                     }
                     // A fading sound starts silent, and the wanted volume becomes the fade's
                     // target.

@@ -47,13 +47,13 @@ namespace CyvaNex {
         /// <returns></returns>
         [ExcludeFromSerialization]
         public string this[string id, string col] {
-            // Any failure, such as an unknown row or column, returns the row id itself instead of
-            // throwing, so every typed getter below then parses the id.
+            // Any failure, such as an unknown row or column, returns null instead of throwing, so
+            // every typed getter below then gives its default or null.
             get {
                 try {
                     return Rows[id][Cols[col]];
                 } catch {
-                    return id;
+                    return null;
                 }
             }
         }

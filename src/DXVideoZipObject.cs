@@ -108,7 +108,7 @@ namespace CyvaNex
 					// Wait for the task to dispose its frames before dropping it, so the next Play
 					// never starts a second task over the same array.
 					_EndTask = true;
-					_Task.Wait();
+					_Task?.Wait();
 					_Task = null;
 
 					_VideoState = TVideoState.Stopped;
@@ -233,7 +233,10 @@ namespace CyvaNex
 							}
 
 							if (remove)
+							{
+								_Frames[i].Dispose();
 								_Frames[i] = null;
+							}
 						}
 					}
 				}

@@ -38,6 +38,7 @@ namespace CyvaNex
         private static ConcurrentQueue<PathFindingRequest> _Queue = new ConcurrentQueue<PathFindingRequest>();
         private static ConcurrentQueue<PathFindingRequest> _QueueHighPriority = new ConcurrentQueue<PathFindingRequest>();
         private static Task[] _Tasks = null;
+        private static volatile bool _EndTasks = false;
 
         public const float IsometricTileWidth = 1.4142135f;                  //sqrt(2)
         public const float IsometricTileHeight = 1f;
@@ -876,6 +877,7 @@ namespace CyvaNex
                 // One semaphore release is posted per enqueued request, so each wake-up handles at
                 // most one request.
                 Semaphore_ProcessOrder.WaitOne();
+                if (_EndTasks) return;
 
                 PathFindingRequest pfRequest = null;
 
@@ -981,12 +983,17 @@ namespace CyvaNex
         {
             if (_Tasks != null)
             {
+                // Each worker wakes once more, sees the flag and ends, so its task can be disposed.
+                _EndTasks = true;
+                Semaphore_ProcessOrder.Release(_Tasks.Length);
+                Task.WaitAll(_Tasks);
                 foreach (var task in _Tasks)
                 {
                     task.Dispose();
                 }
 
                 _Tasks = null;
+                _EndTasks = false;
             }
         }
         #endregion
@@ -1029,8 +1036,8 @@ namespace CyvaNex
 
                 for (int i = 0; i < _NThreads; i++)
                 {
-                    // LongRunning asks for dedicated threads because each worker loops for ever
-                    // blocked on the semaphore.
+                    // LongRunning asks for dedicated threads because each worker loops, blocked
+                    // on the semaphore, until Dispose.
                     _Tasks[i] = new Task(ProcessOrder, i, TaskCreationOptions.LongRunning);
                     _Tasks[i].Start();
                 }            
