@@ -358,7 +358,7 @@ namespace CyvaNex.Tests
             var move = new DXAnimation();
             move.NewClip().NewTransition(100).RangeCenter = new PointF(105, 5);
             var first = new DXScript("a", 0, o, fade);
-            var next = new DXScript("b", 0, o, move);
+            var next = new DXScript("b", 0, o, move) { CameraObject = o }; // a camera in no scene
             first.NextScript = next;
             var log = new List<string>();
             foreach (var s in new[] { first, next })

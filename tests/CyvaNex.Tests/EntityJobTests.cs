@@ -306,7 +306,7 @@ namespace CyvaNex.Tests
 			clip.Frames[0].ObjectInstances.Add(po.ID, new DXProjectObjectInstance { State = { Area = new RectangleF(100, 50, 200, 100) } });
 			DXEntity rock = null, wave = null, late = null, still = null;
 			DXLevel next = null;
-			DXObject first = null;
+			DXObject first = null, half = null;
 			DXScript started = null, restarted = null, stillScript = null;
 			var quiet = DXEntityTemplate.CreateFromProjectElement(clip);
 			((DXComponentClip.TTemplateConfiguration)quiet.GetComponentTemplateConfiguration<DXComponentClip>()).AutoStart = false;
@@ -319,6 +319,7 @@ namespace CyvaNex.Tests
 					var level = new DXLevel { NCells = 16 };
 					rock = level.CreateEntity(new DXEntityTemplate("Rock"), new Point(8, 8));
 					g.Root.AddObject(first = level.CreateSceneObject());
+					g.Root.AddObject(half = project.GetDXObjectFromClip(clip, 0.5f));
 				}, GuiJobTests.Wait, p =>
 				{
 					opacity = rock.SceneObject.Opacity;
@@ -355,6 +356,8 @@ namespace CyvaNex.Tests
 			// The clip's image covers the middle half of the clip, as designed.
 			AssertNear(new PointF(area.X + area.Width / 2, area.Y + area.Height / 2), new PointF(child.X + child.Width / 2, child.Y + child.Height / 2));
 			Assert.Equal(area.Width / 2, child.Width, 3);
+			// A scene clip made at half its size has its children halved too.
+			Assert.Equal(new RectangleF(50, 25, 100, 50), half.Children.Single().Area);
 		}
 
 		[Fact]
@@ -467,6 +470,10 @@ namespace CyvaNex.Tests
 			Assert.Equal(IARes.Success, BT.Run(BT.AlwaysSuccessOrRunning(no), new Guard()));
 			Assert.Equal(IARes.Running, BT.Run(BT.AlwaysFailOrRunning(busy), new Guard()));
 			Assert.Equal(IARes.Success, BT.Run(BT.RandomWithWeights(0, no, 1, ok), new Guard()));
+
+			// A concurrency cap of one lets the first agent run the child and fails the second.
+			var capped = BT.MaxConcurrent("capped", 1, busy);
+			Assert.Equal(new[] { IARes.Running, IARes.Fail }, new[] { BT.Run(capped, new Guard()), BT.Run(capped, new Guard()) });
 		}
 
 		[Fact]
@@ -577,6 +584,11 @@ namespace CyvaNex.Tests
 			var cached = concurrent(new Point(4, 2), far);
 			Assert.Same(cached, concurrent(new Point(3, 2), far));
 			Assert.Equal(new[] { far }, concurrent(new Point(6, 2), far));
+
+			// Disposing ends the path workers; the next world starts new ones.
+			DXWorldGrid.Dispose();
+			WallWithGap();
+			Assert.Equal(path, concurrent(start, end));
 		}
 
 		[Fact]
@@ -633,6 +645,11 @@ namespace CyvaNex.Tests
 
 			rock.UpdateWorldGrid(false);
 			Assert.True(DXWorldGrid.IsCellAreaAvailable(new Rectangle(6, 6, 2, 2), 4u));
+
+			// In the grid's corner it is listed in the last row and column too.
+			rock.CellArea = new Rectangle(14, 14, 2, 2);
+			DXWorldGrid.SetNewCellFor(rock);
+			Assert.Same(rock, Assert.Single(DXWorldGrid.EntitiesAtCell(15, 15)));
 		}
 
 		#endregion

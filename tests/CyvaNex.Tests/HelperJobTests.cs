@@ -104,6 +104,13 @@ namespace CyvaNex.Tests
             var grow = Layer(9, new Point(4, 4));
             grow.Enlarge(1);
             Assert.Equal(9, grow.TotalValue);
+            // At an edge the window is cut, not shifted: a right-edge cell grows into 2x3 cells, and
+            // a cell two columns from the left edge does not reach column 0.
+            var atRight = Layer(5, new Point(4, 2));
+            var nearLeft = Layer(5, new Point(2, 2));
+            atRight.Enlarge(1);
+            nearLeft.Enlarge(1);
+            Assert.Equal(new[] { 6.0, 9.0 }, new[] { atRight.TotalValue, nearLeft.TotalValue });
             var alone = Layer(5, new Point(0, 0), new Point(2, 2), new Point(3, 3));
             alone.DeleteAloneCells();
             Assert.Equal(new[] { 0.0, 1.0, 1.0 }, new[] { alone[0, 0], alone[2, 2], alone[3, 3] });
@@ -474,9 +481,10 @@ namespace CyvaNex.Tests
             Assert.Equal(DXAtlasQualityType.LQ, table.GetAsEnum("bat", "Quality", DXAtlasQualityType.LQ));
             Assert.Throws<Exception>(() => table.GetAsEnum<DXAtlasQualityType>("orc", "Lore"));
             Assert.Equal(4, table.GetWordsCount("lore"));
-            // A missing column gives the row id back, and typed reads then fall back to the default.
-            Assert.Equal("orc", table["orc", "Armor"]);
+            // A missing row or column gives null, and typed reads then fall back to the default.
+            Assert.Null(table["orc", "Armor"]);
             Assert.Equal(9, table.GetAsInt("orc", "Armor", 9));
+            Assert.Equal(9, table.GetAsInt("42", "HP", 9));
             Assert.Equal(9, table.GetAsInt("bat", "Drops", 9));
 
             Assert.Equal("1d 1h 1m 1s", DXParser.SecondsToStringTimeSpan(90061));
@@ -511,9 +519,11 @@ namespace CyvaNex.Tests
             var hit = DXHelper_Text.ParseStringRangeValue("Hit(2-4)", 0);
             Assert.Equal(new[] { 2, 4 }, new[] { hit.Value1, hit.Value2 });
             var slots = DXHelper_Text.ParseStringRangeInt("1;5");
-            Assert.Equal(new[] { 1, 5 }, new[] { slots.First, slots.Last });
+            var named = DXHelper_Text.ParseStringRangeInt("Slots(2;6)");
+            Assert.Equal(new[] { 1, 5, 2, 6 }, new[] { slots.First, slots.Last, named.First, named.Last });
             Assert.Equal(3, DXHelper_Text.GetWordsCount("one two,three"));
             Assert.True(DXHelper_Text.CompareWords("Canción", "CANCION"));
+            Assert.Equal(new[] { true, false }, new[] { DXHelper_Text.CompareWords("no-one", "NOONE"), DXHelper_Text.CompareWords("no-one", "no") });
             Assert.Equal("Hello World", DXHelper_Text.FirstCharacterInCapitalInAllWords("hELLO wORLD"));
             Assert.Equal("\"a \"b\"", DXHelper_Text.PutCommas("\"a \"b"));
 
@@ -549,6 +559,39 @@ namespace CyvaNex.Tests
                     Assert.Equal(byName[i].Y, byAngle[i].Y, 3);
                 }
             }
+            // A parabolic arc rises with the squared step and reaches the distance at its last point.
+            var arc = DXHelper_Trajectory.Parabolic(10, PointF.Empty, 10, 0, 1);
+            Assert.Equal(new[] { 0.1f, 10f }, new[] { arc[0].Y, arc[9].Y }.Select(y => (float)Math.Round(y, 3)));
+
+            // The matrices prepend or append as GDI+ does: an appended scale or shear moves the offset
+            // too, and RotateAt keeps its pivot fixed in both orders.
+            foreach (var order in new[] { MatrixOrder.Prepend, MatrixOrder.Append })
+            {
+                var gdi = new Matrix(1, 0.5f, 0, 2, 3, 4);
+                var old = new DXMatrixOld(gdi.Elements);
+                var m3 = new DXMatrix3(1, 0.5f, 0, 2, 3, 4);
+                var m = gdi.Elements;
+                gdi.RotateAt(30, new PointF(5, 6), order);
+                gdi.Scale(2, 3, order);
+                gdi.Shear(0.5f, 0.25f, order);
+                old.RotateAt(30, new PointF(5, 6), (DXMatrixOld.MatrixOrder)order);
+                old.Scale(2, 3, (DXMatrixOld.MatrixOrder)order);
+                old.Shear(0.5f, 0.25f, (DXMatrixOld.MatrixOrder)order);
+                Func<float[], IEnumerable<double>> round = e => e.Select(v => Math.Round(v, 3));
+                Assert.Equal(round(gdi.Elements), round(old.Elements));
+                if (order == MatrixOrder.Append)
+                {
+                    DXMatrix3.M3_RotateAt(m3, 30, new PointF(5, 6), DXMatrix3.MatrixOrder.Append);
+                    DXMatrix3.M3_Scale(m3, 2, 3, DXMatrix3.MatrixOrder.Append);
+                    DXMatrix3.M3_Shear(m3, 0.5f, 0.25f, DXMatrix3.MatrixOrder.Append);
+                    DXMatrix.M3_RotateAt(m, 30, new PointF(5, 6), DXMatrix.MatrixOrder.Append);
+                    DXMatrix.M3_Scale(m, 2, 3, DXMatrix.MatrixOrder.Append);
+                    DXMatrix.M3_Shear(m, 0.5f, 0.25f, DXMatrix.MatrixOrder.Append);
+                    Assert.Equal(round(gdi.Elements), round(new[] { m3.A1, m3.A2, m3.B1, m3.B2, m3.C1, m3.C2 }));
+                    Assert.Equal(round(gdi.Elements), round(m));
+                }
+            }
+
             // A rectangle maps between frames; fitting keeps the aspect, centred.
             RectangleF area = new RectangleF(0, 0, 100, 50), screen = new RectangleF(10, 20, 200, 100);
             Assert.Equal(new RectangleF(110, 70, 20, 10), DXHelper_Rectangle.ChangeCoordinates(new RectangleF(50, 25, 10, 5), area, screen));

@@ -122,6 +122,7 @@ namespace CyvaNex.Tests
 			Assert.Equal(updates, game.IAIteration);
 			Assert.Equal(updates, auto.StartUpdates);
 			Assert.Equal(updates, auto.FinishUpdates);
+			Assert.True(game.IsFrameIAModule(1));
 		}
 
 		[Fact]
@@ -237,10 +238,12 @@ namespace CyvaNex.Tests
 			DXObject birdObject = null;
 			var events = new List<string>();
 			int shot = 0, wind = 0, far = 0, bird = 0;
-			float windAtStart = -1, farVolume = -1, birdVolume = -1, birdPan = -1, birdPanAway = -1;
+			float shotVolume = -1, windAtStart = -1, farVolume = -1, birdVolume = -1, birdPan = -1, birdPanAway = -1;
 			bool shotPlaying = false, shotEnded = false, windFadedIn = false, windFadingOut = false, windStopped = false, birdAway = false;
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
+			Func<string, float?> asked = name => name == shotFile ? 0.4f : (float?)null;
 			DXSoundSystem.SoundPlayed += played;
+			DXSoundSystem.SoundInitialVolumeAsked += asked;
 			try
 			{
 				Run(4, g =>
@@ -254,6 +257,7 @@ namespace CyvaNex.Tests
 					{
 						shot = DXSoundSystem.PlaySound(shotFile);
 						shotPlaying = DXSoundSystem.IsSoundPlaying(shot);
+						shotVolume = DXSoundSystem.GetSoundVolume(shot); // as the handler asks
 						wind = DXSoundSystem.PlaySound(windFile, true, 300);
 						windAtStart = DXSoundSystem.GetSoundVolume(wind);
 						far = DXSoundSystem.PlaySound3D(farFile, new PointF(160 + 2400, 120), true, initialVolume: 0.5f);
@@ -282,9 +286,11 @@ namespace CyvaNex.Tests
 			finally
 			{
 				DXSoundSystem.SoundPlayed -= played;
+				DXSoundSystem.SoundInitialVolumeAsked -= asked;
 			}
 
 			Assert.True(shotPlaying);
+			Assert.Equal(0.4f, shotVolume);
 			Assert.True(shotEnded);
 			Assert.Equal(0, windAtStart);
 			Assert.True(windFadedIn);
@@ -426,7 +432,7 @@ namespace CyvaNex.Tests
 		{
 			var file = VideoFile("clip.zip", Frames);
 			DXVideoObject video = null;
-			DXVideoZipObject zip = null;
+			DXVideoZipObject zip = null, idle = null;
 			var shown = new List<Color>();
 			var shownZip = new List<Color>();
 			LoopGame game;
@@ -437,13 +443,17 @@ namespace CyvaNex.Tests
 					PlainRoot(g);
 					g.Scene.AddObject(video = new DXVideoObject("V", file, new Size(40, 30)));
 					g.Scene.AddObject(zip = new DXVideoZipObject(file) { Area = new RectangleF(100, 0, 40, 30) });
+					g.Scene.AddObject(idle = new DXVideoZipObject(file) { Area = new RectangleF(200, 0, 40, 30) });
 				}, (g, n) =>
 				{
 					if (n == 2) // once the loop runs steadily
 					{
 						video.Play();
 						zip.Play();
+						idle.Pause(); // paused before it ever played, then stopped
 					}
+					if (n == 3)
+						idle.Stop();
 					shown.Add(Shown(video));
 					shownZip.Add(Shown(zip));
 				});
@@ -456,7 +466,7 @@ namespace CyvaNex.Tests
 			Assert.Equal(new[] { R, G, B }, Changes(shown));
 			Assert.Equal(new Size(40, 30), video.Image.GetBitmap().Size);
 			Assert.Equal(new[] { R, G, B, R }, Changes(shownZip)); // back to the first frame at the end
-			Assert.Equal(DXVideoZipObject.TVideoState.Stopped, zip.VideoState);
+			Assert.Equal(new[] { DXVideoZipObject.TVideoState.Stopped, DXVideoZipObject.TVideoState.Stopped }, new[] { zip.VideoState, idle.VideoState });
 			var frame = game.CaptureScreen();
 			Assert.Equal(B.ToArgb(), frame.GetPixel(20, 15).ToArgb());
 			Assert.Equal(R.ToArgb(), frame.GetPixel(120, 15).ToArgb());
@@ -519,7 +529,8 @@ namespace CyvaNex.Tests
 			var shown = new List<int>();
 			var shownLoop = new List<int>();
 			var events = new List<string>();
-			bool soundPaused = false;
+			bool soundPaused = false, passedDisposed = false;
+			DXImage stepOne = null;
 			Func<string, DXSoundPlayer_Silent.Sound[]> sounds = name => player.Sounds.Values.Where(s => Path.GetFileName(s.FileName) == name).ToArray();
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
 			DXSoundSystem.SoundPlayed += played;
@@ -539,6 +550,14 @@ namespace CyvaNex.Tests
 					GC.WaitForPendingFinalizers();
 					shown.Add(ShownStep(zip));
 					shownLoop.Add(ShownStep(loop));
+					// A frame left behind is disposed when the loader lets it go.
+					if (ShownStep(zip) == 1)
+						stepOne = zip.Image;
+					if (ShownStep(zip) >= 5 && stepOne != null)
+					{
+						passedDisposed = SpinWait.SpinUntil(() => !stepOne.InMemory, 1000);
+						stepOne = null;
+					}
 					if (n == 2)
 					{
 						zip.Play();
@@ -575,6 +594,7 @@ namespace CyvaNex.Tests
 
 			Assert.All(shown.Skip(11).Take(11), f => Assert.Equal(shown[10], f)); // held in the pause, and on resuming
 			Assert.True(soundPaused);
+			Assert.True(passedDisposed);
 			Assert.Equal(new[] { "played clip.mp3", "stopped clip.mp3" }, events.Where(e => e.EndsWith("clip.mp3")));
 			Assert.True(echoPaused);
 			Assert.True(echoSoundPaused);

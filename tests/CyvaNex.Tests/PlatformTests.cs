@@ -107,7 +107,16 @@ namespace CyvaNex.Tests
         [Fact]
         public void Input_ScriptedClickKeyAndCharReachTheObjectAndTheGame()
         {
-            var game = Run(12, beforeFrame: (p, g, n) =>
+            int heard = 0;
+            var game = Run(12, g =>
+            {
+                for (int i = 0; i < 2000; i++) // root children gathered for the keys in parallel
+                {
+                    var listener = new DXObject { Area = new RectangleF(300, 200, 1, 1), KeyboardInteractionEnabled = true };
+                    listener.KeyDown += (o, k) => { heard++; return false; };
+                    g.Scene.AddObject(listener);
+                }
+            }, beforeFrame: (p, g, n) =>
             {
                 if (n == 0) p.MousePosition = new Point(50, 30);
                 if (n == 1) p.Buttons.Add(DXMouseState.TButton.Left);
@@ -120,6 +129,9 @@ namespace CyvaNex.Tests
 
             Assert.Equal(new[] { "load", "show", "down RED", "up RED", "key A", "char a",
                 "down RED", "up RED", "double", "down RED", "up RED", "down RED", "up RED" }, game.Log);
+            Assert.Equal(2000, heard);
+            var pad = new[] { DXGamepadState.TButton.A, DXGamepadState.TButton.B, DXGamepadState.TButton.X, DXGamepadState.TButton.Y };
+            Assert.Equal(new[] { "×", "○", "□", "△" }, Array.ConvertAll(pad, game.Platform.GetTextForGamepadButton));
         }
 
         [Fact]

@@ -20,6 +20,8 @@ namespace CyvaNex.Tests
 			public class Config : DXEntityConfiguration { public int Apples { get; set; } }
 		}
 
+		public class Weather : DXLevelExtension { public override void UpdateLevel() { } }
+
 		readonly string _OldDir = Directory.GetCurrentDirectory();
 		readonly string _Dir = Path.Combine(Path.GetTempPath(), "cyvanex-" + Guid.NewGuid().ToString("N"));
 
@@ -103,6 +105,11 @@ namespace CyvaNex.Tests
 			Assert.Equal(rock.ID, loaded.ID);
 			Assert.Equal(new Point(3, 4), loaded.Cell);
 			Assert.Same(template, loaded.Template);
+
+			// A clone's data, its extension included, belongs to the clone.
+			level.Extension = new Weather();
+			var copy = level.Clone();
+			Assert.Same(copy, copy.Extension.Level);
 		}
 
 		[Theory, InlineData(true), InlineData(false)]
@@ -139,6 +146,12 @@ namespace CyvaNex.Tests
 			Assert.Equal(new Point(42, 52), entity.Cell);
 			Assert.True(level.IsCellInPlayableArea(64, 64));
 			Assert.False(level.IsCellInPlayableArea(32, 32));
+
+			// A new level shows its default map size of 64, and choosing 64 builds its cells.
+			var fresh = new DXProjectLevel();
+			Assert.Equal(DXLevel.TMapSize.C64, fresh.MapSizeType);
+			fresh.MapSizeType = DXLevel.TMapSize.C64;
+			Assert.True(fresh.IsCellInPlayableArea(32, 32));
 		}
 
 		#endregion
