@@ -18,9 +18,9 @@ namespace CyvaNex.Tests
 		public class Tree : DXEntity
 		{
 			public class Config : DXEntityConfiguration { public int Apples { get; set; } }
+			internal int Inits;
+			protected override void OnInitInstance() => Inits++;
 		}
-
-		public class Weather : DXLevelExtension { public override void UpdateLevel() { } }
 
 		readonly string _OldDir = Directory.GetCurrentDirectory();
 		readonly string _Dir = Path.Combine(Path.GetTempPath(), "cyvanex-" + Guid.NewGuid().ToString("N"));
@@ -106,10 +106,9 @@ namespace CyvaNex.Tests
 			Assert.Equal(new Point(3, 4), loaded.Cell);
 			Assert.Same(template, loaded.Template);
 
-			// A clone's data, its extension included, belongs to the clone.
-			level.Extension = new Weather();
-			var copy = level.Clone();
-			Assert.Same(copy, copy.Extension.Level);
+			// A clone's entities are set up as the clone's own.
+			level.AddEntity(new Tree());
+			Assert.Equal(1, ((Tree)level.Clone().Entities.Last()).Inits);
 		}
 
 		[Theory, InlineData(true), InlineData(false)]
