@@ -309,8 +309,9 @@ namespace CyvaNex
 			string[] sp = phrase.Split(' ');
 			foreach (string word in sp)
 			{
-				// An empty word, such as one produced by two spaces in a row, throws in Substring.
-				result += word.Substring(0, 1).ToUpper() + word.Substring(1).ToLower();
+				// An empty word, such as one produced by two spaces in a row, adds only its space.
+				if (word.Length > 0)
+					result += word.Substring(0, 1).ToUpper() + word.Substring(1).ToLower();
 				result = $"{result} ";
 			}
 			return result.Trim();

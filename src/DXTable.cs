@@ -327,8 +327,9 @@ namespace CyvaNex {
                 return defValue;
 
             // Only the first unit found counts, checked in order D, H, M, S: "1D" gives 86400
-            // seconds, "30.5" stays 30.5 seconds. float.Parse uses the current culture.
-            value = value.ToUpper().Trim();
+            // seconds, "30.5" stays 30.5 seconds. Either '.' or ',' is read as the decimal
+            // separator, as the other number getters do.
+            value = DXHelper_Text.GetNormalizedStringFromNumber(value.ToUpper().Trim());
 
             if (value.Contains("D"))
                 return float.Parse(value.Replace("D", "")) * 24 * 3600;

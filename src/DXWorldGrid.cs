@@ -1221,7 +1221,7 @@ namespace CyvaNex
                     return DXWorldGrid.PointFromCell_Center(newCellDestiny.Value);
 
                 // Celda mas cercana para el tamaño superior
-                newCellDestiny = DXWorldGrid.GetNearestAvailableCell(cellSize+2, cellOrigin, Point.Truncate(pDestiny), radius);
+                newCellDestiny = DXWorldGrid.GetNearestAvailableCell(Math.Min(cellSize + 2, _NCellSizes), cellOrigin, Point.Truncate(pDestiny), radius);
 
                 if (!newCellDestiny.HasValue)
                     return null;
@@ -2296,6 +2296,8 @@ namespace CyvaNex
             radius *= radius;
             var nearestDistance = radius;
             var minDistance = (int)(minRange * minRange);
+            // The column whose read lock is held, so an exception still releases it.
+            var lockedX = -1;
             try
             {
                 for (var x = minX; x <= maxX; x++)
@@ -2303,6 +2305,7 @@ namespace CyvaNex
                     var dd = x1 - x;
                     var ddd = dd * dd;
                     _LocksEntitiesAtCell[x].EnterReadLock();
+                    lockedX = x;
                     for (var y = minY; y <= maxY; y++)
                     {
                         if (!DXLevel.Current.IsCellInPlayableArea(x, y))
@@ -2344,11 +2347,14 @@ namespace CyvaNex
                         }
                     }
                     _LocksEntitiesAtCell[x].ExitReadLock();
+                    lockedX = -1;
                 }
                 return nearestEntity;
             }
             catch when (!DXGame.IsDebuggerAttached)
             {
+                if (lockedX >= 0)
+                    _LocksEntitiesAtCell[lockedX].ExitReadLock();
                 return nearestEntity;
             }
         }
@@ -2503,9 +2509,8 @@ namespace CyvaNex
 
                         if (mask > 0 && (o.BodyCategoryMask & mask) == 0)
                             continue;
-                        // Sight is tested from the corner of each scanned cell, not from the
-                        // circle centre.
-                        if (!DXWorldGrid.IsPointVisibleFrom(pointForwardCell, o.Position, opaqueMask))
+                        // Sight is tested from the circle centre cell's corner.
+                        if (!DXWorldGrid.IsPointVisibleFrom(cell, o.Position, opaqueMask))
                             continue;
                         if (o.Width > 1 && entities.Contains(o))
                             continue;

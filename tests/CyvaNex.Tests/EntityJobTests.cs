@@ -616,6 +616,26 @@ namespace CyvaNex.Tests
 			Assert.False(DXWorldGrid.IsCellVisibleFrom(new Point(2, 8), new Point(10, 8), 1));
 			Assert.True(DXWorldGrid.IsCellVisibleFrom(new Point(2, 12), new Point(10, 12), 1));
 			Assert.True(DXWorldGrid.IsCellVisibleFrom(new Point(2, 8), new Point(10, 8), 2));
+
+			// Entities behind the wall are hidden from the circle's centre.
+			var template = new DXEntityTemplate("Scout");
+			DXEntity near = template.CreateInstance(), behind = template.CreateInstance();
+			near.Position = new PointF(3.5f, 8.5f);
+			behind.Position = new PointF(10.5f, 8.5f);
+			DXWorldGrid.SetNewCellFor(near);
+			DXWorldGrid.SetNewCellFor(behind);
+			Assert.Equal(new[] { near }, DXWorldGrid.GetVisibleEntitiesInCircle(new Point(2, 8), 9, 0, 1));
+
+			// With no level the nearest-visible query finds nothing, and lets go of its column lock.
+			var level = DXLevel.Current;
+			DXLevel.Current = null;
+			Assert.Null(DXWorldGrid.GetNearestVisibleEntityAtPoint(new PointF(5.5f, 8.5f), 2, 0, 1));
+			DXLevel.Current = level;
+			Assert.True(System.Threading.Tasks.Task.Run(() => DXWorldGrid.ClearCellFor(near)).Wait(5000));
+
+			// A size 3 unit next to the wall is placed by the size 3 grid, the largest there is.
+			var placed = DXWorldGrid.GetNearestAvailablePosition(3, start, new PointF(5.5f, 8.5f), 4);
+			Assert.True(DXWorldGrid.IsCellAvailable(Point.Truncate(placed.Value), 1u));
 		}
 
 		[Fact]

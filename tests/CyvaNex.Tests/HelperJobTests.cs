@@ -467,12 +467,14 @@ namespace CyvaNex.Tests
                 table.Cols.Add(col, table.Cols.Count);
             table.Rows.Add("orc", new[] { "120", "2,5", "FALSE", "255;0;0", "2H", "1;2,3", "32", "MQ", "big green brute" });
             table.Rows.Add("bat", new[] { "15", "7.25", "SI", "Purple", "90", "", "16;8", "", "small" });
+            table.Rows.Add("imp", new[] { "", "", "", "", "30,5", "", "0.5M", "", "" });
             Assert.Equal(120, table.GetAsInt("orc", "HP"));
             Assert.Equal(new[] { 2.5f, 7.25f }, new[] { table.GetAsFloat("orc", "Speed"), table.GetAsFloat("bat", "Speed") });
             Assert.Equal(new bool?[] { false, true, null }, new[] { table.GetAsBoolOrNull("orc", "Flying"), table.GetAsBoolOrNull("bat", "Flying"), table.GetAsBoolOrNull("bat", "Drops") });
             Assert.Equal(Color.Red.ToArgb(), table.GetAsColor("orc", "Tint", Color.White).ToArgb());
             Assert.Equal(Color.Purple.ToArgb(), table.GetAsColor("bat", "Tint", Color.White).ToArgb());
             Assert.Equal(new[] { 7200f, 90f }, new[] { table.GetAsTimeInSeconds("orc", "Respawn"), table.GetAsTimeInSeconds("bat", "Respawn") });
+            Assert.Equal(new[] { 30.5f, 30f }, new[] { table.GetAsTimeInSeconds("imp", "Respawn"), table.GetAsTimeInSeconds("imp", "Size") });
             Assert.Equal(new[] { 1, 2, 3 }, table.GetAsList<int>("orc", "Drops"));
             Assert.Null(table.GetAsList<int>("bat", "Drops"));
             Assert.Equal(new Size(32, 32), table.GetAsSize("orc", "Size"));
@@ -524,7 +526,7 @@ namespace CyvaNex.Tests
             Assert.Equal(3, DXHelper_Text.GetWordsCount("one two,three"));
             Assert.True(DXHelper_Text.CompareWords("Canción", "CANCION"));
             Assert.Equal(new[] { true, false }, new[] { DXHelper_Text.CompareWords("no-one", "NOONE"), DXHelper_Text.CompareWords("no-one", "no") });
-            Assert.Equal("Hello World", DXHelper_Text.FirstCharacterInCapitalInAllWords("hELLO wORLD"));
+            Assert.Equal(new[] { "Hello World", "Hello  World" }, new[] { "hELLO wORLD", " hELLO  wORLD" }.Select(DXHelper_Text.FirstCharacterInCapitalInAllWords));
             Assert.Equal("\"a \"b\"", DXHelper_Text.PutCommas("\"a \"b"));
 
             Assert.Equal(new[] { 1230, -1230, 10100 }, new[] { 1234, -1234, 10050 }.Select(DXHelper_Number.SimplifyNumber));
