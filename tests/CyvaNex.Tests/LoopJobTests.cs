@@ -530,7 +530,8 @@ namespace CyvaNex.Tests
 			var shownLoop = new List<int>();
 			var events = new List<string>();
 			bool soundPaused = false, passedDisposed = false;
-			DXImage stepOne = null;
+			DXImage leftBehind = null;
+			int leftStep = -1;
 			Func<string, DXSoundPlayer_Silent.Sound[]> sounds = name => player.Sounds.Values.Where(s => Path.GetFileName(s.FileName) == name).ToArray();
 			Action<int, string> played = (id, name) => events.Add("played " + Path.GetFileName(name));
 			DXSoundSystem.SoundPlayed += played;
@@ -550,13 +551,17 @@ namespace CyvaNex.Tests
 					GC.WaitForPendingFinalizers();
 					shown.Add(ShownStep(zip));
 					shownLoop.Add(ShownStep(loop));
-					// A frame left behind is disposed when the loader lets it go.
-					if (ShownStep(zip) == 1)
-						stepOne = zip.Image;
-					if (ShownStep(zip) >= 5 && stepOne != null)
+					// A frame left behind is disposed when the loader lets it go; the first one shown
+					// is watched, as a busy machine may skip frames.
+					if (leftStep < 0 && ShownStep(zip) >= 1)
 					{
-						passedDisposed = SpinWait.SpinUntil(() => !stepOne.InMemory, 1000);
-						stepOne = null;
+						leftBehind = zip.Image;
+						leftStep = ShownStep(zip);
+					}
+					if (ShownStep(zip) >= leftStep + 4 && leftBehind != null)
+					{
+						passedDisposed = SpinWait.SpinUntil(() => !leftBehind.InMemory, 1000);
+						leftBehind = null;
 					}
 					if (n == 2)
 					{
@@ -564,10 +569,10 @@ namespace CyvaNex.Tests
 						loop.Play(true);
 						echo.Play(true);
 					}
-					// The looping video with a sound is paused in its second round, after its sound started again.
+					// The looping video with a sound is paused in a later round, once its sound has started again.
 					echoRounds += ShownStep(echo) < echoStep ? 1 : 0;
 					echoStep = ShownStep(echo);
-					if (echoRounds == 1 && echoStep >= 4 && !echoPaused)
+					if (echoRounds >= 1 && echoStep >= 4 && !echoPaused && sounds("echo.mp3").Any())
 					{
 						echo.Pause();
 						echoPaused = true;
